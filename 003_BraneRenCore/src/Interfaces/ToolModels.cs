@@ -1,0 +1,40 @@
+namespace BraneRen.Core.Interfaces;
+
+public enum ToolErrorKind
+{
+    /// <summary>
+    /// None is zero, so a default-initialized value reads as no error.
+    /// </summary>
+    None = 0,
+    InvalidArguments,
+    Unavailable,
+    NotFound,
+    PolicyDenied,
+    ApprovalRequired,
+    CheckpointFailed,
+    NetworkDenied,
+    TimedOut,
+    Cancelled,
+    ResourceLimit,
+    ExecutionFailed,
+    ApprovalDenied,
+    OutcomeUncertain
+}
+
+public enum ToolOutputKind
+{
+    Empty = 0,
+    Text,
+    Json,
+    Artifact,
+    Mixed,
+    Error
+}
+
+public enum ToolSideEffectClass
+{
+    ReadOnly = 0,
+    WorkspaceWrite,
+    ExternalWrite,
+    Unknown
+}

@@ -1,0 +1,115 @@
+using System;
+using global::Avalonia;
+using global::Avalonia.Controls;
+using global::Avalonia.Data;
+using global::Avalonia.Data.Converters;
+using global::Avalonia.Media;
+using global::Avalonia.Markup.Xaml.MarkupExtensions;
+namespace BraneRen.Milanor.Client.Avalonia.Views{
+    public partial class AssistantView : global::Avalonia.Controls.UserControl
+    {
+        private partial class XamlClosure_3
+        {
+            /// <summary>
+            /// Build_15, Build_16 and Build_17 each produce an identical policy label through one
+            /// shared helper.
+            /// </summary>
+            public static object Build_15(IServiceProvider param)
+            {
+                return BuildPolicyLabel(param);
+            }
+            public static object Build_16(IServiceProvider param)
+            {
+                return BuildPolicyLabel(param);
+            }
+            public static object Build_17(IServiceProvider param)
+            {
+                return BuildPolicyLabel(param);
+            }
+            private static TextBlock BuildPolicyLabel(IServiceProvider param)
+            {
+                // Binds Text to the whole data context with no path, formatted by the PolicyLabel
+                // converter; that resource must resolve and be an IValueConverter or the cast
+                // throws.
+                var textBlock = new TextBlock();
+                textBlock.Bind(
+                    TextBlock.TextProperty,
+                    new ReflectionBindingExtension
+                    {
+                        Converter = (IValueConverter)new StaticResourceExtension("PolicyLabel").ProvideValue(param)
+                    });
+                return textBlock;
+            }
+            public static object Build_18(IServiceProvider param)
+            {
+                // One card per price tier: a header line, the three tier inputs, then its remove
+                // button.
+                var border = new Border
+                {
+                    Padding = new Thickness(10d, 10d, 10d, 10d),
+                    Margin = new Thickness(0d, 0d, 0d, 8d)
+                };
+                border.Classes.Add("card");
+
+                var stackPanel = new StackPanel { Spacing = 6d };
+                border.Child = stackPanel;
+
+                stackPanel.Children.Add(new TextBlock
+                {
+                    Text = "起始数量 / 截止数量（空为不限） / 单价",
+                    TextWrapping = TextWrapping.Wrap
+                });
+
+                var grid = new Grid();
+                stackPanel.Children.Add(grid);
+                grid.ColumnDefinitions = new ColumnDefinitions {
+                    new ColumnDefinition(new GridLength(1d, GridUnitType.Star)),
+                    new ColumnDefinition(new GridLength(1d, GridUnitType.Star)),
+                    new ColumnDefinition(new GridLength(1d, GridUnitType.Star))
+                };
+                grid.ColumnSpacing = 6d;
+
+                var minimumQuantity = new NumericUpDown();
+                grid.Children.Add(minimumQuantity);
+                minimumQuantity.Bind(NumericUpDown.ValueProperty, new ReflectionBindingExtension("MinimumQuantity"));
+                // The start quantity can never be set below 1 through this control.
+                minimumQuantity.Minimum = 1m;
+
+                var maximumQuantity = new TextBox();
+                grid.Children.Add(maximumQuantity);
+                Grid.SetColumn(maximumQuantity, 1);
+                // A text box rather than a number box, so the end can be left empty for no limit.
+                maximumQuantity.Bind(TextBox.TextProperty, new ReflectionBindingExtension("ExclusiveMaximumQuantity"));
+                maximumQuantity.PlaceholderText = "截止数量";
+
+                var price = new TextBox();
+                grid.Children.Add(price);
+                Grid.SetColumn(price, 2);
+                price.Bind(TextBox.TextProperty, new ReflectionBindingExtension("Price"));
+                price.PlaceholderText = "单价";
+
+                var removeButton = new Button();
+                stackPanel.Children.Add(removeButton);
+                removeButton.Content = "移除此区间";
+                // The command is looked up on each tier item, so every card binds its own.
+                removeButton.Bind(Button.CommandProperty, new ReflectionBindingExtension("RemoveCommand"));
+
+                return border;
+            }
+            public static object Build_19(IServiceProvider param)
+            {
+                var stackPanel = new StackPanel();
+                // Template priority lets a local value set on the panel still override this
+                // spacing.
+                stackPanel.SetValue(StackPanel.SpacingProperty, 6d, BindingPriority.Template);
+                return stackPanel;
+            }
+            public static object Build_20(IServiceProvider param)
+            {
+                var stackPanel = new StackPanel();
+                stackPanel.SetValue(StackPanel.SpacingProperty, 10d, BindingPriority.Template);
+                return stackPanel;
+            }
+        }
+    }
+}
