@@ -71,10 +71,10 @@ public sealed class AssistantActionPlanService : IAssistantActionPlanService
 
         var task = await repository.GetAsync(request.TaskId.Value, cancellationToken)
             ?? throw new TaskNotFoundException(request.TaskId.Value);
-        // view_candidate_task always requires ViewCandidateTask. Any other RequiredAction that
+        // view_candidate_task always requires ClaimTask, as the candidate view does. Any other RequiredAction that
         // does not parse (ignoring case) falls back to ViewTask.
         var required = name == "view_candidate_task"
-            ? MilanorAction.ViewCandidateTask
+            ? MilanorAction.ClaimTask
             : Enum.TryParse(definition.RequiredAction, true, out MilanorAction action)
                 ? action
                 : MilanorAction.ViewTask;

@@ -8,7 +8,7 @@ public interface ITaskRepository
     /// <summary>
     /// status is nullable, so a listing may carry no status filter.
     /// </summary>
-    Task<IReadOnlyList<MilanorTask>> ListAsync(MilanorTaskStatus? status, CancellationToken cancellationToken);
+    Task<IReadOnlyList<MilanorTask>> ListAsync(MilanorTaskStatus? status = null, CancellationToken cancellationToken = default);
     Task<IReadOnlyList<MilanorTask>> SearchAsync(TaskSearchCriteria criteria, CancellationToken cancellationToken);
     /// <summary>
     /// Adding and saving are separate calls, so a new task goes through AddAsync rather than

@@ -225,7 +225,7 @@ public interface IAuditWriter
     /// ListAsync accepts a null taskId.
     /// </summary>
     Task WriteAsync(AuditRecord record, CancellationToken cancellationToken);
-    Task<IReadOnlyList<AuditRecord>> ListAsync(Guid? taskId, CancellationToken cancellationToken);
+    Task<IReadOnlyList<AuditRecord>> ListAsync(Guid? taskId = null, CancellationToken cancellationToken = default);
 }
 
 public interface IAssistantIntentRouter

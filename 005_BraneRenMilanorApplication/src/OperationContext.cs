@@ -20,3 +20,21 @@ public sealed class IdempotencyConflictException(string key)
 {
     public string Key { get; } = key;
 }
+
+/// <summary>
+/// The task changed since the caller read it; TaskId names it.
+/// </summary>
+public sealed class ConcurrencyConflictException(Guid taskId)
+    : InvalidOperationException("任务已被其他操作更新，请刷新后再试。")
+{
+    public Guid TaskId { get; } = taskId;
+}
+
+/// <summary>
+/// DisplayName is the normalized name another account already uses.
+/// </summary>
+public sealed class NicknameConflictException(string displayName)
+    : InvalidOperationException("这个昵称已经被使用了。")
+{
+    public string DisplayName { get; } = displayName;
+}

@@ -120,24 +120,24 @@ public sealed class OperationsService : IOperationsService
         var todayStart = new DateTimeOffset(now.Year, now.Month, now.Day, 0, 0, 0, TimeSpan.Zero);
         return new OperationsOverviewResponse(
             tasks.Count,
-            tasks.Count(task => task.Status is MilanorTaskStatus.Open or MilanorTaskStatus.Matching or MilanorTaskStatus.Dispatched or MilanorTaskStatus.DeadlinePassed),
-            tasks.Count(task => task.Status == MilanorTaskStatus.Accepted),
-            tasks.Count(task => task.Assignments.Any(item => item.Status == AssignmentStatus.NonConforming)),
-            tasks.Count(task => task.Assignments.Any(item => item.Status == AssignmentStatus.ReportArrived)),
-            tasks.Count(task => task.Status == MilanorTaskStatus.ArrivedConfirmed),
+            tasks.Count(task => task.Status is MilanorTaskStatus.Published or MilanorTaskStatus.VersionConfirmed),
+            tasks.Count(task => task.Status == MilanorTaskStatus.InProgress),
+            tasks.Count(task => task.Assignments.Any(item => item.Status == AssignmentStatus.Submitted)),
+            tasks.Count(task => task.Assignments.Any(item => item.Status == AssignmentStatus.PreChecked)),
             tasks.Count(task => task.Status == MilanorTaskStatus.Completed),
-            tasks.Count(task => task.Status == MilanorTaskStatus.Unfulfilled),
+            tasks.Count(task => task.Status == MilanorTaskStatus.Completed),
+            tasks.Count(task => task.Status == MilanorTaskStatus.Closed),
             actors.Count,
             operationsActors,
             actors.Count(actor => !actor.IsActive),
             pendingHumanActions,
-            tasks.Where(task => task.RewardStatus is MilanorRewardStatus.AgreedPending or MilanorRewardStatus.Settling or MilanorRewardStatus.Paid)
+            tasks.Where(task => task.RewardStatus is MilanorRewardStatus.Declared or MilanorRewardStatus.ReadyForSettlement or MilanorRewardStatus.Settled)
                 .Sum(task => task.RewardAmount ?? 0),
-            tasks.Where(task => task.RewardStatus == MilanorRewardStatus.Paid)
+            tasks.Where(task => task.RewardStatus == MilanorRewardStatus.Settled)
                 .Sum(task => task.RewardAmount ?? 0),
             audit.Count(record => record.OccurredAt >= todayStart),
             now,
-            tasks.Count(task => task.Status == MilanorTaskStatus.Exception));
+            tasks.Count(task => task.Status == MilanorTaskStatus.Cancelled));
     }
 
     public async Task<IReadOnlyList<AuditResponse>> ListAuditAsync(

@@ -34,14 +34,14 @@ public sealed class RuleBasedConversationAssistant : IConversationAssistant
         if (IsCapabilityQuestion(message))
         {
             return new ConversationAnalysisResponse(
-                ShouldCreateTask: false,
-                Mode: "conversation",
-                TaskTitle: null,
-                TaskDescription: null,
+                ShouldOfferTask: false,
+                Intent: "conversation",
+                SuggestedTitle: null,
+                SuggestedDescription: null,
                 Explanation: "共工可以帮你整理并发布任务、匹配和接取任务、查看任务详情与进度，并协助推进交付和验收。",
-                Route: route,
-                RequiresConfirmation: true,
-                DirectReply: "我可以帮你整理并发布任务，也可以帮你找合适的任务、查看进度、推进交付和验收。你想发布任务，还是想找一个任务来做？");
+                InferenceRoute: route,
+                DemoRuleBased: true,
+                Reply: "我可以帮你整理并发布任务，也可以帮你找合适的任务、查看进度、推进交付和验收。你想发布任务，还是想找一个任务来做？");
         }
 
         // Length counts UTF-16 chars. Eight or more chars with no signal still stays a
@@ -49,27 +49,27 @@ public sealed class RuleBasedConversationAssistant : IConversationAssistant
         if (message.Length < 8 || signals.Length == 0)
         {
             return new ConversationAnalysisResponse(
-                ShouldCreateTask: false,
-                Mode: "conversation",
-                TaskTitle: null,
-                TaskDescription: null,
+                ShouldOfferTask: false,
+                Intent: "conversation",
+                SuggestedTitle: null,
+                SuggestedDescription: null,
                 Explanation: "当前内容还没有明显的可交付协作事项，继续对话即可。",
-                Route: route,
-                RequiresConfirmation: true,
-                DirectReply: "我暂时没理解你想做什么。你可以说：帮我发布任务、帮我找任务、查看我的任务，或者直接描述想完成的事情。");
+                InferenceRoute: route,
+                DemoRuleBased: true,
+                Reply: "我暂时没理解你想做什么。你可以说：帮我发布任务、帮我找任务、查看我的任务，或者直接描述想完成的事情。");
         }
 
         // The title keeps the first 36 chars. A 40-char message becomes 36 chars plus "…".
         var normalized = message.Length > 36 ? message[..36] + "…" : message;
         return new ConversationAnalysisResponse(
-            ShouldCreateTask: true,
-            Mode: "task_recruitment",
-            TaskTitle: "协助完成：" + normalized,
-            TaskDescription: message,
+            ShouldOfferTask: true,
+            Intent: "task_recruitment",
+            SuggestedTitle: "协助完成：" + normalized,
+            SuggestedDescription: message,
             Explanation: $"识别到“{string.Join("、", signals)}”等协作信号，可以把这段需求发布成任务，交给其他人协助完成。",
-            Route: route,
-            RequiresConfirmation: true,
-            DirectReply: "我理解你想找人协助完成这件事。可以先确认交付结果和截止时间，再决定是否发布任务。");
+            InferenceRoute: route,
+            DemoRuleBased: true,
+            Reply: "我理解你想找人协助完成这件事。可以先确认交付结果和截止时间，再决定是否发布任务。");
     }
 
     private static bool IsCapabilityQuestion(string message) =>

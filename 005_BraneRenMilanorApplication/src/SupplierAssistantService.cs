@@ -72,7 +72,7 @@ public sealed class SupplierAssistantService : ISupplierAssistantService
         }
 
         var assistantHistory = TaskIntakeHistory.Merge(null, request.History, 24);
-        var analysis = await _assistant.AnalyzeAsync(new ConversationAnalysisRequest(request.Message, request.InferenceRoute, conversationId, assistantHistory, Schema: SupplierSchema, Intent: "supplier_discovery"), cancellationToken);
+        var analysis = await _assistant.AnalyzeAsync(new ConversationAnalysisRequest(request.Message, request.InferenceRoute, conversationId, assistantHistory, TemplateSchemaJson: SupplierSchema, Purpose: "supplier_discovery"), cancellationToken);
         // The analysis may return no fields; an empty case-insensitive map keeps the later lookups
         // working.
         var criteria = analysis.ExtractedFields ?? new Dictionary<string, JsonElement>(StringComparer.OrdinalIgnoreCase);
@@ -83,7 +83,7 @@ public sealed class SupplierAssistantService : ISupplierAssistantService
             TaskTypeKey: analysis.TaskTypeKey,
             Modality: analysis.Modality,
             ExtractedFields: criteria,
-            SearchConditions: analysis.SearchConditions is { Count: > 0 }
+            Conditions: analysis.SearchConditions is { Count: > 0 }
                 ? analysis.SearchConditions
                 : BuildSearchConditions(criteria, analysis.Modality));
         return await SearchPageAsync(sessionId, searchCriteria, null, context, cancellationToken);
@@ -103,11 +103,11 @@ public sealed class SupplierAssistantService : ISupplierAssistantService
         // Only an empty page with no further cursor counts as no matches. The wording depends on
         // whether the worker left details out.
         if (search.Items.Count == 0 && search.NextCursor is null)
-            return new SupplierAssistantResponse(sessionId, "no_matches", missing.Count > 0 ? "目前还没有可接的任务。有新任务会通知你，也可以稍后再来看看。" : "按这些条件暂时没有找到任务，可以放宽区域或时间再试一次。", BuildInteractionSteps(missing), criteria, [], search.NextCursor, Checklist: []);
+            return new SupplierAssistantResponse(sessionId, "no_matches", missing.Count > 0 ? "目前还没有可接的任务。有新任务会通知你，也可以稍后再来看看。" : "按这些条件暂时没有找到任务，可以放宽区域或时间再试一次。", BuildInteractionSteps(missing), criteria, [], search.NextCursor, SelectedTask: null, Task: null, Checklist: []);
         // Preferences are applied after the emptiness check, so a page they empty still reports
         // "matches" and offers to continue.
         search = BusinessMemoryPreferences.ApplyToPage(search, _memoryContext?.Memory, criteria, searchCriteria.TaskTypeKey);
-        return new SupplierAssistantResponse(sessionId, "matches", search.Items.Count == 0 ? "本页没有符合条件的任务，可以继续查找。" : missing.Count > 0 ? $"这是最近发布的 {search.Items.Count} 个任务。想缩小范围的话，可以补充{BuildMissingLabels(missing)}。" : $"我找到 {search.Items.Count} 个可能适合你的任务。你可以先查看详情，确认后我再帮你接取。", BuildInteractionSteps(missing), criteria, search.Items, search.NextCursor, Checklist: [], ContinuationCriteria: search.ContinuationCriteria);
+        return new SupplierAssistantResponse(sessionId, "matches", search.Items.Count == 0 ? "本页没有符合条件的任务，可以继续查找。" : missing.Count > 0 ? $"这是最近发布的 {search.Items.Count} 个任务。想缩小范围的话，可以补充{BuildMissingLabels(missing)}。" : $"我找到 {search.Items.Count} 个可能适合你的任务。你可以先查看详情，确认后我再帮你接取。", BuildInteractionSteps(missing), criteria, search.Items, search.NextCursor, SelectedTask: null, Task: null, Checklist: [], ContinuationCriteria: search.ContinuationCriteria);
     }
 
     private async Task<SupplierAssistantResponse> HandleSelectedTaskAsync(
@@ -125,7 +125,7 @@ public sealed class SupplierAssistantService : ISupplierAssistantService
             try
             {
                 var existing = await _taskService.GetSupplierTaskAsync(request.SelectedTaskId!.Value, cancellationToken, context);
-                return new SupplierAssistantResponse(sessionId, "working", "这是你已经接取的任务。我可以继续按清单提醒交付要求和需要准备的证据。", [], new Dictionary<string, JsonElement>(StringComparer.OrdinalIgnoreCase), [], SelectedCandidate: existing, Task: existing, Checklist: BuildChecklist(existing));
+                return new SupplierAssistantResponse(sessionId, "working", "这是你已经接取的任务。我可以继续按清单提醒交付要求和需要准备的证据。", [], new Dictionary<string, JsonElement>(StringComparer.OrdinalIgnoreCase), [], NextCursor: null, SelectedTask: existing, Task: existing, Checklist: BuildChecklist(existing));
             }
             catch (ForbiddenOperationException) { }
         }
@@ -135,10 +135,10 @@ public sealed class SupplierAssistantService : ISupplierAssistantService
         if (request.ConfirmClaim)
         {
             var claimed = await _taskService.ClaimAsync(candidate.Id, new ClaimTaskRequest(actorId), cancellationToken, context);
-            return new SupplierAssistantResponse(sessionId, "claimed", "任务已接取，现在就可以开始执行。我已经整理好任务清单、交付要求和需要准备的证据；完成后提交交付物，再由需求方确认验收。", [], new Dictionary<string, JsonElement>(StringComparer.OrdinalIgnoreCase), [], SelectedCandidate: claimed, Task: claimed, Checklist: BuildChecklist(claimed));
+            return new SupplierAssistantResponse(sessionId, "claimed", "任务已接取，现在就可以开始执行。我已经整理好任务清单、交付要求和需要准备的证据；完成后提交交付物，再由需求方确认验收。", [], new Dictionary<string, JsonElement>(StringComparer.OrdinalIgnoreCase), [], NextCursor: null, SelectedTask: claimed, Task: claimed, Checklist: BuildChecklist(claimed));
         }
 
-        return new SupplierAssistantResponse(sessionId, "awaiting_claim_confirmation", $"这是“{candidate.Title}”。请确认任务地点、时间、交付要求和验收方式后，再确认是否接取。", [], new Dictionary<string, JsonElement>(StringComparer.OrdinalIgnoreCase), [], SelectedCandidate: candidate, Checklist: BuildChecklist(candidate));
+        return new SupplierAssistantResponse(sessionId, "awaiting_claim_confirmation", $"这是“{candidate.Title}”。请确认任务地点、时间、交付要求和验收方式后，再确认是否接取。", [], new Dictionary<string, JsonElement>(StringComparer.OrdinalIgnoreCase), [], NextCursor: null, SelectedTask: candidate, Task: null, Checklist: BuildChecklist(candidate));
     }
 
     /// <summary>

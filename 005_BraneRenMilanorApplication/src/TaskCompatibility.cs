@@ -6,7 +6,9 @@ public enum MatchKind
     Enum,
     Geo,
     NumberRange,
-    TimeOverlap
+    TimeOverlap,
+    EnumSet,
+    Tags
 }
 
 /// <summary>

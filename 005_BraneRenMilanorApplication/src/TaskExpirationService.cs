@@ -14,7 +14,7 @@ public sealed class TaskExpirationService
 
     public async Task<int> ExpireAsync(CancellationToken cancellationToken)
     {
-        var open = await repository.ListAsync(MilanorTaskStatus.Open, cancellationToken);
+        var open = await repository.ListAsync(MilanorTaskStatus.VersionConfirmed, cancellationToken);
         var progressing = await repository.ListAsync(MilanorTaskStatus.InProgress, cancellationToken);
         // Only open or in-progress tasks with an accepted or submitted assignment are candidates.
         // The list is a snapshot, so each task is reloaded inside its operation.

@@ -26,18 +26,18 @@ public static class TaskMatching
     private static readonly string[] RangeSeparators = ["至", "到", "~", "～", "—", "–", " - ", " to "];
 
     private static readonly FieldMatchRule ModalityRule = new(
-        "modality", "任务方式", MatchKind.Enum, Hard: true, Options: null);
+        "modality", "任务方式", MatchKind.Enum, IsHard: true, Options: null);
 
     private static readonly IReadOnlyList<FieldMatchRule> DefaultRules =
     [
         ModalityRule,
-        new FieldMatchRule("location", "任务地点", MatchKind.Geo, Hard: true, Options: null),
-        new FieldMatchRule("time_window", "完成时间", MatchKind.TimeOverlap, Hard: true, Options: null),
-        new FieldMatchRule("participant_count", "参与人数", MatchKind.NumberRange, Hard: false, Options: null),
-        new FieldMatchRule("asset_kind", "素材类型", MatchKind.Enum, Hard: true, Options: null),
-        new FieldMatchRule("format", "文件格式", MatchKind.Enum, Hard: true, Options: null),
-        new FieldMatchRule("goal", "任务目标", MatchKind.Text, Hard: false, Options: null),
-        new FieldMatchRule("service", "工作内容", MatchKind.Text, Hard: false, Options: null)
+        new FieldMatchRule("location", "任务地点", MatchKind.Geo, IsHard: true, Options: null),
+        new FieldMatchRule("time_window", "完成时间", MatchKind.TimeOverlap, IsHard: true, Options: null),
+        new FieldMatchRule("participant_count", "参与人数", MatchKind.NumberRange, IsHard: false, Options: null),
+        new FieldMatchRule("asset_kind", "素材类型", MatchKind.Enum, IsHard: true, Options: null),
+        new FieldMatchRule("format", "文件格式", MatchKind.Enum, IsHard: true, Options: null),
+        new FieldMatchRule("goal", "任务目标", MatchKind.Text, IsHard: false, Options: null),
+        new FieldMatchRule("service", "工作内容", MatchKind.Text, IsHard: false, Options: null)
     ];
 
     /// <summary>按模板与方式派生规则；未知字段键按文本匹配兜底。</summary>
@@ -57,7 +57,7 @@ public static class TaskMatching
                 field.Key,
                 field.Label,
                 KindOf(field.Matcher),
-                Hard: string.Equals(field.Hardness, "hard", StringComparison.OrdinalIgnoreCase),
+                IsHard: string.Equals(field.Hardness, "hard", StringComparison.OrdinalIgnoreCase),
                 Options: field.Options))
             .ToList();
 

@@ -260,7 +260,7 @@ public sealed class TaskService(
             return;
         }
         await platformRewardService.GrantAsync(
-            PlatformRewardEventType.TaskPublished, task.RequesterId, task.Id,
+            PlatformRewardEventType.PublishTask, task.RequesterId, task.Id,
             cancellationToken);
     }
 
@@ -325,7 +325,7 @@ public sealed class TaskService(
         // though the claim stands.
         if (platformRewardService is not null)
         {
-            await platformRewardService.GrantAsync(PlatformRewardEventType.TaskClaimed, request.ActorId, taskId, cancellationToken);
+            await platformRewardService.GrantAsync(PlatformRewardEventType.ClaimTask, request.ActorId, taskId, cancellationToken);
         }
         return response;
     }
@@ -345,12 +345,12 @@ public sealed class TaskService(
     /// Without it, the same body sent for two different assignments would hash alike.
     /// </summary>
     public Task<TaskResponse> ApproveAssignmentAsync(Guid taskId, Guid assignmentId, ApproveAssignmentRequest request, CancellationToken cancellationToken, OperationContext? context = null)
-        => MutateAsync(taskId, request.ActorId, MilanorAction.ApproveAssignment, "ApproveAssignment", request, context,
+        => MutateAsync(taskId, request.ActorId, MilanorAction.ManageAssignments, "ApproveAssignment", request, context,
             (task, now) => task.ApproveAssignment(request.ActorId, assignmentId, now), cancellationToken,
             requestHash: RequestHasher.Compute(new { taskId, assignmentId, request }));
 
     public Task<TaskResponse> RejectAssignmentAsync(Guid taskId, Guid assignmentId, RejectAssignmentRequest request, CancellationToken cancellationToken, OperationContext? context = null)
-        => MutateAsync(taskId, request.ActorId, MilanorAction.ApproveAssignment, "RejectAssignment", request, context,
+        => MutateAsync(taskId, request.ActorId, MilanorAction.ManageAssignments, "RejectAssignment", request, context,
             (task, now) => task.RejectAssignment(request.ActorId, assignmentId, request.Reason, now), cancellationToken,
             requestHash: RequestHasher.Compute(new { taskId, assignmentId, request }));
 
@@ -365,13 +365,13 @@ public sealed class TaskService(
             requestHash: RequestHasher.Compute(new { taskId, assignmentId, request }));
 
     public Task<TaskResponse> PickWinnerAsync(Guid taskId, Guid assignmentId, PickWinnerRequest request, CancellationToken cancellationToken, OperationContext? context = null)
-        => MutateAsync(taskId, request.ActorId, MilanorAction.ApproveAssignment, "PickWinner", request, context,
+        => MutateAsync(taskId, request.ActorId, MilanorAction.ManageAssignments, "PickWinner", request, context,
             (task, now) => task.PickWinner(request.ActorId, assignmentId, now), cancellationToken,
             requestHash: RequestHasher.Compute(new { taskId, assignmentId, request }));
 
     /// <summary>释放一个已接取需求中的奖励阶段；实际入账随后由校验与结算流程处理。</summary>
     public Task<TaskResponse> ReleaseRewardStageAsync(Guid taskId, Guid assignmentId, string stageKey, ReleaseRewardStageRequest request, CancellationToken cancellationToken, OperationContext? context = null)
-        => MutateAsync(taskId, request.ActorId, MilanorAction.ApproveAssignment, "ReleaseRewardStage", request, context,
+        => MutateAsync(taskId, request.ActorId, MilanorAction.ManageAssignments, "ReleaseRewardStage", request, context,
             (task, now) => task.ReleaseRewardStage(request.ActorId, assignmentId, stageKey, now), cancellationToken,
             requestHash: RequestHasher.Compute(new { taskId, assignmentId, stageKey, request }));
 
@@ -466,8 +466,9 @@ public sealed class TaskService(
         // The 200 limit applies before the open-for-claim filter. The result may hold fewer than
         // 200 tasks even when more are open.
         var tasks = await repository.SearchAsync(new TaskSearchCriteria(
-            Limit: 200,
-            ClaimableBy: context.ActorId), cancellationToken);
+            TaskTypeKey: null!,
+            PageSize: 200,
+            ExcludeRequesterId: context.ActorId), cancellationToken);
         foreach (var task in tasks)
         {
             // A task is saved only when at least one of its assignments actually expired.
@@ -561,7 +562,7 @@ public sealed class TaskService(
             {
                 // The reward goes to the supplier on the accepted assignment, read back from the
                 // response. Nothing is granted when that assignment has no supplier.
-                await platformRewardService.GrantAsync(PlatformRewardEventType.WorkAccepted, assignment.SupplierId, taskId, cancellationToken);
+                await platformRewardService.GrantAsync(PlatformRewardEventType.CompleteTask, assignment.SupplierId, taskId, cancellationToken);
             }
         }
         return response;
@@ -646,10 +647,10 @@ public sealed class TaskService(
         var escrow = await balanceService.GetEscrowBalanceAsync(task.Id, cancellationToken);
         var allocated = task.Assignments
             .SelectMany(item => item.Entries)
-            .Where(entry => entry.Status is RewardEntryStatus.Earned or RewardEntryStatus.Allocated or RewardEntryStatus.Settled)
+            .Where(entry => entry.Status is RewardEntryStatus.Earned or RewardEntryStatus.Pending or RewardEntryStatus.Settled)
             .Sum(entry => entry.Amount);
-        // The refund is escrow minus every Earned, Allocated or Settled entry, and never drops
-        // below zero. Example: escrow 100 with entries of 30 Allocated and 20 Settled refunds 50.
+        // The refund is escrow minus every Earned, Pending or Settled entry, and never drops
+        // below zero. Example: escrow 100 with entries of 30 Pending and 20 Settled refunds 50.
         // Escrow 40 against the same entries refunds nothing.
         var refundable = Math.Max(0m, escrow - allocated);
         if (refundable > 0)
@@ -840,9 +841,9 @@ public sealed class TaskService(
             ? ClaimPolicy.Default
             : new ClaimPolicy(
                 dto.RequiresRequesterApproval
-                    ? ClaimMode.ApprovalRequired
+                    ? ClaimMode.Apply
                     : ParseEnum(dto.Mode, ClaimMode.FirstCome),
-                ParseEnum(dto.Repeat, RepeatPolicy.OnePerSupplier),
+                ParseEnum(dto.Repeat, RepeatPolicy.PerPersonOnce),
                 dto.SlotCapacity,
                 dto.PerPersonLimit,
                 dto.ClaimCooldownMinutes,
@@ -864,7 +865,7 @@ public sealed class TaskService(
                     stage.Key,
                     stage.Name,
                     stage.Sequence,
-                    ParseEnum(stage.Trigger, RewardStageTrigger.Accepted),
+                    ParseEnum(stage.Trigger, RewardStageTrigger.DeliveryAccepted),
                     stage.Amount,
                     stage.AmountType,
                     stage.RequiredArtifactKey,
@@ -996,7 +997,7 @@ public sealed class TaskService(
                 task.ClaimRules.ClaimTimeoutMinutes,
                 task.ClaimRules.OpensAt,
                 task.ClaimRules.ClosesAt,
-                task.ClaimRules.Mode is ClaimMode.ApprovalRequired),
+                task.ClaimRules.Mode is ClaimMode.Apply),
             new RewardPolicyDto(
                 task.RewardRules.Mode.ToString(),
                 task.RewardRules.BudgetCap,

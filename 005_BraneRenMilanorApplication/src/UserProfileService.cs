@@ -25,7 +25,7 @@ public sealed class UserProfileService(
         var supplied = tasks.Count(task =>
             task.Assignments.Any(assignment =>
                 string.Equals(assignment.SupplierId, actorId, StringComparison.Ordinal)
-                && assignment.Status is not (AssignmentStatus.Declined
+                && assignment.Status is not (AssignmentStatus.Rejected
                     or AssignmentStatus.Withdrawn
                     or AssignmentStatus.Cancelled)));
         // && binds tighter than ||: requester of a completed or cancelled task, or supplier with a
@@ -35,7 +35,7 @@ public sealed class UserProfileService(
             && task.Status is MilanorTaskStatus.Completed or MilanorTaskStatus.Cancelled
             || task.Assignments.Any(assignment =>
                 string.Equals(assignment.SupplierId, actorId, StringComparison.Ordinal)
-                && assignment.Status == AssignmentStatus.Completed));
+                && assignment.Status == AssignmentStatus.Accepted));
         return new UserProfileResponse(
             actor.Id,
             DisplayNameOf(actor),

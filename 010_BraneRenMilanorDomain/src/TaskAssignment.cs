@@ -25,7 +25,7 @@ public sealed record TaskAssignment(
     /// <summary>
     /// Any status not listed here, including enum values added later, counts as inactive.
     /// </summary>
-    public bool IsActive => Status is AssignmentStatus.Pending or AssignmentStatus.Accepted
-        or AssignmentStatus.InProgress or AssignmentStatus.AwaitingReview or AssignmentStatus.ChangesRequested
+    public bool IsActive => Status is AssignmentStatus.Claimed or AssignmentStatus.Accepted
+        or AssignmentStatus.Submitted or AssignmentStatus.PreChecked or AssignmentStatus.Disputed
         or AssignmentStatus.EngagementConfirmed;
 }
