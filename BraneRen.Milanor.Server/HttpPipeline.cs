@@ -55,6 +55,7 @@ public static class HttpPipeline
         DomainValidationException or BusinessMemoryValidationException or ArgumentException or FormatException
             or JsonException or BadHttpRequestException => (400, "validation_failed"),
         ModelUnavailableException => (503, "model_unavailable"),
+        ProviderNotConfiguredException => (503, "provider_unavailable"),
         _ => null
     };
 }

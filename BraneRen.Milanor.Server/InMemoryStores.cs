@@ -335,7 +335,7 @@ public sealed class InMemoryNotificationStores : INotificationReadStore, ISystem
 public sealed class InMemorySettingsStores(TimeProvider clock) : IUserBusinessMemoryStore, IWithdrawalPolicyConfigurationStore
 {
     private readonly Dictionary<string, UserBusinessMemoryRecord> _memories = new(StringComparer.Ordinal);
-    private WithdrawalPolicyConfigurationRecord _withdrawal = new(WithdrawalPolicy.DefaultSettings, 0, clock.GetUtcNow(), "system");
+    private WithdrawalPolicyConfigurationRecord _withdrawal = new(WithdrawalPolicy.DefaultSettings, 1, clock.GetUtcNow(), "system");
     private readonly Lock _gate = new();
 
     public Task<UserBusinessMemoryRecord> GetAsync(string actorId, CancellationToken cancellationToken)

@@ -45,6 +45,7 @@ services.AddSingleton<IBusinessAgentSecretProtector, DataProtectionSecretProtect
 // The assistant answers by rule until operations configure a model route; business memory wraps it.
 services.AddSingleton<RuleBasedConversationAssistant>();
 services.AddHttpClient<OpenAiCompatibleConversationAssistant>();
+services.AddHttpClient();
 services.AddScoped<IConversationAssistant>(provider => new MemoryAwareConversationAssistant(
     provider.GetRequiredService<OpenAiCompatibleConversationAssistant>(),
     provider.GetRequiredService<IUserBusinessMemoryService>(),
@@ -56,6 +57,7 @@ app.UseMilanorErrors();
 app.UseMilanorSessions();
 app.MapGet("/health", () => new ServiceHealthResponse("ok", "milanor"));
 app.MapMilanorAuthRoutes();
+app.MapMilanorSignInRoutes();
 app.MapMilanorTaskRoutes();
 app.MapMilanorAssistantRoutes();
 app.MapMilanorAccountRoutes();

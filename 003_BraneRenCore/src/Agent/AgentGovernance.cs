@@ -125,14 +125,14 @@ public sealed class CompletionReceipt
     public List<string> SatisfiedCriteria { get; init; } = [];
     public List<string> UnsatisfiedCriteria { get; init; } = [];
     public List<string> EvidenceIds { get; init; } = [];
-    public string? Reason { get; init; }
+    public string? Reason { get; set; }
     public DateTimeOffset CreatedAt { get; init; } = DateTimeOffset.UtcNow;
 
     /// <summary>
-    /// Both conditions must hold: a Verified status with leftover unsatisfied criteria is still not
+    /// Both conditions must hold: a Completed status with leftover unsatisfied criteria is still not
     /// accepted.
     /// </summary>
-    public bool Accepted => Status == CompletionStatus.Verified && UnsatisfiedCriteria.Count == 0;
+    public bool Accepted => Status == CompletionStatus.Completed && UnsatisfiedCriteria.Count == 0;
 }
 
 public sealed class EvidenceBundle
@@ -159,11 +159,11 @@ public sealed class EvidenceBundle
         if (Sealed)
             throw new InvalidOperationException("An EvidenceBundle cannot be modified after sealing.");
         ArgumentNullException.ThrowIfNull(record);
-        // A second ToolResult with the same non-blank subject is dropped silently and the first
+        // A second Tool record with the same non-blank subject is dropped silently and the first
         // one kept. Blank subjects and other kinds are never deduplicated.
-        if (record.Kind == EvidenceKind.ToolResult
+        if (record.Kind == EvidenceKind.Tool
             && !string.IsNullOrWhiteSpace(record.Subject)
-            && Records.Any(existing => existing.Kind == EvidenceKind.ToolResult
+            && Records.Any(existing => existing.Kind == EvidenceKind.Tool
                 && string.Equals(existing.Subject, record.Subject, StringComparison.Ordinal)))
         {
             return;

@@ -4,8 +4,8 @@ namespace BraneRen.Core.Agent;
 /// None of these enums set explicit values, so each member's number is its position; inserting or
 /// reordering members changes the numbers of every member after it.
 /// </summary>
-public enum AgentRunPhase { Inactive, Planning, AwaitingApproval, Executing, Revising, Completed, Blocked, Cancelled }
-public enum AgentRunAction { EnterPlanning, SubmitPlan, Approve, RevisePlan, StartExecution, BeginRevision, CommitRevision, Complete, Block, Cancel, Exit }
+public enum AgentRunPhase { Inactive, Planning, AwaitingApproval, Executing, Revising, Completed, Blocked, Cancelled, AwaitingPermission, Failed }
+public enum AgentRunAction { EnterPlanning, SubmitPlan, Approve, RevisePlan, StartExecution, BeginRevision, CommitRevision, Complete, Block, Cancel, Exit, Send, PermissionGranted, Finish, Fail }
 public enum ToolExecutionStatus { Proposed, PolicyDenied, AwaitingApproval, ApprovalDenied, Approved, Checkpointed, Started, Succeeded, Failed, Cancelled, TimedOut, OutcomeUncertain }
 public enum StepErrorPolicy { Abort, Retry, Skip, Fallback }
 public enum PlanStepStatus { Pending, InProgress, Completed, Skipped, Blocked, Failed }

@@ -95,6 +95,22 @@ public sealed class AgentRunStateMachine
             case AgentRunAction.Cancel when current != AgentRunPhase.Completed:
                 next = AgentRunPhase.Cancelled;
                 return true;
+            // A host run: a sent message starts execution, and once the tool policy is granted the
+            // run awaits permission per tool call until it finishes or fails.
+            case AgentRunAction.Send when current == AgentRunPhase.Inactive:
+                next = AgentRunPhase.Executing;
+                return true;
+            case AgentRunAction.PermissionGranted when current == AgentRunPhase.Executing:
+                next = AgentRunPhase.AwaitingPermission;
+                return true;
+            case AgentRunAction.Finish
+                when current is AgentRunPhase.Executing or AgentRunPhase.AwaitingPermission:
+                next = AgentRunPhase.Completed;
+                return true;
+            case AgentRunAction.Fail
+                when current is not AgentRunPhase.Completed and not AgentRunPhase.Cancelled and not AgentRunPhase.Failed:
+                next = AgentRunPhase.Failed;
+                return true;
             // Exit from any active phase returns to Inactive, including from Completed and
             // Cancelled.
             case AgentRunAction.Exit when current != AgentRunPhase.Inactive:

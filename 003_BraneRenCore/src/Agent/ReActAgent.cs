@@ -7,7 +7,7 @@ using Microsoft.Extensions.AI;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using BraneRen.Core.Entities;
-using BraneRen.Core.Journal;
+using ChatMessage = Microsoft.Extensions.AI.ChatMessage;
 using static BraneRen.Core.Agent.ToolOutcome;
 
 namespace BraneRen.Core.Agent;
@@ -174,11 +174,14 @@ public class ReActAgent : AIAgent
         bool reportingVerifiedResult = false;
 
         var allMessages = messages.ToList();
+        // The configured system prompt leads the conversation sent to the model.
+        if (!string.IsNullOrWhiteSpace(_options.SystemPrompt))
+            allMessages.Insert(0, new ChatMessage(ChatRole.System, _options.SystemPrompt));
         // This counter is per call. A later run on the same session starts again from zero.
         int toolRoundsThisRun = 0;
-        // MaxToolRounds is clamped to 1..200 before comparison, so 0 acts as 1 and 500 acts as
+        // MaxToolRoundsPerRun is clamped to 1..200 before comparison, so 0 acts as 1 and 500 acts as
         // 200.
-        int defaultToolRoundLimit = Math.Clamp(_options.MaxToolRounds, 1, 200);
+        int defaultToolRoundLimit = Math.Clamp(_options.MaxToolRoundsPerRun, 1, 200);
         string? lastAssistantText = null;
         // The cap applies only when unattended or when a host gate exists. Otherwise tool rounds
         // are unbounded here.
@@ -230,6 +233,12 @@ public class ReActAgent : AIAgent
             }
 
             var reqMessages = BuildRequestMessages();
+            // The context manager folds older turns out of each request, through the bound
+            // committed projection when there is one.
+            if (ContextManager != null)
+                reqMessages = _conversationProjection is { } projection
+                    ? await ContextManager.PrepareCommittedProjectionAsync(reqMessages, projection.Index, projection.Store, projection.Context, cancellationToken).ConfigureAwait(false)
+                    : await ContextManager.CompressAsync(reqMessages, cancellationToken).ConfigureAwait(false);
             // The iteration count is incremented before BuildChatOptions, so with
             // AbsoluteMaxIterations 10 the tenth request is the forced short one.
             reActSession.IterationCount = SaturatingIncrement(reActSession.IterationCount);
@@ -269,8 +278,6 @@ public class ReActAgent : AIAgent
             }
 
             var (inputTokens, outputTokens) = ExtractUsage(updates);
-            reActSession.RuntimeState.TotalInputTokens = SaturatingAdd(reActSession.RuntimeState.TotalInputTokens, inputTokens);
-            reActSession.RuntimeState.TotalOutputTokens = SaturatingAdd(reActSession.RuntimeState.TotalOutputTokens, outputTokens);
             // Session counters are int and saturate at int.MaxValue. The runtime state keeps the
             // long totals.
             reActSession.TotalInputTokens = (int)Math.Min(int.MaxValue, SaturatingAdd(reActSession.TotalInputTokens, inputTokens));
@@ -281,6 +288,18 @@ public class ReActAgent : AIAgent
             // calls it held.
             if (sawToolResult)
                 toolRoundsThisRun++;
+
+            // RuntimeState is rebuilt on every read, so the totals are written back through the
+            // setter.
+            var estimatedInputTokens = EstimateInputTokens(reqMessages);
+            var runtime = reActSession.RuntimeState;
+            runtime.TotalInputTokens = SaturatingAdd(runtime.TotalInputTokens, inputTokens);
+            runtime.TotalOutputTokens = SaturatingAdd(runtime.TotalOutputTokens, outputTokens);
+            runtime.TotalEstimatedInputTokens = SaturatingAdd(runtime.TotalEstimatedInputTokens, estimatedInputTokens);
+            runtime.CompletedModelRounds++;
+            if (sawToolResult)
+                runtime.CompletedToolRounds++;
+            reActSession.RuntimeState = runtime;
 
             var finishReason = LastFinishReason(updates);
             var outputText = string.Concat(updates
@@ -297,14 +316,21 @@ public class ReActAgent : AIAgent
             if (!string.IsNullOrWhiteSpace(loopWarning))
                 allMessages.Add(new ChatMessage(ChatRole.System, loopWarning));
 
-            var turn = new ReActTurnContext
-            {
-                RoundIndex = reActSession.IterationCount,
-                InputMessages = reqMessages,
-                OutputUpdates = updates,
-                FinishReason = finishReason,
-                ToolRoundIndex = sawToolResult ? toolRoundsThisRun : 0,
-            };
+            var turn = new ReActTurnContext(
+                reActSession.IterationCount,
+                sawToolResult ? toolRoundsThisRun : 0,
+                reqMessages,
+                updates,
+                new ReActTurnUsage(inputTokens, outputTokens, estimatedInputTokens, IsEstimated: inputTokens == 0),
+                sawToolResult,
+                !string.IsNullOrWhiteSpace(outputText),
+                updates.Sum(update => update.Contents.OfType<FunctionCallContent>().Count()),
+                currentRoundToolResults.Count,
+                runtime,
+                cancellationToken);
+
+            if (TurnCheckpointAsync != null)
+                await TurnCheckpointAsync(turn, cancellationToken).ConfigureAwait(false);
 
             if (TurnCompletedAsync != null)
                 await TurnCompletedAsync(turn, cancellationToken).ConfigureAwait(false);
@@ -459,6 +485,7 @@ public class ReActAgent : AIAgent
             // and -2 becomes 1.
             revisedState.PlanRevision = Math.Max(decided.PlanRevision + 1, 1);
             revisedState.AuthorityEpoch = decided.AuthorityEpoch;
+            CopyUsageAccounting(decided, revisedState);
             revisedState.Phase = AgentRunPhase.Planning;
 
             var revisedMachine = new AgentRunStateMachine(revisedState);

@@ -4,6 +4,7 @@ using System.Threading.Channels;
 using Microsoft.Extensions.AI;
 using BraneRen.Core.Entities;
 using BraneRen.Core.Interfaces;
+using ChatMessage = Microsoft.Extensions.AI.ChatMessage;
 
 namespace BraneRen.Core.Agent;
 
@@ -97,6 +98,22 @@ public sealed class ReActEventBridgeChatClient : DelegatingChatClient
         // On the unbounded channel this only fails after Complete, and then the event is dropped
         // silently.
         _channel.Writer.TryWrite(evt);
+    }
+
+    /// <summary>Publish the start of one ReAct step (model round) of the run.</summary>
+    public Task PublishStepStartAsync(int step)
+    {
+        PublishLifecycleEvent(new AgentStreamEvent
+        {
+            EventType = AgentStreamEventType.TurnStarted,
+            AgentName = _agentName,
+            NodeId = _nodeId,
+            ParentNodeId = _parentNodeId,
+            NodeType = _nodeType,
+            Attempt = step,
+            TimestampUnixMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
+        });
+        return Task.CompletedTask;
     }
 
     /// <summary>
@@ -209,7 +226,7 @@ public sealed class ReActEventBridgeChatClient : DelegatingChatClient
         string? finishReason = null) => new()
     {
         EventType = committed
-            ? AgentStreamEventType.ModelRoundCompleted
+            ? AgentStreamEventType.ModelRoundCommitted
             : AgentStreamEventType.ModelRoundDiscarded,
         AgentName = _agentName,
         NodeId = _nodeId,
@@ -297,8 +314,8 @@ public sealed class ReActEventBridgeChatClient : DelegatingChatClient
 
         // Emit a dedicated terminal event per round once the provider reports a finish reason,
         // so the consumer can tell the end of a round from an interrupted stream.
-        if (!completeEmitted && update.FinishReason is
-            ChatFinishReason.Stop or ChatFinishReason.Length or ChatFinishReason.ContentFilter or ChatFinishReason.ToolCalls)
+        if (!completeEmitted && (update.FinishReason == ChatFinishReason.Stop || update.FinishReason == ChatFinishReason.Length
+            || update.FinishReason == ChatFinishReason.ContentFilter || update.FinishReason == ChatFinishReason.ToolCalls))
         {
             completeEmitted = true;
             var metadata = new Dictionary<string, object?>
@@ -320,7 +337,7 @@ public sealed class ReActEventBridgeChatClient : DelegatingChatClient
             lifecycleClosed = true;
             // Length and ContentFilter close the round as ModelRoundDiscarded, with the finish
             // reason as Detail, and emit no AgentComplete.
-            var committed = update.FinishReason is ChatFinishReason.Stop or ChatFinishReason.ToolCalls;
+            var committed = update.FinishReason == ChatFinishReason.Stop || update.FinishReason == ChatFinishReason.ToolCalls;
             _channel.Writer.TryWrite(CreateRoundCompletedEvent(attemptId, roundStopwatch, firstTokenMs,
                 inputTokens, outputTokens, committed,
                 update.FinishReason?.ToString() ?? "unknown"));
@@ -445,7 +462,7 @@ public sealed class ReActEventBridgeChatClient : DelegatingChatClient
                         Name = fnName ?? "",
                         Arguments = argJson
                     },
-                    Status = errorMessage != null ? ToolCallStatus.Failed : ToolCallStatus.Completed
+                    Status = errorMessage != null ? ToolCallStatus.Error : ToolCallStatus.Success
                 }
             ]
         };

@@ -20,6 +20,7 @@ public class ReActSession : AgentSession
     private const string KeyPlanCreated = "planCreated";
     private const string KeyToolRoundCount = "toolRoundCount";
     private const string KeyRuntimeStateJson = "runtimeStateJson";
+    private const string KeyResultText = "resultText";
 
     /// <summary>自上次 checkpoint 以来的迭代次数（重启后归零）。用于 checkpoint 周期和 forceComplete 限制。</summary>
     public int IterationCount
@@ -128,6 +129,23 @@ public class ReActSession : AgentSession
         // are kept only when assigned back through the setter.
         get => AgentRunState.Deserialize(RuntimeStateJson);
         set => RuntimeStateJson = value.Serialize();
+    }
+
+    /// <summary>最近一次完成运行的最终回复文本</summary>
+    public string? ResultText
+    {
+        get => StateBag.GetValue<string>(KeyResultText);
+        set => StateBag.SetValue(KeyResultText, value);
+    }
+
+    /// <summary>最近一次完成运行的回复（仅内存，不随会话序列化）</summary>
+    public AgentResponse? LastResponse { get; private set; }
+
+    /// <summary>记录运行的最终结果</summary>
+    public void CompleteWithResult(AgentResponse response, string resultText)
+    {
+        LastResponse = response;
+        ResultText = resultText;
     }
 
     /// <summary>递增迭代次数（同时递增总次数）</summary>

@@ -49,7 +49,7 @@ public class TaskPlanner
     /// <returns>与当前计划镜像的统一运行态对象。</returns>
     public AgentRunState ExportRuntimeState(string? runId = null, string? sessionId = null)
     {
-        // A phase of Planning is reported whenever a plan exists, otherwise Idle. Completed wins
+        // A phase of Planning is reported whenever a plan exists, otherwise Inactive. Completed wins
         // over Failed, where a "skipped" status also counts as Failed; everything else is Pending.
         AgentRunState state = new()
         {
@@ -57,7 +57,7 @@ public class TaskPlanner
             SessionId = sessionId ?? string.Empty,
             PlanRevision = _planVersion,
             Objective = CurrentPlan?.OriginalUserMessage ?? string.Empty,
-            Phase = CurrentPlan == null ? AgentRunPhase.Idle : AgentRunPhase.Planning,
+            Phase = CurrentPlan == null ? AgentRunPhase.Inactive : AgentRunPhase.Planning,
             Steps = CurrentPlan?.Steps.Select(s => new PlanStepState
             {
                 StepId = s.Id,

@@ -1,9 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using BraneRen.Core.Intent;
-using BraneRen.Core.Models.Streaming;
-using BraneRen.Core.Services.Agents;
-using BraneRen.Core.Services.Trace;
 
 namespace BraneRen.Core.Configuration;
 

@@ -4,7 +4,6 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.Logging;
-using BraneRen.Core.Services.Trace;
 
 namespace BraneRen.Core.Configuration;
 

@@ -4,4 +4,4 @@ namespace BraneRen.Core.Configuration;
 /// The startup lifecycle of the BraneRen trust boundary.
 /// A standalone boundary is intentionally independent of the IPC daemon service.
 /// </summary>
-public enum DaemonLifecycle { Managed, Standalone }
+public enum DaemonLifecycle { Managed, Standalone, OnDemand }

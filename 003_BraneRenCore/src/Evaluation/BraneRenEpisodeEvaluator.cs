@@ -285,7 +285,8 @@ public sealed class BraneRenEpisodeEvaluator
         {
             using var lhs = JsonDocument.Parse(expected);
             using var rhs = JsonDocument.Parse(actual);
-            return lhs.RootElement.ToString() == rhs.RootElement.ToString() ||
+            // Re-serializing drops insignificant whitespace, so the two sides compare by content.
+            return JsonSerializer.Serialize(lhs.RootElement) == JsonSerializer.Serialize(rhs.RootElement) ||
                    lhs.RootElement.GetRawText() == rhs.RootElement.GetRawText();
         }
         catch (JsonException)

@@ -18,5 +18,6 @@ public enum ScheduledTaskRunStatus
     Succeeded,
     Failed,
     Skipped,
-    Interrupted
+    Interrupted,
+    Missed
 }

@@ -6,4 +6,4 @@ namespace BraneRen.Core.Interfaces;
 /// <summary>
 /// Text is 0, so an unset artifact kind reads Text.
 /// </summary>
-public enum ToolArtifactKind { Text, Json, File, Image, Binary, Table, Log }
+public enum ToolArtifactKind { Text, Json, File, Image, Binary, Table, Log, Other }

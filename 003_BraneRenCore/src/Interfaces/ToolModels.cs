@@ -18,7 +18,10 @@ public enum ToolErrorKind
     ResourceLimit,
     ExecutionFailed,
     ApprovalDenied,
-    OutcomeUncertain
+    OutcomeUncertain,
+    PermissionDenied,
+    Protocol,
+    Transport
 }
 
 public enum ToolOutputKind
@@ -29,12 +32,4 @@ public enum ToolOutputKind
     Artifact,
     Mixed,
     Error
-}
-
-public enum ToolSideEffectClass
-{
-    ReadOnly = 0,
-    WorkspaceWrite,
-    ExternalWrite,
-    Unknown
 }

@@ -92,7 +92,7 @@ public sealed record ToolSpec
             Description = tool.Description ?? string.Empty,
             BindingId = string.IsNullOrWhiteSpace(bindingId) ? $"local:{tool.Name}" : bindingId,
             SideEffects = isReadOnly ? ToolSideEffectClass.ReadOnly : ToolSideEffectClass.WriteNonIdempotent,
-            ReplayPolicy = isReadOnly ? AgentReplayPolicy.Retry : AgentReplayPolicy.HumanResume,
+            ReplayPolicy = isReadOnly ? AgentReplayPolicy.RetrySafe : AgentReplayPolicy.HumanResume,
             RequiresApproval = requiresApproval,
             RequiresCheckpoint = !isReadOnly,
             SupportsPreview = false,

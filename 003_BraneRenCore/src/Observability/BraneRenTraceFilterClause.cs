@@ -1,4 +1,4 @@
-namespace BraneRen.Core.Observability;
+namespace BraneRen.Core.Evaluation;
 
 /// <summary>
 /// A single structured filter clause.

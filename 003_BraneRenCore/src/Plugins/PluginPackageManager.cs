@@ -81,7 +81,7 @@ public sealed class PluginPackageManager
                     var manifestPath = Path.Combine(stagingRoot, PluginManifestReader.ManifestFileName);
                     if (!File.Exists(manifestPath)) return Failure("MANIFEST_MISSING", "Package manifest is missing");
                     var read = _reader.ReadFile(manifestPath);
-                    if (!read.Succeeded || read.Manifest is null) return Failure("MANIFEST_INVALID", string.Join("; ", read.Errors.Select(e => e.Message)));
+                    if (!read.Success || read.Manifest is null) return Failure("MANIFEST_INVALID", string.Join("; ", read.Errors.Select(e => e.Message)));
 
                     // requireIntegrity: true is what the Integrity! dereference below relies on.
                     var loader = new PluginPackageLoader(_reader, read.Manifest.Id, 1, _signatureVerifier,

@@ -2,6 +2,7 @@ using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using BraneRen.Core.Governance;
 
 namespace BraneRen.Core.Security;
 

@@ -1,7 +1,8 @@
 namespace BraneRen.Core.Security;
 
 /// <summary>
-/// EnforcesProcessTree is false when a caller leaves it out.
+/// EnforcesProcessTree is false when a caller leaves it out. RequiresLowConfidenceOptIn marks an
+/// adapter whose isolation is host-configured rather than verified here.
 /// </summary>
 public sealed record OsSandboxCapabilities(
     OsSandboxKind Kind,
@@ -9,4 +10,5 @@ public sealed record OsSandboxCapabilities(
     bool EnforcesFilesystem,
     bool EnforcesNetwork,
     string Reason,
-    bool EnforcesProcessTree = false);
+    bool EnforcesProcessTree = false,
+    bool RequiresLowConfidenceOptIn = false);

@@ -1,0 +1,8 @@
+namespace BraneRen.Core.Entities.Schema;
+
+/// <summary>
+/// 用户按计量单位的当前余额
+/// </summary>
+public class BillingBalances
+{
+}
