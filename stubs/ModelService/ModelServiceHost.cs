@@ -1,0 +1,134 @@
+// Stand-in for the chat model behind the business agent's model route: a loopback service that
+// answers the OpenAI-compatible chat-completions API from the request it receives. It calls a
+// tool when tools are offered and the last user message names one (arguments from the JSON object
+// in that message), answers in the requested JSON format when one is asked for (fields read off
+// the message and the purpose in the system prompt), and otherwise replies in plain text.
+// Start: dotnet run --project stubs/ModelService -- --urls http://127.0.0.1:5170
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+
+namespace BraneRen.Stubs.ModelService;
+
+public static class ModelServiceHost
+{
+    public static void Main(string[] args) => Create(args).Run();
+
+    public static WebApplication Create(string[] args)
+    {
+        var app = WebApplication.CreateBuilder(args).Build();
+        app.MapPost("/v1/chat/completions", (JsonElement request) => Complete(request));
+        app.MapPost("/chat/completions", (JsonElement request) => Complete(request));
+        return app;
+    }
+
+    public static JsonObject Complete(JsonElement request)
+    {
+        var messages = request.GetProperty("messages").EnumerateArray().ToArray();
+        string Text(JsonElement message) => message.TryGetProperty("content", out var content) && content.ValueKind == JsonValueKind.String ? content.GetString()! : "";
+        string Role(JsonElement message) => message.GetProperty("role").GetString() ?? "";
+        var system = string.Join("\n", messages.Where(message => Role(message) == "system").Select(Text));
+        var user = messages.LastOrDefault(message => Role(message) == "user") is { ValueKind: JsonValueKind.Object } last ? Text(last) : "";
+        var tools = request.TryGetProperty("tools", out var offered) && offered.ValueKind == JsonValueKind.Array
+            ? offered.EnumerateArray().Select(tool => tool.GetProperty("function").GetProperty("name").GetString()!).ToArray()
+            : [];
+
+        JsonObject message;
+        if (messages.Length > 0 && Role(messages[^1]) == "user" && tools.Where(name => user.Contains(name, StringComparison.Ordinal)).MaxBy(name => name.Length) is { } tool)
+        {
+            message = new JsonObject
+            {
+                ["role"] = "assistant",
+                ["content"] = null,
+                ["tool_calls"] = new JsonArray(new JsonObject
+                {
+                    ["id"] = "call_" + Guid.NewGuid().ToString("N")[..12],
+                    ["type"] = "function",
+                    ["function"] = new JsonObject { ["name"] = tool, ["arguments"] = FirstJsonObject(user) }
+                })
+            };
+        }
+        else
+        {
+            var wantsJson = request.TryGetProperty("response_format", out var format) && format.TryGetProperty("type", out var type) && type.GetString() == "json_object";
+            var toolResult = messages.Length > 0 && Role(messages[^1]) == "tool" ? Text(messages[^1]) : null;
+            var content = wantsJson ? Business(system, user).ToJsonString()
+                : toolResult is not null ? "工具已执行完成，结果：" + Truncate(toolResult, 400)
+                : "收到：" + Truncate(user, 200);
+            message = new JsonObject { ["role"] = "assistant", ["content"] = content };
+        }
+
+        var promptTokens = messages.Sum(item => Text(item).Length) / 2 + 1;
+        var completionTokens = message.ToJsonString().Length / 2 + 1;
+        return new JsonObject
+        {
+            ["id"] = "chatcmpl-" + Guid.NewGuid().ToString("N"),
+            ["object"] = "chat.completion",
+            ["created"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
+            ["model"] = request.TryGetProperty("model", out var model) ? model.GetString() : "stand-in",
+            ["choices"] = new JsonArray(new JsonObject
+            {
+                ["index"] = 0,
+                ["message"] = message,
+                ["finish_reason"] = message.ContainsKey("tool_calls") ? "tool_calls" : "stop"
+            }),
+            ["usage"] = new JsonObject { ["prompt_tokens"] = promptTokens, ["completion_tokens"] = completionTokens, ["total_tokens"] = promptTokens + completionTokens }
+        };
+    }
+
+    /// <summary>The business agent's JSON answer, read off the user's message and the purpose its system prompt states.</summary>
+    private static JsonObject Business(string system, string user)
+    {
+        var intake = system.Contains("发布任务前的需求整理", StringComparison.Ordinal);
+        var supplier = Regex.IsMatch(user, "找活|接单|找任务|我能|我会");
+        var recruit = Regex.IsMatch(user, "找人|发布|招募|帮我");
+        var intent = intake ? "task_recruitment" : supplier ? "supplier_discovery" : recruit ? "task_recruitment" : "conversation";
+        var modality = Regex.IsMatch(user, "线上|远程|在线|online", RegexOptions.IgnoreCase) ? "online"
+            : Regex.IsMatch(user, "线下|到场|现场") ? "offline" : "unknown";
+        var fields = new JsonObject { ["goal"] = user };
+        if (modality != "unknown") fields["modality"] = modality;
+        var amount = Regex.Match(user, @"(\d+(?:\.\d+)?)\s*元");
+        return new JsonObject
+        {
+            ["shouldOfferTask"] = intake,
+            ["topicChanged"] = false,
+            ["intentConfidence"] = 0.9,
+            ["intent"] = intent,
+            ["toolName"] = intent switch { "task_recruitment" => "draft_task", "supplier_discovery" => "find_tasks", _ => null },
+            ["suggestedTitle"] = intake ? Truncate(user, 30) : null,
+            ["suggestedDescription"] = intake ? user : null,
+            ["explanation"] = $"根据“{Truncate(user, 40)}”判断为 {intent}。",
+            ["reply"] = intake ? "我整理了这项任务，请补充还缺少的信息。" : $"明白了：{Truncate(user, 60)}",
+            ["canAutoPublish"] = false,
+            ["needsHumanReview"] = false,
+            ["riskFlags"] = new JsonArray(),
+            ["missingFields"] = new JsonArray(),
+            ["followUpQuestion"] = null,
+            ["followUpOptions"] = new JsonArray(),
+            ["rewardScope"] = amount.Success ? "total" : null,
+            ["suggestedRewardAmount"] = amount.Success ? decimal.Parse(amount.Groups[1].Value) : null,
+            ["taskTypeKey"] = null,
+            ["modality"] = modality,
+            ["extractedFields"] = fields
+        };
+    }
+
+    private static string FirstJsonObject(string text)
+    {
+        var start = text.IndexOf('{');
+        var end = text.LastIndexOf('}');
+        if (start >= 0 && end > start)
+        {
+            try
+            {
+                return JsonNode.Parse(text[start..(end + 1)])!.ToJsonString();
+            }
+            catch (JsonException)
+            {
+            }
+        }
+        return "{}";
+    }
+
+    private static string Truncate(string text, int length) => text.Length <= length ? text : text[..length];
+}
