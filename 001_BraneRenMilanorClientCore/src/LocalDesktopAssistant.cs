@@ -191,7 +191,7 @@ public sealed class LocalDesktopAssistant
             null,
             null,
             validation.IsValid,
-            RequiresHumanReview: validation.RequiresHumanReview,
+            NeedsHumanReview: validation.RequiresHumanReview,
             MissingFields: validation.Issues.Select(item => item.Field).ToArray());
         // An invalid draft is never published; its issue messages, joined by "；", are returned for
         // clarification.
@@ -201,7 +201,7 @@ public sealed class LocalDesktopAssistant
         if (request.IntakeRunId is { } runId)
             operationId = $"desktop-draft:{runId:N}:{validation.DraftHash}";
         var response = await api.PublishDraftAsync(new(
-            validation.Draft!, validation.DraftHash, Confirmed: true), operationId, ct);
+            validation.Draft!, validation.DraftHash, UserConfirmed: true), operationId, ct);
         return new(response.Decision, response.Decision == "manual_review" ? "任务已进入运营审核。" : "任务已发布。", null, [], response.Task, analysis);
     }
 
@@ -301,7 +301,7 @@ public sealed class LocalDesktopAssistant
             }
             finally { File.Delete(temporary); }
         }
-        return await api.PublishDraftAsync(new(reviewed.Draft!, reviewed.DraftHash, Confirmed: true),
+        return await api.PublishDraftAsync(new(reviewed.Draft!, reviewed.DraftHash, UserConfirmed: true),
             operationId, ct);
     }
 

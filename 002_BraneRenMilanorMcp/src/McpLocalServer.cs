@@ -193,9 +193,9 @@ public sealed class McpLocalServer : IAsyncDisposable
             }
             else if (request.Name.StartsWith("milanor_", StringComparison.Ordinal))
             {
-                // Strips the 9-character "milanor_" prefix, so "milanor_task_list" becomes
+                // Strips the 8-character "milanor_" prefix, so "milanor_task_list" becomes
                 // "task_list". Agent names share this prefix, which is why they are matched first.
-                value = await _host.InvokeToolAsync(request.Name[9..], args.GetProperty("input"), Required(args, "operationId"), token, ct);
+                value = await _host.InvokeToolAsync(request.Name["milanor_".Length..], args.GetProperty("input"), Required(args, "operationId"), token, ct);
             }
             else throw new LocalAccessException("tool_not_found", "工具不存在。");
             return Result(value);

@@ -19,7 +19,7 @@ namespace BraneRen.Daemon.Grpc {
     /// OnConstruction before any field is read.
     /// </summary>
     private static readonly pb::MessageParser<ApprovalLifecycleEvent> _parser = new pb::MessageParser<ApprovalLifecycleEvent>(() => new ApprovalLifecycleEvent());
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute, global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     private pb::UnknownFieldSet _unknownFields;
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute, global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]

@@ -19,7 +19,7 @@ namespace BraneRen.Daemon.Grpc {
     /// OnConstruction first.
     /// </summary>
     private static readonly pb::MessageParser<CompactionEvent> _parser = new pb::MessageParser<CompactionEvent>(() => new CompactionEvent());
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute, global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
+    [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     private pb::UnknownFieldSet _unknownFields;
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute, global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]

@@ -48,9 +48,9 @@ public sealed partial class GrpcRemoteToolExecutor
                 if (result != null) return result;
             }
             var message = string.IsNullOrWhiteSpace(response.ErrorMessage) ? "Remote gRPC executor returned an empty result" : response.ErrorMessage;
-            // Unknown or empty codes map to Execution; for example "cancelled" becomes a Protocol
+            // Unknown or empty codes map to ExecutionFailed; for example "cancelled" becomes a Protocol
             // error, not a cancelled result.
-            var kind = response.ErrorCode switch { "permission_denied" => ToolErrorKind.PermissionDenied, "unavailable" => ToolErrorKind.NotFound, "cancelled" => ToolErrorKind.Protocol, _ => ToolErrorKind.Execution };
+            var kind = response.ErrorCode switch { "permission_denied" => ToolErrorKind.PermissionDenied, "unavailable" => ToolErrorKind.NotFound, "cancelled" => ToolErrorKind.Protocol, _ => ToolErrorKind.ExecutionFailed };
             return ToolResult.Error(message, kind);
         }
         catch (OperationCanceledException)
