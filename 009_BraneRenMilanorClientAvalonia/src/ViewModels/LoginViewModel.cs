@@ -248,7 +248,7 @@ public sealed partial class LoginViewModel : ObservableObject
         IsBusy = true;
         try
         {
-            var response = await _authenticate(normalizedActorId, Password, ApiBaseUrl, IsRegisterMode);
+            var response = await _authenticate(ApiBaseUrl, normalizedActorId, Password, IsRegisterMode);
             if (generation != _loginGeneration)
             {
                 return;

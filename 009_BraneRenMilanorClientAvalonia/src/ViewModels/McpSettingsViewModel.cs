@@ -210,10 +210,10 @@ public sealed class McpSettingsViewModel : ObservableObject, IDisposable
         {
             // Tools and the catalog are built once from this list; ApplyPreset looks tools up in
             // it by name.
-            definitions.AddRange(await host.ListToolsAsync(cancellationToken: cancellation.Token));
+            definitions.AddRange(await host.ListToolsAsync(null, cancellation.Token));
             foreach (BusinessToolDefinition tool in definitions)
             {
-                GrantedToolOption option = new(tool.Name, tool.Description, tool.Scope);
+                GrantedToolOption option = new(tool.Name, tool.Description, tool.Scope, false);
                 option.PropertyChanged += (_, args) =>
                 {
                     // Preset application changes many options at once and refreshes the catalog a
@@ -237,7 +237,7 @@ public sealed class McpSettingsViewModel : ObservableObject, IDisposable
                 {
                     // Process death cannot run shutdown cleanup. Revoke only persisted active grants at startup; grants issued this launch are still active.
                     await RevokeActiveConnectionsAsync();
-                    await server.StartAsync(cancellationToken: cancellation.Token);
+                    await server.StartAsync(ct: cancellation.Token);
                 }
             }
             await LoadConnectionsAsync();
@@ -264,7 +264,7 @@ public sealed class McpSettingsViewModel : ObservableObject, IDisposable
                 if (server.IsRunning) return;
                 // Restart cannot resurrect the in-memory token; never replay a session-bound grant from a previous run.
                 await RevokeActiveConnectionsAsync();
-                await server.StartAsync(cancellationToken: cancellation.Token);
+                await server.StartAsync(ct: cancellation.Token);
                 // If the preference cannot be saved, the endpoint is stopped again so the running
                 // state matches what the next launch will do. CancellationToken.None lets the stop
                 // run even if cancellation has been requested.

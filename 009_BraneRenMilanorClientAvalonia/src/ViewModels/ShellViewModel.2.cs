@@ -402,7 +402,7 @@ public sealed class ShellViewModel : ObservableObject, IMilanorNavigator, IDispo
             {
                 return;
             }
-            if (operations.PageState == OperationsPageState.Loading)
+            if (operations.PageState == OperationsPageState.Checking)
             {
                 // A new manual attempt supersedes the older probe even if an
                 // older request is still in flight.
@@ -815,8 +815,8 @@ public sealed class ShellViewModel : ObservableObject, IMilanorNavigator, IDispo
         // is applied to a new client in CompleteLoginAsync.
         using var client = _clientFactory(baseUrl);
         return register
-            ? await client.RegisterAsync(actorId, password)
-            : await client.LoginAsync(actorId, password);
+            ? await client.RegisterAsync(actorId, password, CancellationToken.None)
+            : await client.LoginAsync(actorId, password, CancellationToken.None);
     }
 
     private async Task CompleteLoginAsync(LoginResponse login, string baseUrl)

@@ -2,10 +2,8 @@ using System.IO.Compression;
 using System.Text.Json;
 using System.Windows.Input;
 using Avalonia.Media;
-using BraneRen.Milanor.Agent.Providers;
 using BraneRen.Milanor.Client.Core;
 using BraneRen.Milanor.Client.Avalonia.Services;
-using BraneRen.Milanor.Client.Avalonia.Security;
 using BraneRen.Milanor.Contracts;
 
 namespace BraneRen.Milanor.Client.Avalonia.ViewModels;

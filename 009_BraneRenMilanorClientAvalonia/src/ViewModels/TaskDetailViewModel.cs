@@ -713,7 +713,7 @@ public sealed class TaskDetailViewModel : ObservableObject, IDisposable
         if (candidate is null || candidate.Scheme is not ("http" or "https") ||
             candidate.UserInfo.Length != 0 || !candidate.IsWellFormedOriginalString())
         {
-            return new(file, false);
+            return new(file, false, null);
         }
         var managed = $"/api/milanor/desktop/tasks/{TaskId:D}/artifacts/";
         var candidatePath = candidate.AbsolutePath;
@@ -724,7 +724,7 @@ public sealed class TaskDetailViewModel : ObservableObject, IDisposable
             candidatePath.StartsWith(managed, StringComparison.Ordinal) &&
             Guid.TryParseExact(candidatePath[managed.Length..], "N", out _))
         {
-            return new(file, true);
+            return new(file, true, null);
         }
         // Relative links, and links whose decoded path contains the task API prefix in any letter
         // case, look like service paths that failed the managed check. They get no external link,

@@ -4,7 +4,6 @@ using System.Text.Json;
 using Avalonia.Media.Imaging;
 using BraneRen.Milanor.Client.Core;
 using BraneRen.Milanor.Client.Avalonia.Services;
-using BraneRen.Milanor.Client.Avalonia.Security;
 using BraneRen.Milanor.Contracts;
 
 namespace BraneRen.Milanor.Client.Avalonia.ViewModels;
@@ -439,7 +438,7 @@ public sealed class ProfileViewModel : ObservableObject, IDisposable
             var nickname = NicknameDraft.Trim();
             var profile = await _client.UpdateProfileAsync(
                 _actorId,
-                new UpdateProfileRequest { Nickname = nickname },
+                nickname,
                 $"desktop-profile-{Guid.NewGuid():N}",
                 _cancellation.Token);
             if (_disposed)

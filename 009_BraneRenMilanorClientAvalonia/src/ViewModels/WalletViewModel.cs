@@ -236,17 +236,17 @@ public sealed class WalletViewModel : BusinessPageViewModel
             // same request and operation id for a retry.
             attempt = new(request, NewOperation("withdrawal"));
             if (_pendingStore is not null)
-                await _pendingStore.SaveAsync(attempt);
+                _pendingStore.Save(attempt);
             SetWithdrawalAttempt(attempt);
         }
-        var receipt = await Client.CreateWithdrawalAsync(attempt.Request, attempt.OperationId, Token);
+        var receipt = await Client.RequestWithdrawalAsync(attempt.Request, attempt.Key, Token);
         if (IsDisposed) return;
         // If the saved attempt cannot be cleared, the inputs and confirmation stay as they are and
         // the attempt stays pending, so the next submit resends the same operation.
         if (!ClearWithdrawalAttempt()) return;
         // The inputs are kept only when a resent attempt comes back with an amount different from
         // the saved request. Otherwise the submitted values are cleared.
-        if (!(reusingAttempt && receipt.Request.Amount != attempt.Request.Amount))
+        if (!(reusingAttempt && receipt.Amount != attempt.Request.Amount))
         {
             Amount = string.Empty;
             AccountNote = string.Empty;

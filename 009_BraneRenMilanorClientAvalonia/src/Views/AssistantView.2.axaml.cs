@@ -18,11 +18,6 @@ namespace BraneRen.Milanor.Client.Avalonia.Views;
 
 public partial class AssistantView : UserControl
 {
-    public AssistantView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// The whole visual tree is built in code by BuildLayout.
     /// </summary>
@@ -137,13 +132,13 @@ public partial class AssistantView : UserControl
         titles.Children.Add(Bound(
             new TextBlock { Classes = { "caption" }, TextWrapping = TextWrapping.Wrap },
             TextBlock.TextProperty,
-            "Subtitle"));
+            "TaskContextText"));
         titleRow.Children.Add(titles);
 
         var sidebarToggle = new Button { Classes = { "secondary" }, VerticalAlignment = VerticalAlignment.Top };
         Grid.SetColumn(sidebarToggle, 1);
-        Bound(sidebarToggle, ContentControl.ContentProperty, "SidebarToggleText");
-        Bound(sidebarToggle, Button.CommandProperty, "ToggleSidebarCommand");
+        Bound(sidebarToggle, ContentControl.ContentProperty, "TaskSidebarToggleText");
+        Bound(sidebarToggle, Button.CommandProperty, "ToggleTaskSidebarCommand");
         titleRow.Children.Add(sidebarToggle);
         content.Children.Add(titleRow);
 
@@ -152,36 +147,36 @@ public partial class AssistantView : UserControl
         var sessionActions = Bound(
             new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 },
             InputElement.IsEnabledProperty,
-            "IsIdle");
+            "CanChangeConversation");
         sessionActions.Children.Add(Bound(
             new Button { Classes = { "link", "sidebar-action" }, Content = "新会话" },
             Button.CommandProperty,
-            "NewSessionCommand"));
+            "NewConversationCommand"));
         sessionActions.Children.Add(Bound(
             new Button { Classes = { "link", "sidebar-action" }, Content = "清除草稿" },
             Button.CommandProperty,
             "ClearDraftCommand"));
         content.Children.Add(sessionActions);
 
-        var savedDraft = Bound(new StackPanel { Spacing = 6 }, Visual.IsVisibleProperty, "HasSavedDraft");
+        var savedDraft = Bound(new StackPanel { Spacing = 6 }, Visual.IsVisibleProperty, "HasRestorableDraft");
         savedDraft.Children.Add(Bound(
             new TextBlock { TextWrapping = TextWrapping.Wrap },
             TextBlock.TextProperty,
-            "SavedDraftSummary"));
+            "RestorableDraftSummary"));
         var savedDraftActions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         savedDraftActions.Children.Add(Bound(new Button { Content = "恢复草稿" }, Button.CommandProperty, "RestoreDraftCommand"));
         savedDraftActions.Children.Add(Bound(new Button { Content = "丢弃保存的草稿" }, Button.CommandProperty, "DiscardSavedDraftCommand"));
         savedDraft.Children.Add(savedDraftActions);
         content.Children.Add(savedDraft);
 
-        var continuation = Bound(new StackPanel { Spacing = 8 }, Visual.IsVisibleProperty, "IsTaskContinuationPending");
+        var continuation = Bound(new StackPanel { Spacing = 8 }, Visual.IsVisibleProperty, "HasTopicConfirmation");
         continuation.Children.Add(Bound(
             new TextBlock { TextWrapping = TextWrapping.Wrap },
             TextBlock.TextProperty,
-            "TaskContinuationPrompt"));
+            "TopicQuestion"));
         var continuationActions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        continuationActions.Children.Add(Bound(new Button { Content = "继续当前任务" }, Button.CommandProperty, "ContinueTaskCommand"));
-        continuationActions.Children.Add(Bound(new Button { Content = "另起任务" }, Button.CommandProperty, "StartNewTaskCommand"));
+        continuationActions.Children.Add(Bound(new Button { Content = "继续当前任务" }, Button.CommandProperty, "ContinueTopicCommand"));
+        continuationActions.Children.Add(Bound(new Button { Content = "另起任务" }, Button.CommandProperty, "NewTopicCommand"));
         continuation.Children.Add(continuationActions);
         content.Children.Add(continuation);
 
@@ -205,7 +200,7 @@ public partial class AssistantView : UserControl
         var messages = new ItemsControl
         {
             Margin = new Thickness(24, 22, 24, 22),
-            ItemsPanel = new FuncTemplate<Panel?>(CreateMessagesPanel),
+            ItemsPanel = CreateItemsPanel(),
         };
         Bound(messages, ItemsControl.ItemsSourceProperty, "Messages");
         // Each item's template is chosen by its view model type, and the first template whose type
@@ -234,11 +229,11 @@ public partial class AssistantView : UserControl
             Margin = new Thickness(24, 0, 24, 18),
         };
         Grid.SetRow(scroll, 2);
-        Bound(scroll, Visual.IsVisibleProperty, "HasTaskSuggestion");
+        Bound(scroll, Visual.IsVisibleProperty, "HasSuggestion");
 
         // While the view model is not idle, the whole card is disabled, including edits, the
         // confirmation box and Publish.
-        var card = Bound(new Border { Classes = { "suggestion" } }, InputElement.IsEnabledProperty, "IsIdle");
+        var card = Bound(new Border { Classes = { "suggestion" } }, InputElement.IsEnabledProperty, "CanChangeConversation");
         var form = new StackPanel { Spacing = 10 };
 
         form.Children.Add(new TextBlock { Classes = { "h3" }, Text = "发现可发布的协作任务" });
@@ -251,11 +246,11 @@ public partial class AssistantView : UserControl
                 Foreground = FindStaticResource("WarmNoteInkBrush") as IBrush,
             },
             TextBlock.TextProperty,
-            "TaskSuggestionNote"));
+            "SuggestionExplanation"));
 
         var titleField = new StackPanel { Spacing = 6 };
         titleField.Children.Add(new TextBlock { Classes = { "label" }, Text = "任务标题" });
-        titleField.Children.Add(Bound(new TextBox(), TextBox.TextProperty, "SuggestedTaskTitle"));
+        titleField.Children.Add(Bound(new TextBox(), TextBox.TextProperty, "SuggestedTitle"));
         form.Children.Add(titleField);
 
         var descriptionField = new StackPanel { Spacing = 6 };
@@ -263,7 +258,7 @@ public partial class AssistantView : UserControl
         descriptionField.Children.Add(Bound(
             new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 90 },
             TextBox.TextProperty,
-            "SuggestedTaskDescription"));
+            "SuggestedDescription"));
         form.Children.Add(descriptionField);
 
         var rewardField = new StackPanel { Spacing = 6 };
@@ -271,10 +266,10 @@ public partial class AssistantView : UserControl
         var rewardRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,96"), ColumnSpacing = 8 };
         // The amount is bound as raw text, so parsing and validation of the reward, such as "50",
         // happen in the view model.
-        rewardRow.Children.Add(Bound(new TextBox { PlaceholderText = "例如 50" }, TextBox.TextProperty, "SuggestedRewardAmount"));
+        rewardRow.Children.Add(Bound(new TextBox { PlaceholderText = "例如 50" }, TextBox.TextProperty, "SuggestedReward"));
         var currency = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch };
         Grid.SetColumn(currency, 1);
-        Bound(currency, ItemsControl.ItemsSourceProperty, "Currencies");
+        Bound(currency, ItemsControl.ItemsSourceProperty, "RewardCurrencies");
         Bound(currency, SelectingItemsControl.SelectedItemProperty, "SelectedCurrency");
         rewardRow.Children.Add(currency);
         rewardField.Children.Add(rewardRow);
@@ -282,22 +277,22 @@ public partial class AssistantView : UserControl
 
         form.Children.Add(new TextBlock { Classes = { "label" }, Text = "接取方式与名额" });
         var acceptRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,100"), ColumnSpacing = 8 };
-        var acceptMode = new ComboBox { ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateAcceptModeItem()) };
-        Bound(acceptMode, ItemsControl.ItemsSourceProperty, "AcceptModes");
-        Bound(acceptMode, SelectingItemsControl.SelectedItemProperty, "SelectedAcceptMode");
+        var acceptMode = new ComboBox { ItemTemplate = new FuncDataTemplate<object>((_, _) => CreatePolicyItem()) };
+        Bound(acceptMode, ItemsControl.ItemsSourceProperty, "ClaimModes");
+        Bound(acceptMode, SelectingItemsControl.SelectedItemProperty, "ClaimMode");
         acceptRow.Children.Add(acceptMode);
         // The spinner keeps the slot count between 1 and 10000. NumericUpDown.Value is a nullable
         // decimal, so clearing the box can hand the bound property a null.
         var slots = new NumericUpDown { Minimum = 1, Maximum = 10000 };
         Grid.SetColumn(slots, 1);
-        Bound(slots, NumericUpDown.ValueProperty, "SuggestedSlots");
+        Bound(slots, NumericUpDown.ValueProperty, "SlotCapacity");
         acceptRow.Children.Add(slots);
         form.Children.Add(acceptRow);
 
         form.Children.Add(Bound(
             new CheckBox { Content = "接取需要需求方批准" },
             ToggleButton.IsCheckedProperty,
-            "RequiresApproval"));
+            "RequiresRequesterApproval"));
 
         form.Children.Add(new TextBlock { Classes = { "label" }, Text = "接取时段（可选）与履约超时" });
         // Open and deadline times are each split across a date picker and a time picker bound to
@@ -306,14 +301,14 @@ public partial class AssistantView : UserControl
         var windowRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*"), ColumnSpacing = 8 };
         var openField = new StackPanel { Spacing = 5 };
         openField.Children.Add(new TextBlock { Text = "开放日期与时间" });
-        openField.Children.Add(Bound(new CalendarDatePicker(), CalendarDatePicker.SelectedDateProperty, "OpenDate"));
-        openField.Children.Add(Bound(new TimePicker(), TimePicker.SelectedTimeProperty, "OpenTime"));
+        openField.Children.Add(Bound(new CalendarDatePicker(), CalendarDatePicker.SelectedDateProperty, "ClaimOpensDate"));
+        openField.Children.Add(Bound(new TimePicker(), TimePicker.SelectedTimeProperty, "ClaimOpensTime"));
         windowRow.Children.Add(openField);
         var deadlineField = new StackPanel { Spacing = 5 };
         Grid.SetColumn(deadlineField, 1);
         deadlineField.Children.Add(new TextBlock { Text = "截止日期与时间" });
-        deadlineField.Children.Add(Bound(new CalendarDatePicker(), CalendarDatePicker.SelectedDateProperty, "DeadlineDate"));
-        deadlineField.Children.Add(Bound(new TimePicker(), TimePicker.SelectedTimeProperty, "DeadlineTime"));
+        deadlineField.Children.Add(Bound(new CalendarDatePicker(), CalendarDatePicker.SelectedDateProperty, "ClaimClosesDate"));
+        deadlineField.Children.Add(Bound(new TimePicker(), TimePicker.SelectedTimeProperty, "ClaimClosesTime"));
         windowRow.Children.Add(deadlineField);
         form.Children.Add(windowRow);
 
@@ -328,17 +323,17 @@ public partial class AssistantView : UserControl
         // means no fulfilment timeout.
         var timeout = new NumericUpDown { Minimum = 0, Maximum = 525600 };
         Grid.SetColumn(timeout, 1);
-        Bound(timeout, NumericUpDown.ValueProperty, "FulfillmentTimeoutMinutes");
+        Bound(timeout, NumericUpDown.ValueProperty, "ClaimTimeoutMinutes");
         timeoutRow.Children.Add(timeout);
         form.Children.Add(timeoutRow);
 
         form.Children.Add(new TextBlock { Classes = { "label" }, Text = "奖励方式" });
-        var rewardMode = new ComboBox { ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateRewardModeItem()) };
+        var rewardMode = new ComboBox { ItemTemplate = new FuncDataTemplate<object>((_, _) => CreatePolicyItem()) };
         Bound(rewardMode, ItemsControl.ItemsSourceProperty, "RewardModes");
-        Bound(rewardMode, SelectingItemsControl.SelectedItemProperty, "SelectedRewardMode");
+        Bound(rewardMode, SelectingItemsControl.SelectedItemProperty, "RewardMode");
         form.Children.Add(rewardMode);
 
-        form.Children.Add(Bound(new TextBox { PlaceholderText = "总预算上限，可留空" }, TextBox.TextProperty, "RewardBudgetCap"));
+        form.Children.Add(Bound(new TextBox { PlaceholderText = "总预算上限，可留空" }, TextBox.TextProperty, "BudgetCap"));
 
         // The staged and tiered editors have independent visibility flags, so the view model
         // decides which one matches the selected reward mode.
@@ -355,7 +350,7 @@ public partial class AssistantView : UserControl
         stages.Children.Add(stageList);
         form.Children.Add(stages);
 
-        var tiers = Bound(new StackPanel { Spacing = 8 }, Visual.IsVisibleProperty, "IsTieredReward");
+        var tiers = Bound(new StackPanel { Spacing = 8 }, Visual.IsVisibleProperty, "IsPerUnitReward");
         tiers.Children.Add(Bound(
             new Button { Content = "添加计价区间", HorizontalAlignment = HorizontalAlignment.Left },
             Button.CommandProperty,
@@ -370,27 +365,27 @@ public partial class AssistantView : UserControl
 
         // The preview shows only once a server-checked draft exists. The confirmation box binds
         // IsPublishConfirmed, and the publish button's text and command come from the view model.
-        var preview = Bound(new StackPanel { Spacing = 8 }, Visual.IsVisibleProperty, "HasPublishPreview");
+        var preview = Bound(new StackPanel { Spacing = 8 }, Visual.IsVisibleProperty, "HasPublicationPreview");
         preview.Children.Add(new TextBlock { Classes = { "label" }, Text = "服务端核对后的发布草案" });
         preview.Children.Add(Bound(
             new TextBlock { TextWrapping = TextWrapping.Wrap },
             TextBlock.TextProperty,
-            "PublishPreviewText"));
+            "PublicationReview"));
         preview.Children.Add(Bound(
             new CheckBox { Content = "已核对上述草案、名额和奖励，确认发布" },
             ToggleButton.IsCheckedProperty,
-            "IsPublishConfirmed"));
+            "PublicationConfirmed"));
         form.Children.Add(preview);
 
         var publishRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
         var publish = new Button { Classes = { "warm" } };
         Bound(publish, ContentControl.ContentProperty, "PublishButtonText");
-        Bound(publish, Button.CommandProperty, "PublishTaskCommand");
+        Bound(publish, Button.CommandProperty, "PublishCommand");
         publishRow.Children.Add(publish);
         publishRow.Children.Add(Bound(
             new Pill { VerticalAlignment = VerticalAlignment.Center },
             ContentControl.ContentProperty,
-            "PublishStateText"));
+            "RouteNoteText"));
         form.Children.Add(publishRow);
 
         card.Child = form;
@@ -424,7 +419,7 @@ public partial class AssistantView : UserControl
                 VerticalContentAlignment = VerticalAlignment.Top,
             },
             TextBox.TextProperty,
-            "Input"));
+            "InputText"));
 
         var send = new Button { VerticalAlignment = VerticalAlignment.Bottom };
         Grid.SetColumn(send, 1);
@@ -447,12 +442,12 @@ public partial class AssistantView : UserControl
         Grid.SetRow(status, 4);
         // The two classes are bound independently. If both flags are true, both classes apply at
         // once.
-        status.BindClass("error", new Binding("IsStatusError"), null);
-        status.BindClass("success", new Binding("IsStatusSuccess"), null);
-        Bound(status, TextBlock.TextProperty, "StatusMessage");
+        status.BindClass("error", new Binding("StatusIsError"), null);
+        status.BindClass("success", new Binding("StatusIsSuccess"), null);
+        Bound(status, TextBlock.TextProperty, "StatusText");
         // The status row only appears while StatusMessage is non-empty. Because the row is Auto,
         // it then takes no height.
-        status.Bind(Visual.IsVisibleProperty, new Binding("StatusMessage") { Converter = StringConverters.IsNotNullOrEmpty });
+        status.Bind(Visual.IsVisibleProperty, new Binding("StatusText") { Converter = StringConverters.IsNotNullOrEmpty });
         // With Polite, status text changes are announced by screen readers without interrupting
         // current speech.
         AutomationProperties.SetLiveSetting(status, AutomationLiveSetting.Polite);
@@ -474,7 +469,7 @@ public partial class AssistantView : UserControl
             ClipToBounds = true,
         };
         Grid.SetColumn(sidebar, 1);
-        Bound(sidebar, Visual.IsVisibleProperty, "IsTaskSidebarVisible");
+        Bound(sidebar, Visual.IsVisibleProperty, "IsTaskSidebarOpen");
 
         // Row map: 0 my-tasks header, 1 my tasks, 2 available header, 3 search, 4 available tasks
         // (takes the remaining height), 5 next page.
@@ -489,7 +484,7 @@ public partial class AssistantView : UserControl
         var refreshMyTasks = new Button { Classes = { "link", "sidebar-action" }, Content = "刷新" };
         Grid.SetColumn(refreshMyTasks, 1);
         AutomationProperties.SetName(refreshMyTasks, "刷新我的任务");
-        Bound(refreshMyTasks, Button.CommandProperty, "RefreshMyTasksCommand");
+        Bound(refreshMyTasks, Button.CommandProperty, "RefreshMineCommand");
         myTasksHeader.Children.Add(refreshMyTasks);
         layout.Children.Add(myTasksHeader);
 
@@ -511,7 +506,7 @@ public partial class AssistantView : UserControl
         {
             ItemTemplate = FindStaticResource("SidebarTaskTemplate") as IDataTemplate,
             Margin = new Thickness(8, 0, 8, 0),
-            ItemsPanel = new FuncTemplate<Panel?>(CreateMyTasksPanel),
+            ItemsPanel = CreateItemsPanel(),
         };
         Bound(myTasks, ItemsControl.ItemsSourceProperty, "MyTasks");
         myTasksScroll.Content = myTasks;
@@ -542,7 +537,7 @@ public partial class AssistantView : UserControl
         var refreshAvailable = new Button { Classes = { "link", "sidebar-action" }, Content = "刷新" };
         Grid.SetColumn(refreshAvailable, 1);
         AutomationProperties.SetName(refreshAvailable, "刷新可接取任务");
-        Bound(refreshAvailable, Button.CommandProperty, "RefreshAvailableTasksCommand");
+        Bound(refreshAvailable, Button.CommandProperty, "RefreshAvailableCommand");
         availableHeader.Children.Add(refreshAvailable);
         availableHeaderBorder.Child = availableHeader;
         layout.Children.Add(availableHeaderBorder);
@@ -555,7 +550,7 @@ public partial class AssistantView : UserControl
         };
         Grid.SetRow(searchRow, 3);
         var searchBox = new TextBox { PlaceholderText = "描述你想接的任务" };
-        Bound(searchBox, TextBox.TextProperty, "TaskSearchQuery");
+        Bound(searchBox, TextBox.TextProperty, "SearchQuery");
         AutomationProperties.SetName(searchBox, "任务查找描述");
         searchRow.Children.Add(searchBox);
         var search = new Button
@@ -566,7 +561,7 @@ public partial class AssistantView : UserControl
         };
         Grid.SetColumn(search, 1);
         AutomationProperties.SetName(search, "按描述查找可接取任务");
-        Bound(search, Button.CommandProperty, "SearchAvailableTasksCommand");
+        Bound(search, Button.CommandProperty, "SearchCommand");
         searchRow.Children.Add(search);
         layout.Children.Add(searchRow);
 
@@ -584,7 +579,7 @@ public partial class AssistantView : UserControl
         {
             ItemTemplate = FindStaticResource("SidebarTaskTemplate") as IDataTemplate,
             Margin = new Thickness(8, 0, 8, 0),
-            ItemsPanel = new FuncTemplate<Panel?>(CreateAvailableTasksPanel),
+            ItemsPanel = CreateItemsPanel(),
         };
         Bound(availableTasks, ItemsControl.ItemsSourceProperty, "AvailableTasks");
         availableScroll.Content = availableTasks;
@@ -610,8 +605,8 @@ public partial class AssistantView : UserControl
             Margin = new Thickness(16, 0, 16, 12),
         };
         Grid.SetRow(nextPage, 5);
-        Bound(nextPage, Visual.IsVisibleProperty, "HasMoreAvailableTasks");
-        Bound(nextPage, Button.CommandProperty, "LoadMoreAvailableTasksCommand");
+        Bound(nextPage, Visual.IsVisibleProperty, "HasMoreAvailable");
+        Bound(nextPage, Button.CommandProperty, "MoreAvailableCommand");
         layout.Children.Add(nextPage);
 
         sidebar.Child = layout;

@@ -13,14 +13,14 @@ namespace BraneRen.Milanor.Client.Avalonia.Views;
 
 public partial class AssistantView : UserControl
 {
-    private static IValueConverter CreatePolicyLabelConverter() => new PolicyLabelConverter();
+    private static IValueConverter CreatePolicyLabel() => new PolicyLabelConverter();
 
     /// <summary>
     /// The data and scope arguments are ignored; every card binds to its DataContext through string
     /// paths, so renaming a TaskCardViewModel property breaks its binding without any compile
     /// error.
     /// </summary>
-    private static IDataTemplate CreateTaskCardTemplate() =>
+    private static IDataTemplate CreateSidebarTaskTemplate() =>
         new FuncDataTemplate<TaskCardViewModel>((_, _) => BuildTaskCard());
 
     private static Control BuildTaskCard()
@@ -34,7 +34,7 @@ public partial class AssistantView : UserControl
         title.Bind(TextBlock.TextProperty, new Binding("Title"));
 
         var subtitle = new TextBlock();
-        subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        subtitle.Bind(TextBlock.TextProperty, new Binding("StatusText"));
         subtitle.Classes.Add("caption");
         // A resource observable rather than a one-time lookup, so the muted colour follows theme
         // changes.
@@ -70,7 +70,7 @@ public partial class AssistantView : UserControl
         };
         openButton.Classes.Add("link");
         openButton.Classes.Add("sidebar-task");
-        openButton.Bind(Button.CommandProperty, new Binding("OpenCommand"));
+        openButton.Bind(Button.CommandProperty, new Binding("OpenDetailCommand"));
         // The button's content is a grid, so this name gives screen readers the task title
         // instead.
         openButton.Bind(AutomationProperties.NameProperty, new Binding("Title") { StringFormat = "查看任务详情 {0}" });
@@ -81,8 +81,8 @@ public partial class AssistantView : UserControl
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(10, 0, 10, 0)
         };
-        summary.Bind(TextBlock.TextProperty, new Binding("Summary"));
-        summary.Bind(Visual.IsVisibleProperty, new Binding("HasSummary"));
+        summary.Bind(TextBlock.TextProperty, new Binding("MatchNote"));
+        summary.Bind(Visual.IsVisibleProperty, new Binding("HasMatchNote"));
         summary.Classes.Add("caption");
 
         var actionButton = new Button
@@ -92,9 +92,9 @@ public partial class AssistantView : UserControl
         };
         actionButton.Classes.Add("link");
         actionButton.Classes.Add("sidebar-action");
-        actionButton.Bind(ContentControl.ContentProperty, new Binding("ActionText"));
-        actionButton.Bind(Visual.IsVisibleProperty, new Binding("HasAction"));
-        actionButton.Bind(Button.CommandProperty, new Binding("ActionCommand"));
+        actionButton.Bind(ContentControl.ContentProperty, new Binding("ClaimText"));
+        actionButton.Bind(Visual.IsVisibleProperty, new Binding("HasClaimAction"));
+        actionButton.Bind(Button.CommandProperty, new Binding("ClaimCommand"));
 
         return new StackPanel
         {
@@ -115,17 +115,101 @@ public partial class AssistantView : UserControl
         return panel;
     });
 
-    private static Control BuildChatMessage() => new ChatMessageView();
+    private static Control CreateChatMessageItem() => new ChatMessageView();
 
-    private static Control BuildFollowUpCard() => new FollowUpCardView();
+    private static Control CreateFollowUpMessageItem() => new FollowUpCardView();
 
-    private static Control BuildSupplierMatchesCard() => new SupplierMatchesCardView();
+    private static Control CreateSupplierMatchesItem() => new SupplierMatchesCardView();
 
-    private static Control BuildSupplierDetailCard() => new SupplierDetailCardView();
+    private static Control CreateSupplierDetailItem() => new SupplierDetailCardView();
 
-    private static Control BuildSupplierWorkCard() => new SupplierWorkCardView();
+    private static Control CreateSupplierWorkItem() => new SupplierWorkCardView();
 
-    private static Control BuildTaskPicker() => new AssistantTaskPickerView();
+    private static Control CreateTaskPickerItem() => new AssistantTaskPickerView();
 
-    private static Control BuildTaskActionCard() => new AssistantTaskActionCardView();
+    private static Control CreateTaskActionItem() => new AssistantTaskActionCardView();
+
+    /// <summary>
+    /// One policy choice: the item itself, shown through the PolicyLabel converter.
+    /// </summary>
+    private static Control CreatePolicyItem()
+    {
+        var label = new TextBlock();
+        label.Bind(TextBlock.TextProperty, new Binding { Converter = new PolicyLabelConverter() });
+        return label;
+    }
+
+    /// <summary>
+    /// One reward stage card: name and amount, the trigger, amount type and release choices, the
+    /// delivery item it waits for, and its remove button.
+    /// </summary>
+    private static Control CreateRewardStageItem()
+    {
+        var card = new Border { Padding = new Thickness(10), Margin = new Thickness(0, 0, 0, 8) };
+        card.Classes.Add("card");
+        var panel = new StackPanel { Spacing = 6 };
+        card.Child = panel;
+
+        var headerRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,100"), ColumnSpacing = 6 };
+        var name = new TextBox { PlaceholderText = "阶段名称" };
+        name.Bind(TextBox.TextProperty, new Binding("Name"));
+        headerRow.Children.Add(name);
+        var amount = new TextBox { PlaceholderText = "金额或比例" };
+        Grid.SetColumn(amount, 1);
+        amount.Bind(TextBox.TextProperty, new Binding("Amount"));
+        headerRow.Children.Add(amount);
+        panel.Children.Add(headerRow);
+
+        panel.Children.Add(CreatePolicyBox("Triggers", "Trigger"));
+        panel.Children.Add(CreatePolicyBox("AmountTypes", "AmountType"));
+        panel.Children.Add(CreatePolicyBox("ReleaseModes", "ReleaseMode"));
+
+        var artifact = new TextBox { PlaceholderText = "需完成的交付项名称，可留空" };
+        artifact.Bind(TextBox.TextProperty, new Binding("RequiredArtifactKey"));
+        panel.Children.Add(artifact);
+
+        var remove = new Button { Content = "移除此阶段" };
+        remove.Bind(Button.CommandProperty, new Binding("RemoveCommand"));
+        panel.Children.Add(remove);
+        return card;
+    }
+
+    private static ComboBox CreatePolicyBox(string itemsPath, string selectedPath)
+    {
+        var box = new ComboBox { ItemTemplate = new FuncDataTemplate<object>((_, _) => CreatePolicyItem()) };
+        box.Bind(ItemsControl.ItemsSourceProperty, new Binding(itemsPath));
+        box.Bind(ComboBox.SelectedItemProperty, new Binding(selectedPath));
+        return box;
+    }
+
+    /// <summary>
+    /// One per-unit price tier: start quantity, open-ended end quantity and unit price.
+    /// </summary>
+    private static Control CreateRewardTierItem()
+    {
+        var card = new Border { Padding = new Thickness(10), Margin = new Thickness(0, 0, 0, 8) };
+        card.Classes.Add("card");
+        var panel = new StackPanel { Spacing = 6 };
+        card.Child = panel;
+        panel.Children.Add(new TextBlock { Text = "起始数量 / 截止数量（空为不限） / 单价", TextWrapping = TextWrapping.Wrap });
+
+        var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*,*"), ColumnSpacing = 6 };
+        var from = new NumericUpDown { Minimum = 1 };
+        from.Bind(NumericUpDown.ValueProperty, new Binding("From"));
+        row.Children.Add(from);
+        var to = new TextBox { PlaceholderText = "截止数量" };
+        Grid.SetColumn(to, 1);
+        to.Bind(TextBox.TextProperty, new Binding("To"));
+        row.Children.Add(to);
+        var price = new TextBox { PlaceholderText = "单价" };
+        Grid.SetColumn(price, 2);
+        price.Bind(TextBox.TextProperty, new Binding("UnitAmount"));
+        row.Children.Add(price);
+        panel.Children.Add(row);
+
+        var remove = new Button { Content = "移除此区间" };
+        remove.Bind(Button.CommandProperty, new Binding("RemoveCommand"));
+        panel.Children.Add(remove);
+        return card;
+    }
 }

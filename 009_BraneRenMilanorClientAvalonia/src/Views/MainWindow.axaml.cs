@@ -104,15 +104,4 @@ public partial class MainWindow : Window
             SetCurrentValue(IconProperty, icon);
         }
     }
-
-    /// <summary>
-    /// InitializeComponent
-    /// </summary>
-    [global::System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.0.4.0")]
-    [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-    }
 }

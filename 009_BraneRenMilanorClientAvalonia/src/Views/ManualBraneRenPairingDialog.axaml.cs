@@ -88,7 +88,7 @@ sealed partial class ManualBraneRenPairingDialog : Window
         // Blocks a second click while a clipboard read is in flight, since this async void handler
         // can re-enter.
         if (_readingClipboard || _model is not { CanPairDelegation: true } model) return;
-        var workId = model.SelectedWork?.Id;
+        var workId = model.SelectedWork?.Value.Id;
         if (Clipboard is not { } clipboard)
         {
             model.ReportDelegationClipboardReadFailure();
@@ -104,7 +104,7 @@ sealed partial class ManualBraneRenPairingDialog : Window
                 // The await can outlast the dialog or a change of selected work, so the text is
                 // used only if this dialog still holds the same model and work item.
                 if (ReferenceEquals(model, _model)
-                    && model.SelectedWork?.Id == workId)
+                    && model.SelectedWork?.Value.Id == workId)
                 {
                     model.ConnectDelegationWithClipboardText(text);
                 }
@@ -113,7 +113,7 @@ sealed partial class ManualBraneRenPairingDialog : Window
                 or System.IO.IOException or System.Runtime.InteropServices.ExternalException)
             {
                 if (ReferenceEquals(model, _model)
-                    && model.SelectedWork?.Id == workId)
+                    && model.SelectedWork?.Value.Id == workId)
                 {
                     model.ReportDelegationClipboardReadFailure();
                 }

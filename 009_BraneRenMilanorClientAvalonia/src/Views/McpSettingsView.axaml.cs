@@ -32,16 +32,16 @@ public partial class McpSettingsView : UserControl
             // A missing top level or clipboard is reported as a failed copy.
             if (topLevel?.Clipboard is not IClipboard clipboard)
             {
-                model.ReportCopyResult(success: false);
+                model.ReportCopyResult(succeeded: false);
                 return;
             }
 
             await clipboard.SetValueAsync(DataFormat.Text, model.GetConfigurationForCopy());
-            model.ReportCopyResult(success: true);
+            model.ReportCopyResult(succeeded: true);
         }
         catch (Exception exception) when (exception is InvalidOperationException or IOException or System.Runtime.InteropServices.ExternalException)
         {
-            model.ReportCopyResult(success: false);
+            model.ReportCopyResult(succeeded: false);
         }
     }
 

@@ -7,7 +7,7 @@ using Avalonia.Markup.Xaml;
 
 namespace BraneRen.Milanor.Client.Avalonia.Views;
 
-public class WalletView : UserControl
+public partial class WalletView : UserControl
 {
     private ViewModels.WalletViewModel? _wallet;
 
@@ -36,12 +36,5 @@ public class WalletView : UserControl
         _wallet?.SetWalletVisible(false);
         _wallet = DataContext as ViewModels.WalletViewModel;
         _wallet?.SetWalletVisible(true);
-    }
-
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.0.4.0")]
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml) { AvaloniaXamlLoader.Load(this); }
     }
 }

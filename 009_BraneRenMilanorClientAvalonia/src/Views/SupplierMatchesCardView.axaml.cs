@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace BraneRen.Milanor.Client.Avalonia.Views;
+
+public partial class SupplierMatchesCardView : UserControl
+{
+    public SupplierMatchesCardView()
+    {
+        InitializeComponent();
+    }
+}
