@@ -15,13 +15,14 @@ public static class HeadlessApp
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 }
 
-public sealed class MainWindowTests
+[Collection(nameof(DesktopCollection))]
+public sealed class MainWindowTests(DesktopFixture desktop)
 {
     [Fact]
     public async Task Start_without_a_session_opens_the_main_window_on_the_login_view()
     {
         var stateDirectory = Directory.CreateTempSubdirectory("milanor-desktop-").FullName;
-        using var session = HeadlessUnitTestSession.StartNew(typeof(HeadlessApp));
+        var session = desktop.Session;
         try
         {
             await session.Dispatch(() =>
