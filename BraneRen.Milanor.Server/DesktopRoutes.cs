@@ -26,7 +26,11 @@ public static class DesktopRoutes
             var (upload, bytes) = await artifacts.DownloadAsync(id, artifactId, Actor(http), ct);
             return Results.File(bytes, upload.ContentType, upload.Name);
         });
-        desktop.MapGet("/delegated-delivery", (HttpContext http) => new { supported = Actor(http).Length > 0 });
+        desktop.MapGet("/delegated-delivery", (HttpContext http) =>
+        {
+            Actor(http);
+            return new { supported = true };
+        });
         desktop.MapPost("/tasks/{id:guid}/delegated-submission", (Guid id, SubmitDeliveryRequest body, HttpContext http, ITaskService tasks, CancellationToken ct)
             => tasks.SubmitDeliveryAsync(id, body, ct, Context(http)));
 

@@ -79,14 +79,29 @@ public static class ModelServiceHost
     /// <summary>The business agent's JSON answer, read off the user's message and the purpose its system prompt states.</summary>
     private static JsonObject Business(string system, string user)
     {
+        // A routing or discussion prompt quotes the user's words after "用户消息：" and names the
+        // conversation's current mode, which holds when the words name no other intent.
+        var mode = Regex.Match(user, "当前会话模式：(\\w+)").Groups[1].Value;
+        if (Regex.Match(user, "用户消息：(.*)") is { Success: true } said) user = said.Groups[1].Value;
         var intake = system.Contains("发布任务前的需求整理", StringComparison.Ordinal);
         var supplier = Regex.IsMatch(user, "找活|接单|找任务|我能|我会");
         var recruit = Regex.IsMatch(user, "找人|发布|招募|帮我");
-        var intent = intake ? "task_recruitment" : supplier ? "supplier_discovery" : recruit ? "task_recruitment" : "conversation";
+        var intent = intake ? "task_recruitment" : supplier ? "supplier_discovery" : recruit ? "task_recruitment"
+            : mode == "requester" ? "task_recruitment" : mode == "supplier" ? "supplier_discovery" : "conversation";
         var modality = Regex.IsMatch(user, "线上|远程|在线|online", RegexOptions.IgnoreCase) ? "online"
             : Regex.IsMatch(user, "线下|到场|现场") ? "offline" : "unknown";
         var fields = new JsonObject { ["goal"] = user };
         if (modality != "unknown") fields["modality"] = modality;
+        // Answers given as "question：value" lines fill the template fields whose label the question
+        // names; the template is the JSON the system prompt carries after "当前模板：".
+        var at = system.IndexOf("当前模板：", StringComparison.Ordinal);
+        JsonNode? template = null;
+        try { template = at >= 0 ? JsonNode.Parse(system[(at + 5)..]) : null; } catch (JsonException) { }
+        foreach (var field in Objects(template))
+            if (field["key"] is JsonValue key && key.TryGetValue<string>(out var name) && field["label"] is JsonValue label && label.TryGetValue<string>(out var text))
+                foreach (var line in user.Split('\n'))
+                    if (line.IndexOf('：') is > 0 and var colon && line[..colon].Contains(text, StringComparison.Ordinal) && line[(colon + 1)..].Trim() is { Length: > 0 } value)
+                        fields[name] = value;
         var amount = Regex.Match(user, @"(\d+(?:\.\d+)?)\s*元");
         return new JsonObject
         {
@@ -112,6 +127,13 @@ public static class ModelServiceHost
             ["extractedFields"] = fields
         };
     }
+
+    private static IEnumerable<JsonObject> Objects(JsonNode? node) => node switch
+    {
+        JsonObject item => item.SelectMany(property => Objects(property.Value)).Prepend(item),
+        JsonArray items => items.SelectMany(Objects),
+        _ => []
+    };
 
     private static string FirstJsonObject(string text)
     {

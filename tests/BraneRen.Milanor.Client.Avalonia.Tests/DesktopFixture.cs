@@ -72,6 +72,7 @@ public sealed class DesktopFixture : IAsyncLifetime
     /// <summary>Signs in (or registers) through the login view model and waits for the main window's state.</summary>
     public static async Task SignInAsync(ShellViewModel shell, string actorId, string password = "password-1", bool register = false)
     {
+        await WaitUntilAsync(() => shell.Login.SubmitCommand.CanExecute(null));
         if (register != shell.Login.IsRegisterMode) shell.Login.ToggleModeCommand.Execute(null);
         shell.Login.ActorId = actorId;
         shell.Login.Password = password;
@@ -89,6 +90,12 @@ public sealed class DesktopFixture : IAsyncLifetime
             await Task.Delay(20);
         }
     }
+
+    /// <summary>
+    /// Runs an async test body on the UI thread and waits for its end. Session.Dispatch has no
+    /// Func&lt;Task&gt; overload: an async body binds to Dispatch&lt;Task&gt; and only its start is awaited.
+    /// </summary>
+    public Task RunAsync(Func<Task> body) => Session.Dispatch(async () => { await body(); return true; }, CancellationToken.None);
 
     private static string Address(IServiceProvider services)
         => services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();

@@ -7,7 +7,7 @@ namespace BraneRen.Milanor.Client.Avalonia.Tests;
 public sealed class ShellTests(DesktopFixture desktop)
 {
     [Fact]
-    public Task A_wrong_password_is_reported_and_registering_then_logging_out_returns_to_login() => desktop.Session.Dispatch(async () =>
+    public Task A_wrong_password_is_reported_and_registering_then_logging_out_returns_to_login() => desktop.RunAsync(async () =>
     {
         using var shell = desktop.NewShell(out _);
         var actor = DesktopFixture.NewActor("desk");
@@ -22,5 +22,5 @@ public sealed class ShellTests(DesktopFixture desktop)
         shell.LogoutCommand.Execute(null);
         Assert.False(shell.IsAuthenticated);
         await DesktopFixture.SignInAsync(shell, actor);
-    }, CancellationToken.None);
+    });
 }

@@ -497,7 +497,8 @@ public sealed class McpSettingsViewModel : ObservableObject, IDisposable
     {
         // Callers reach this only while HasConfiguration holds, which requires a running server.
         string endpoint = server.Endpoint?.ToString() ?? throw new InvalidOperationException("MCP 未运行。");
-        JsonSerializerOptions options = new() { WriteIndented = true };
+        // Unescaped text keeps the masked preview and any non-ASCII path readable.
+        JsonSerializerOptions options = new() { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
         // Index 1 is HTTP JSON and 2 is stdio JSON. Every other index, including 0, gives the
         // Codex TOML form.
         return SelectedFormatIndex switch
@@ -515,7 +516,7 @@ public sealed class McpSettingsViewModel : ObservableObject, IDisposable
                     }
                 }
             }, options),
-            _ => $"[mcp_servers.milanor]{Environment.NewLine}url = {JsonSerializer.Serialize(endpoint)}{Environment.NewLine}http_headers = {{ Authorization = {JsonSerializer.Serialize("Bearer " + token)} }}"
+            _ => $"[mcp_servers.milanor]{Environment.NewLine}url = {JsonSerializer.Serialize(endpoint, options)}{Environment.NewLine}http_headers = {{ Authorization = {JsonSerializer.Serialize("Bearer " + token, options)} }}"
         };
     }
 

@@ -262,6 +262,9 @@ public sealed class OperationsViewModel : BusinessPageViewModel
         }
         if (IsStale()) { return; }
         await LoadActorsCoreAsync().ConfigureAwait(true);
+        // The list clears its selection when the rows are replaced, so the same user is selected
+        // again before their permissions are read.
+        SelectedActor = Actors.FirstOrDefault(row => row.Id == actor);
         await LoadPermissionsCoreAsync().ConfigureAwait(true);
         Report(granted ? "运营入口和数据权限均已开通。" : "运营入口和数据权限均已收回。", false);
 
@@ -1246,10 +1249,10 @@ public sealed class OperationsViewModel : BusinessPageViewModel
     }
 
     /// <summary>
-    /// Web defaults give camelCase names and case-insensitive reading. Indenting keeps schema and
-    /// prompt JSON readable in the editors.
+    /// Web defaults give camelCase names and case-insensitive reading. Indenting, and leaving
+    /// Chinese text unescaped, keeps schema and prompt JSON readable in the editors.
     /// </summary>
-    private static JsonSerializerOptions JsonOptions { get; } = new(JsonSerializerDefaults.Web) { WriteIndented = true };
+    private static JsonSerializerOptions JsonOptions { get; } = new(JsonSerializerDefaults.Web) { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
     public OperationsViewModel(MilanorApiClient client, IMilanorNavigator navigator) : base(client, navigator)
     {
         RefreshCommand = new AsyncRelayCommand(LoadAsync, () => !IsBusy);

@@ -88,6 +88,14 @@ public sealed class ShellViewModel : ObservableObject, IMilanorNavigator, IDispo
         LogoutCommand = new RelayCommand(() => Logout());
 
         InitializeAdditionalNavigation();
+        // The store hands back a token only where it can decrypt one (DPAPI on Windows). A saved
+        // session is checked against the server before the main window opens.
+        if (!string.IsNullOrWhiteSpace(session.ActorId) &&
+            !string.IsNullOrWhiteSpace(session.AccessToken) &&
+            session.ExpiresAt is { } expiresAt)
+        {
+            _ = RestoreSessionAsync(session.ActorId, session.AccessToken, expiresAt);
+        }
     }
 
     public LoginViewModel Login { get; }
@@ -891,6 +899,57 @@ public sealed class ShellViewModel : ObservableObject, IMilanorNavigator, IDispo
         _claimantDelegation = null;
         _settings?.Dispose();
         _settings = null;
+    }
+
+    private async Task RestoreSessionAsync(string actorId, string accessToken, DateTimeOffset expiresAt)
+    {
+        var cancellation = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+        _restoreCancellation = cancellation;
+        var attempt = Login.AttemptGeneration;
+        var client = CreateClient(_apiBaseUrl);
+        client.ApplySession(actorId, accessToken, expiresAt);
+        DesktopCapabilitiesResponse? capabilities = null;
+        Exception? failure = null;
+        try
+        {
+            capabilities = await client.GetCapabilitiesAsync(cancellation.Token);
+        }
+        catch (Exception error) when (
+            error is MilanorApiException or HttpRequestException or OperationCanceledException or
+            System.Text.Json.JsonException)
+        {
+            failure = error;
+        }
+
+        var owned = ReferenceEquals(_restoreCancellation, cancellation);
+        if (owned)
+        {
+            _restoreCancellation = null;
+        }
+        cancellation.Dispose();
+        // A sign-in, sign-out, disposal or any login attempt started meanwhile wins over this restore.
+        var current = owned && !_disposed && Login.AttemptGeneration == attempt;
+        if (!current || capabilities?.ActorId != actorId)
+        {
+            client.Dispose();
+            if (!current)
+            {
+                return;
+            }
+            // Only a refused session is dropped; an unreachable server keeps it for the next start.
+            if (failure is null or MilanorApiException { IsUnauthorized: true })
+            {
+                Logout("登录状态已失效，请重新登录。");
+            }
+            else
+            {
+                Login.ReportStatus("无法连接共工服务，请检查网络或服务地址。");
+            }
+            return;
+        }
+
+        _client = client;
+        await StartSessionAsync();
     }
 
     private void CancelSessionRestore()

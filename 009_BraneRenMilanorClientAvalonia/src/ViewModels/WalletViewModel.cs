@@ -207,7 +207,8 @@ public sealed class WalletViewModel : BusinessPageViewModel
     private Task WithdrawAsync() => RunAsync(async () =>
     {
         var resumingRetry = IsWithdrawalRetryPending;
-        if (!resumingRetry && !CanEditWithdrawal)
+        // RunAsync has already set IsBusy, so the edit gate is read here without it.
+        if (!resumingRetry && !(_pendingStoreAvailable && IsWithdrawalAvailable(_withdrawalRules)))
         {
             Report(IsWithdrawalRetryPending ? "本机原申请尚未恢复，请刷新后再试。" : WithdrawalAvailability, true);
             return;
@@ -231,7 +232,7 @@ public sealed class WalletViewModel : BusinessPageViewModel
                 Report("请输入大于零且最多两位小数的申请金额。", true);
                 return;
             }
-            var request = new WithdrawalRequest(parsed, AccountNote.Trim());
+            var request = new WithdrawalRequest(parsed, AccountNote.Trim(), _withdrawalRules?.SettingsRevision);
             // The attempt is saved before it is sent, so a failed or interrupted call leaves the
             // same request and operation id for a retry.
             attempt = new(request, NewOperation("withdrawal"));
