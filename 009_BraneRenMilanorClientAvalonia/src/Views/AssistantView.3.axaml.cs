@@ -145,10 +145,7 @@ public partial class AssistantView : UserControl
     /// </summary>
     private static Control CreateRewardStageItem()
     {
-        var card = new Border { Padding = new Thickness(10), Margin = new Thickness(0, 0, 0, 8) };
-        card.Classes.Add("card");
-        var panel = new StackPanel { Spacing = 6 };
-        card.Child = panel;
+        var card = CreateEditorCard(out var panel);
 
         var headerRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,100"), ColumnSpacing = 6 };
         var name = new TextBox { PlaceholderText = "阶段名称" };
@@ -174,6 +171,13 @@ public partial class AssistantView : UserControl
         return card;
     }
 
+    private static Border CreateEditorCard(out StackPanel panel)
+    {
+        var card = new Border { Padding = new Thickness(10), Margin = new Thickness(0, 0, 0, 8), Child = panel = new StackPanel { Spacing = 6 } };
+        card.Classes.Add("card");
+        return card;
+    }
+
     private static ComboBox CreatePolicyBox(string itemsPath, string selectedPath)
     {
         var box = new ComboBox { ItemTemplate = new FuncDataTemplate<object>((_, _) => CreatePolicyItem()) };
@@ -187,10 +191,7 @@ public partial class AssistantView : UserControl
     /// </summary>
     private static Control CreateRewardTierItem()
     {
-        var card = new Border { Padding = new Thickness(10), Margin = new Thickness(0, 0, 0, 8) };
-        card.Classes.Add("card");
-        var panel = new StackPanel { Spacing = 6 };
-        card.Child = panel;
+        var card = CreateEditorCard(out var panel);
         panel.Children.Add(new TextBlock { Text = "起始数量 / 截止数量（空为不限） / 单价", TextWrapping = TextWrapping.Wrap });
 
         var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*,*"), ColumnSpacing = 6 };
