@@ -125,7 +125,7 @@ public sealed class OperationsService : IOperationsService
             tasks.Count(task => task.Assignments.Any(item => item.Status == AssignmentStatus.Submitted)),
             tasks.Count(task => task.Assignments.Any(item => item.Status == AssignmentStatus.PreChecked)),
             tasks.Count(task => task.Status == MilanorTaskStatus.Completed),
-            tasks.Count(task => task.Status == MilanorTaskStatus.Completed),
+            tasks.Count(task => task.Status == MilanorTaskStatus.Disputed),
             tasks.Count(task => task.Status == MilanorTaskStatus.Closed),
             actors.Count,
             operationsActors,

@@ -105,14 +105,17 @@ public class TaskFlowTests(WebApplicationFactory<Program> server) : IClassFixtur
         var task = await requester.PublishAsync("拍摄产品照片", 50m);
         var assignment = (await supplier.PostAsync<TaskResponse>($"/api/milanor/tasks/{task.Id}/claim", new ClaimTaskRequest(supplier.ActorId))).Assignments.Single();
         await supplier.PostAsync<TaskResponse>($"/api/milanor/tasks/{task.Id}/submission", new SubmitDeliveryRequest(supplier.ActorId, assignment.Id, "照片十张"));
+        var operatorApi = await ServerApi.OperatorAsync(server);
+        var before = await operatorApi.GetAsync<OperationsOverviewResponse>("/api/milanor/operations/overview");
         var disputed = await requester.PostAsync<TaskResponse>($"/api/milanor/tasks/{task.Id}/dispute", new OpenDisputeRequest(requester.ActorId, assignment.Id, "照片模糊"));
         Assert.Equal("Disputed", disputed.Status);
+        var after = await operatorApi.GetAsync<OperationsOverviewResponse>("/api/milanor/operations/overview");
+        Assert.Equal((before.AwaitingClose, before.Disputed + 1), (after.AwaitingClose, after.Disputed));
         var dispute = disputed.Disputes.Single();
         await supplier.PostAsync<TaskResponse>($"/api/milanor/tasks/{task.Id}/dispute/respond", new RespondToDisputeRequest(supplier.ActorId, "已按要求拍摄", dispute.Id));
         // Only operations may resolve; the requester is refused.
         await requester.FailAsync(HttpStatusCode.Forbidden, "forbidden", HttpMethod.Post, $"/api/milanor/tasks/{task.Id}/dispute/resolve",
             new ResolveDisputeRequest(requester.ActorId, "自行裁决", false, dispute.Id));
-        var operatorApi = await ServerApi.OperatorAsync(server);
         var resolved = await operatorApi.PostAsync<TaskResponse>($"/api/milanor/tasks/{task.Id}/dispute/resolve",
             new ResolveDisputeRequest(operatorApi.ActorId, "照片可用", true, dispute.Id));
         Assert.Equal("Resolved", resolved.Disputes.Single().Status);
