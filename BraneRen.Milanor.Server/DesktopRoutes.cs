@@ -154,10 +154,10 @@ public sealed class DesktopInferenceRuns(IServiceScopeFactory scopes, IAgentRunS
             result = await scope.ServiceProvider.GetRequiredService<OpenAiCompatibleConversationAssistant>()
                 .CompleteAsync(configuration, JsonSerializer.SerializeToElement(body), ct);
         }
-        catch (HttpRequestException exception)
+        catch (ModelUnavailableException)
         {
             await runStore.RecordUsageAsync(run.RecordId, configuration.Provider, configuration.Model, null, null, stopwatch.ElapsedMilliseconds, "failed", ct);
-            throw new ModelUnavailableException(exception.Message);
+            throw;
         }
         var usage = result.TryGetProperty("usage", out var value) && value.ValueKind == JsonValueKind.Object ? value : default;
         int? Read(string name) => usage.ValueKind == JsonValueKind.Object && usage.TryGetProperty(name, out var item) && item.ValueKind == JsonValueKind.Number ? item.GetInt32() : null;

@@ -59,6 +59,3 @@ public static class HttpPipeline
         _ => null
     };
 }
-
-/// <summary>No model route is configured, or the configured model could not be reached.</summary>
-public sealed class ModelUnavailableException(string message) : Exception(message);

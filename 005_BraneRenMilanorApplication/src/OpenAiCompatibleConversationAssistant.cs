@@ -69,10 +69,17 @@ public sealed class OpenAiCompatibleConversationAssistant(
             message.Headers.Authorization = new AuthenticationHeaderValue("Bearer", secretProtector.Unprotect(protectedKey));
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         timeout.CancelAfter(TimeSpan.FromSeconds(Math.Clamp(configuration.TimeoutSeconds, 5, 300)));
-        using var response = await http.SendAsync(message, timeout.Token);
-        if (!response.IsSuccessStatusCode)
-            throw new HttpRequestException($"模型服务返回 {(int)response.StatusCode}。", null, response.StatusCode);
-        return await response.Content.ReadFromJsonAsync<JsonElement>(timeout.Token);
+        try
+        {
+            using var response = await http.SendAsync(message, timeout.Token);
+            if (!response.IsSuccessStatusCode)
+                throw new HttpRequestException($"模型服务返回 {(int)response.StatusCode}。", null, response.StatusCode);
+            return await response.Content.ReadFromJsonAsync<JsonElement>(timeout.Token);
+        }
+        catch (Exception exception) when (exception is HttpRequestException || exception is OperationCanceledException && !cancellationToken.IsCancellationRequested)
+        {
+            throw new ModelUnavailableException(exception is HttpRequestException ? exception.Message : "模型服务响应超时。");
+        }
     }
 
     /// <summary>
@@ -158,3 +165,6 @@ public sealed class OpenAiCompatibleConversationAssistant(
     private static int? ReadInt(JsonElement element, string name)
         => element.ValueKind == JsonValueKind.Object && element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number ? value.GetInt32() : null;
 }
+
+/// <summary>No model route is configured, or the configured model could not be reached.</summary>
+public sealed class ModelUnavailableException(string message) : Exception(message);

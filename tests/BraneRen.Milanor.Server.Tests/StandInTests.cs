@@ -75,6 +75,16 @@ public class StandInTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task An_unreachable_model_route_answers_model_unavailable()
+    {
+        var user = await ServerApi.RegisterAsync(_server, "down" + Guid.NewGuid().ToString("N")[..6]);
+        var operatorApi = await ServerApi.OperatorAsync(_server);
+        await ServerApi.Read<BusinessAgentConfigurationResponse>(await operatorApi.SendAsync(HttpMethod.Put, "/api/milanor/operations/business-agent/configuration",
+            new BusinessAgentConfigurationRequest(new BusinessAgentRouteConfigurationRequest("openai_compatible", "http://127.0.0.1:1/v1", "stand-in", "secret-key"))));
+        await user.FailAsync(HttpStatusCode.ServiceUnavailable, "model_unavailable", HttpMethod.Post, "/api/milanor/assistant/intent", new AssistantIntentRequest("帮我找人翻译一份合同"));
+    }
+
+    [Fact]
     public async Task Synetra_and_WeChat_sign_in_complete_for_the_test_identity()
     {
         var verifier = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
