@@ -24,6 +24,7 @@ services.AddSingleton<IUserBusinessMemoryStore>(provider => provider.GetRequired
 services.AddSingleton<IWithdrawalPolicyConfigurationStore>(provider => provider.GetRequiredService<InMemorySettingsStores>());
 services.AddSingleton<IBusinessAgentConfigurationStore, InMemoryBusinessAgentConfigurationStore>();
 services.AddSingleton<IAgentRunStore, InMemoryAgentRunStore>();
+services.AddHostedService<QueuedAgentRunWorker>();
 services.AddSingleton<LedgerBalanceService>();
 services.AddSingleton<IBalanceService>(provider => provider.GetRequiredService<LedgerBalanceService>());
 services.AddSingleton<IPlatformRewardService, PlatformRewardService>();

@@ -124,6 +124,21 @@ public class AccountAndOperationsTests(WebApplicationFactory<Program> server) : 
     }
 
     [Fact]
+    public async Task Queued_reviews_are_claimed_carried_out_and_completed()
+    {
+        var risky = await (await ServerApi.RegisterAsync(server, Name("user"))).PublishRiskyAsync();
+        var operatorApi = await ServerApi.OperatorAsync(server);
+        var queued = await operatorApi.PostAsync<AgentRunResponse>($"/api/milanor/operations/automation/tasks/{risky.Id}/queue-review", new { });
+        Assert.Equal("Queued", queued.Status);
+        AgentRunDetailResponse run;
+        for (var wait = 0; (run = (await operatorApi.GetAsync<List<AgentRunDetailResponse>>("/api/milanor/operations/agent-usage/runs"))
+            .Single(item => item.RunId == queued.Id)).Status != "Completed" && wait < 50; wait++)
+            await Task.Delay(200);
+        Assert.Equal("Completed", run.Status);
+        Assert.Contains(await operatorApi.GetAsync<List<HumanActionRequestResponse>>("/api/milanor/operations/human-actions?status=Pending"), item => item.TaskId == risky.Id);
+    }
+
+    [Fact]
     public async Task Delivery_files_are_uploaded_submitted_and_downloaded_with_their_digest()
     {
         var requester = await ServerApi.RegisterAsync(server, Name("req"));
