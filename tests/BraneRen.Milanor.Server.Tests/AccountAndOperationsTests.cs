@@ -139,6 +139,18 @@ public class AccountAndOperationsTests(WebApplicationFactory<Program> server) : 
     }
 
     [Fact]
+    public async Task Tokens_of_deactivated_and_deleted_accounts_are_refused()
+    {
+        var deactivated = await ServerApi.RegisterAsync(server, Name("off"));
+        var deleted = await ServerApi.RegisterAsync(server, Name("del"));
+        var operatorApi = await ServerApi.OperatorAsync(server);
+        await ServerApi.Read<ActorSummaryResponse>(await operatorApi.SendAsync(HttpMethod.Patch, $"/api/milanor/operations/actors/{deactivated.ActorId}", new UpdateActorRequest(IsActive: false)));
+        Assert.Equal(HttpStatusCode.NoContent, (await operatorApi.SendAsync(HttpMethod.Delete, $"/api/milanor/operations/actors/{deleted.ActorId}", null)).StatusCode);
+        await deactivated.FailAsync(HttpStatusCode.Unauthorized, "session_expired", HttpMethod.Post, "/api/milanor/balance/topup", new TopUpRequest(10m));
+        await deleted.FailAsync(HttpStatusCode.Unauthorized, "session_expired", HttpMethod.Get, "/api/milanor/balance", null);
+    }
+
+    [Fact]
     public async Task Delivery_files_are_uploaded_submitted_and_downloaded_with_their_digest()
     {
         var requester = await ServerApi.RegisterAsync(server, Name("req"));
