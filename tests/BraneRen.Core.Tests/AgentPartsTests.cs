@@ -1,8 +1,14 @@
+using System.ClientModel;
 using System.Text.Json;
 using BraneRen.Core.Agent;
 using BraneRen.Core.Entities;
 using BraneRen.Core.Interfaces;
+using BraneRen.Stubs.ModelService;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.AI;
+using Microsoft.Extensions.DependencyInjection;
+using OpenAI;
 using Xunit;
 using ChatMessage = Microsoft.Extensions.AI.ChatMessage;
 
@@ -38,6 +44,28 @@ public class AgentPartsTests
         Assert.Equal(PlanAction.Complete, restored.ReviewAfterToolCalls("s2", [Ok("write", "all done")], "").Action);
         Assert.Equal(PlanAction.Retry, restored.ReviewAfterToolCalls("s2", [Bad("write")], "").Action);
         Assert.Equal(PlanAction.Revise, restored.ReviewAfterToolCalls("s2", [Bad("write")], "").Action);
+    }
+
+    [Fact]
+    public async Task Task_planner_plans_and_revises_through_the_model_stand_in()
+    {
+        await using var stand = ModelServiceHost.Create(["--urls", "http://127.0.0.1:0"]);
+        await stand.StartAsync();
+        var address = stand.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.Single();
+        var model = new OpenAIClient(new ApiKeyCredential("key"), new OpenAIClientOptions { Endpoint = new Uri(address + "/v1") }).GetChatClient("stand-in").AsIChatClient();
+        var planner = new TaskPlanner(model);
+
+        Assert.True(await planner.CreatePlanAsync("1. 用 read_file 读取 notes.md 2. 用 write_file 写摘要 3. 检查摘要", ["read_file", "write_file"]));
+        Assert.Equal(["用 read_file 读取 notes.md", "用 write_file 写摘要", "检查摘要"], planner.CurrentPlan!.Steps.Select(step => step.Description));
+        Assert.Equal(PlanAction.Next, planner.ReviewAfterToolCalls("step_1", [Ok("read_file")], "").Action);
+        Assert.Equal(PlanAction.Continue, planner.ReviewAfterToolCalls("step_2", [Ok("other")], "").Action);
+        var review = planner.ReviewAfterToolCalls("step_2", [Bad("write_file")], "");
+        Assert.Equal(PlanAction.Revise, review.Action);
+
+        Assert.True(await planner.RevisePlanAsync("step_2", review.Reason!));
+        Assert.Equal(["step_1", "step_2", "step_2_retry", "step_3"], planner.CurrentPlan.Steps.Select(step => step.Id));
+        Assert.Equal(["step_2_retry"], planner.CurrentPlan.Steps[3].DependsOn!);
+        Assert.Equal("step_2_retry", planner.GetCurrentStep()!.Id);
     }
 
     [Theory]

@@ -35,7 +35,7 @@ internal sealed class FakeModel(Func<List<ChatMessage>, ChatResponseUpdate> repl
         var update = result is null
             ? new ChatResponseUpdate(ChatRole.Assistant, [new FunctionCallContent("c1", "add", new Dictionary<string, object?> { ["a"] = 2, ["b"] = 3 })]) { FinishReason = ChatFinishReason.ToolCalls }
             : new ChatResponseUpdate(ChatRole.Assistant, $"sum is {result.Result}") { FinishReason = ChatFinishReason.Stop };
-        update.AdditionalProperties = new() { ["Usage"] = new UsageDetails { InputTokenCount = 10, OutputTokenCount = 5 } };
+        update.Contents.Add(new UsageContent(new UsageDetails { InputTokenCount = 10, OutputTokenCount = 5 }));
         return update;
     });
 }

@@ -596,10 +596,8 @@ public class ReActAgent : AIAgent
 
         foreach (var update in updates)
         {
-            // Only usage stored under the "Usage" additional property is counted, and it is summed
-            // across all updates of the round.
-            if (update.AdditionalProperties?.TryGetValue("Usage", out var usageObj) == true &&
-                usageObj is UsageDetails usage)
+            // Usage is summed across all updates of the round.
+            if (UsageOf(update) is { } usage)
             {
                 totalInput = SaturatingAdd(totalInput, usage.InputTokenCount ?? 0);
                 totalOutput = SaturatingAdd(totalOutput, usage.OutputTokenCount ?? 0);
@@ -608,6 +606,10 @@ public class ReActAgent : AIAgent
 
         return (totalInput, totalOutput);
     }
+
+    /// <summary>An update's usage: its UsageContent, or a UsageDetails under the "Usage" additional property.</summary>
+    internal static UsageDetails? UsageOf(ChatResponseUpdate update) =>
+        update.Contents.OfType<UsageContent>().FirstOrDefault()?.Details ?? update.AdditionalProperties?.GetValueOrDefault("Usage") as UsageDetails;
 
     /// <summary>
     /// Conservatively estimates outbound text context. This is a sizing aid only.

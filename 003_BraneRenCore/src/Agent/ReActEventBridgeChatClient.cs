@@ -193,8 +193,7 @@ public sealed class ReActEventBridgeChatClient : DelegatingChatClient
 
     private void EmitUsageEvent(ChatResponseUpdate update, string attemptId)
     {
-        if (update.AdditionalProperties?.TryGetValue("Usage", out var usageValue) != true ||
-            usageValue is not UsageDetails usage)
+        if (ReActAgent.UsageOf(update) is not { } usage)
             return;
 
         _channel.Writer.TryWrite(new AgentStreamEvent
@@ -358,8 +357,7 @@ public sealed class ReActEventBridgeChatClient : DelegatingChatClient
 
     private static void AccumulateUsage(ChatResponseUpdate update, ref long inputTokens, ref long outputTokens)
     {
-        if (update.AdditionalProperties?.TryGetValue("Usage", out var usageValue) != true ||
-            usageValue is not UsageDetails usage)
+        if (ReActAgent.UsageOf(update) is not { } usage)
             return;
         inputTokens += usage.InputTokenCount ?? 0L;
         outputTokens += usage.OutputTokenCount ?? 0L;
