@@ -6,9 +6,11 @@
 //   (TeamCollaborationService), with the caller's tenant and subject taken from the bearer token
 //   by Core's OidcTenantIdentityProvider (Identity:SharedSecret for HS256, or Identity:Issuer /
 //   Identity:JwksUri for RS256); GetToolArtifact/ReadToolArtifactPage from a FileToolArtifactStore.
-// - RemoteToolService.Execute: runs the named tool from the daemon's ToolRegistry.
+// - RemoteToolService.Execute: runs the named tool from the daemon's ToolRegistry, which holds
+//   read_workspace_file (ReadWorkspaceFileTool).
 // - workspace/{id}/capabilities, files, mutations: the remote workspace RemoteWorkspaceClient calls,
-//   one folder per tenant and workspace under Daemon:DataDirectory.
+//   one folder per tenant and workspace under Daemon:DataDirectory; a mutation writes or deletes a
+//   file there and advances the workspace's revision.
 // - delegation/v1/...: the delegation peer (DelegationPeer.cs).
 // Start: dotnet run --project stubs/BraneRenDaemon -- --urls http://127.0.0.1:5180 --Identity:SharedSecret=dev-secret
 using System.Collections.Concurrent;
@@ -42,8 +44,11 @@ public static class BraneRenDaemonHost
         builder.Services.AddSingleton(new TenantGovernanceService());
         builder.Services.AddSingleton(new TeamCollaborationService());
         builder.Services.AddSingleton(new FileToolArtifactStore(Path.Combine(data, "artifacts")));
-        builder.Services.AddSingleton(new ToolRegistry());
-        builder.Services.AddSingleton(new DaemonWorkspaces(Path.Combine(data, "workspaces")));
+        var workspaces = new DaemonWorkspaces(Path.Combine(data, "workspaces"));
+        var tools = new ToolRegistry();
+        tools.Register(new ReadWorkspaceFileTool(workspaces));
+        builder.Services.AddSingleton(tools);
+        builder.Services.AddSingleton(workspaces);
         builder.Services.AddSingleton<DelegationPeer>();
         var app = builder.Build();
         app.MapGrpcService<DaemonService>();
@@ -60,8 +65,7 @@ public static class BraneRenDaemonHost
             (tenant, _) => Results.Ok(new { workspaceId, tenantId = tenant, protocolVersion = PublicSdkContract.CurrentProtocolVersion, revision = workspaces.Revision(tenant, workspaceId), operations = new[] { "files", "mutations" } })));
         workspace.MapGet("/files", (string workspaceId, string? path, HttpContext http, CallerCheck callers, DaemonWorkspaces workspaces) => callers.ForWorkspace(http, workspaceId, workspaces, (_, folder) =>
         {
-            var target = Path.GetFullPath(Path.Combine(folder, path ?? ""));
-            if (target != folder && !target.StartsWith(folder + Path.DirectorySeparatorChar, StringComparison.Ordinal)) return Results.Json(new { code = "path_outside_workspace" }, statusCode: 400);
+            if (DaemonWorkspaces.Inside(folder, path) is not { } target) return Results.Json(new { code = "path_outside_workspace" }, statusCode: 400);
             if (!Directory.Exists(target)) return Results.Json(new { code = "path_not_found" }, statusCode: 404);
             return Results.Ok(new DirectoryInfo(target).EnumerateFileSystemInfos().OrderBy(entry => entry.Name, StringComparer.Ordinal).Select(entry => new
             {
@@ -71,10 +75,21 @@ public static class BraneRenDaemonHost
                 modifiedAtUtc = entry.LastWriteTimeUtc
             }));
         }));
-        workspace.MapPost("/mutations", (string workspaceId, RemoteWorkspaceMutation mutation, HttpContext http, CallerCheck callers, DaemonWorkspaces workspaces) => callers.ForWorkspace(http, workspaceId, workspaces,
-            (tenant, _) => mutation.WorkspaceId != workspaceId || !string.Equals(mutation.TenantId, tenant, StringComparison.OrdinalIgnoreCase)
-                ? Results.Json(new RemoteWorkspaceResult(false, "workspace_identity_mismatch", "Mutation names another workspace or tenant", ""), statusCode: 403)
-                : Results.Ok(new RemoteWorkspaceResult(true, "applied", "Mutation applied", workspaces.Advance(tenant, workspaceId).ToString()))));
+        workspace.MapPost("/mutations", (string workspaceId, RemoteWorkspaceMutation mutation, HttpContext http, CallerCheck callers, DaemonWorkspaces workspaces) => callers.ForWorkspace(http, workspaceId, workspaces, (tenant, folder) =>
+        {
+            if (mutation.WorkspaceId != workspaceId || !string.Equals(mutation.TenantId, tenant, StringComparison.OrdinalIgnoreCase))
+                return Results.Json(new RemoteWorkspaceResult(false, "workspace_identity_mismatch", "Mutation names another workspace or tenant", ""), statusCode: 403);
+            if (DaemonWorkspaces.Inside(folder, mutation.Path) is not { } target || target == folder)
+                return Results.Json(new RemoteWorkspaceResult(false, "path_outside_workspace", "Mutation path is not a file of the workspace", ""), statusCode: 400);
+            switch (mutation.Operation)
+            {
+                case "write": Directory.CreateDirectory(Path.GetDirectoryName(target)!); File.WriteAllText(target, mutation.Content ?? ""); break;
+                case "delete" when File.Exists(target): File.Delete(target); break;
+                case "delete": return Results.Json(new RemoteWorkspaceResult(false, "path_not_found", "No such file in the workspace", ""), statusCode: 404);
+                default: return Results.Json(new RemoteWorkspaceResult(false, "unsupported_operation", "Operation must be write or delete", ""), statusCode: 400);
+            }
+            return Results.Ok(new RemoteWorkspaceResult(true, "applied", "Mutation applied", workspaces.Advance(tenant, workspaceId).ToString()));
+        }));
     }
 }
 
@@ -108,6 +123,13 @@ public sealed class DaemonWorkspaces(string root)
         static bool Valid(string id) => id is { Length: > 0 and <= 128 } and not "." and not ".." && id.All(c => char.IsAsciiLetterOrDigit(c) || c is '-' or '_' or '.');
         if (!Valid(tenantId) || !Valid(workspaceId)) return null;
         return Directory.CreateDirectory(Path.Combine(root, tenantId.ToLowerInvariant(), workspaceId)).FullName;
+    }
+
+    /// <summary>The full path of a path relative to a workspace folder, or null when it leads outside it.</summary>
+    public static string? Inside(string folder, string? path)
+    {
+        var target = Path.GetFullPath(Path.Combine(folder, path ?? ""));
+        return target == folder || target.StartsWith(folder + Path.DirectorySeparatorChar, StringComparison.Ordinal) ? target : null;
     }
 
     public long Revision(string tenantId, string workspaceId) => _revisions.GetValueOrDefault(tenantId.ToLowerInvariant() + "/" + workspaceId);

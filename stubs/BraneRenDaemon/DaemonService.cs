@@ -1,5 +1,6 @@
 // Stand-in for the BraneRen daemon's gRPC services: the RPCs of BraneRenDaemon that the public SDK
-// and GrpcToolArtifactStore call, and RemoteToolService.Execute that GrpcRemoteToolExecutor calls.
+// and GrpcToolArtifactStore call, and RemoteToolService.Execute that GrpcRemoteToolExecutor calls,
+// with the one tool the daemon registers (ReadWorkspaceFileTool).
 // Every other RPC keeps the contract's Unimplemented handler.
 using System.Text.Json;
 using BraneRen.Core.Collaboration;
@@ -136,5 +137,23 @@ public sealed class RemoteToolHost(ToolRegistry tools) : RemoteToolService.Remot
         {
             return new RemoteToolExecuteResponse { ErrorCode = "invalid_arguments", ErrorMessage = error.Message };
         }
+    }
+}
+
+/// <summary>read_workspace_file: the text of a file of a tenant's workspace folder.</summary>
+public sealed class ReadWorkspaceFileTool(DaemonWorkspaces workspaces) : ITool
+{
+    public string Name => "read_workspace_file";
+    public string Description => "Reads a text file of a workspace folder";
+    public ToolParameters Parameters { get; } = new() { Properties = { ["tenantId"] = new(), ["workspaceId"] = new(), ["path"] = new() }, Required = ["tenantId", "workspaceId", "path"] };
+    public bool IsAvailable() => true;
+
+    public async Task<ToolResult> ExecuteAsync(Dictionary<string, object?> parameters, CancellationToken cancellationToken = default)
+    {
+        string Text(string name) => parameters.GetValueOrDefault(name)?.ToString() ?? "";
+        var file = workspaces.Folder(Text("tenantId"), Text("workspaceId")) is { } folder ? DaemonWorkspaces.Inside(folder, Text("path")) : null;
+        return file is not null && File.Exists(file)
+            ? ToolResult.Ok(content: await File.ReadAllTextAsync(file, cancellationToken))
+            : ToolResult.Error($"No file '{Text("path")}' in workspace '{Text("workspaceId")}'", ToolErrorKind.NotFound);
     }
 }

@@ -71,58 +71,42 @@ public class SdkTests(DaemonFixture daemon)
     public async Task Sdk_remote_workspace_serves_capabilities_files_and_mutations()
     {
         using var sdk = daemon.Sdk(tenant: "ws");
-        Directory.CreateDirectory(Path.Combine(daemon.Data, "workspaces", "ws", "w1", "docs"));
-        await File.WriteAllTextAsync(Path.Combine(daemon.Data, "workspaces", "ws", "w1", "docs", "a.md"), "hi");
-        using var http = new HttpClient(new Http2Only());
+        using var http = new HttpClient();
         var workspace = sdk.CreateRemoteWorkspaceClient(http, "w1");
 
-        Assert.NotNull(await workspace.GetCapabilitiesAsync());
-        Assert.Single(await workspace.ListFilesAsync());
-        Assert.Single(await workspace.ListFilesAsync("docs"));
+        Assert.Equal(("w1", "ws", 0L), await workspace.GetCapabilitiesAsync() is { } before ? (before.WorkspaceId, before.TenantId, before.Revision) : default);
+        Assert.Equal((true, "1"), await workspace.ApplyMutationAsync(new("w1", "ws", "write", "docs/a.md", "hi")) is var first ? (first.Success, first.Revision) : default);
+        Assert.Equal(("docs", true), (await workspace.ListFilesAsync()).Single() is var folder ? (folder.Path, folder.IsDirectory) : default);
+        Assert.Equal(("docs/a.md", 2L), (await workspace.ListFilesAsync("docs")).Single() is var file ? (file.Path, file.Length) : default);
+        Assert.Equal("2", (await workspace.ApplyMutationAsync(new("w1", "ws", "delete", "docs/a.md"))).Revision);
+        Assert.Empty(await workspace.ListFilesAsync("docs"));
+        Assert.Equal(2L, (await workspace.GetCapabilitiesAsync())!.Revision);
         await Assert.ThrowsAsync<HttpRequestException>(() => workspace.ListFilesAsync("../.."));
-        Assert.Equal((true, "1"), await workspace.ApplyMutationAsync(new("w1", "ws")) is var first ? (first.Success, first.Revision) : default);
-        Assert.Equal("2", (await workspace.ApplyMutationAsync(new("w1", "ws"))).Revision);
-        Assert.Equal("workspace_identity_mismatch", (await workspace.ApplyMutationAsync(new("w2", "ws"))).Code);
+        Assert.Equal("http_400", (await workspace.ApplyMutationAsync(new("w1", "ws", "write", "../b.md", "x"))).Code);
+        Assert.Equal("workspace_identity_mismatch", (await workspace.ApplyMutationAsync(new("w2", "ws", "delete", "docs/a.md"))).Code);
 
         using var intruder = daemon.Sdk(tenant: "ws", tokenTenant: "intruder");
-        using var intruderHttp = new HttpClient(new Http2Only());
+        using var intruderHttp = new HttpClient();
         var refused = intruder.CreateRemoteWorkspaceClient(intruderHttp, "w1");
         Assert.Null(await refused.GetCapabilitiesAsync());
-        Assert.Equal("http_403", (await refused.ApplyMutationAsync(new("w1", "ws"))).Code);
-    }
-
-    /// <summary>The daemon's port speaks cleartext HTTP/2 only; RemoteWorkspaceClient's requests are sent as such.</summary>
-    private sealed class Http2Only() : DelegatingHandler(new SocketsHttpHandler())
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-        {
-            (request.Version, request.VersionPolicy) = (System.Net.HttpVersion.Version20, HttpVersionPolicy.RequestVersionExact);
-            return base.SendAsync(request, cancellationToken);
-        }
-    }
-
-    private sealed class EchoTool : ITool
-    {
-        public string Name => "echo";
-        public string Description => "echo";
-        public ToolParameters Parameters { get; } = new();
-        public Task<ToolResult> ExecuteAsync(Dictionary<string, object?> parameters, CancellationToken cancellationToken = default)
-            => Task.FromResult(ToolResult.Ok(content: "echo: " + parameters["text"]));
-        public bool IsAvailable() => true;
+        Assert.Equal("http_403", (await refused.ApplyMutationAsync(new("w1", "ws", "delete", "docs/a.md"))).Code);
     }
 
     [Fact]
     public async Task Grpc_remote_tool_executor_runs_a_daemon_registry_tool()
     {
-        var tool = new EchoTool();
-        daemon.Service<ToolRegistry>().Register(tool);
+        Directory.CreateDirectory(Path.Combine(daemon.Data, "workspaces", "tools", "w1"));
+        await File.WriteAllTextAsync(Path.Combine(daemon.Data, "workspaces", "tools", "w1", "note.txt"), "你好");
         using var executor = new GrpcRemoteToolExecutor(GrpcChannel.ForAddress(daemon.Address), "daemon");
-        var result = await executor.ExecuteAsync(new RemoteToolExecutionRequest { Spec = ToolSpec.FromTool(tool, "daemon"), Parameters = new Dictionary<string, object> { ["text"] = "你好" } });
-        Assert.Equal((true, "echo: 你好"), (result.Success, result.Content));
+        var spec = new ToolSpec { Name = "read_workspace_file", BindingId = "daemon" };
+        var result = await executor.ExecuteAsync(new RemoteToolExecutionRequest { Spec = spec, Parameters = new Dictionary<string, object> { ["tenantId"] = "tools", ["workspaceId"] = "w1", ["path"] = "note.txt" } });
+        Assert.Equal((true, "你好"), (result.Success, result.Content));
+        var absent = await executor.ExecuteAsync(new RemoteToolExecutionRequest { Spec = spec, Parameters = new Dictionary<string, object> { ["tenantId"] = "tools", ["workspaceId"] = "w1", ["path"] = "../../other/w1/x" } });
+        Assert.Equal((false, ToolErrorKind.NotFound), (absent.Success, absent.ErrorKind));
 
-        var missing = await executor.ExecuteAsync(new RemoteToolExecutionRequest { Spec = ToolSpec.FromTool(tool, "daemon") with { Name = "missing" }, Parameters = new Dictionary<string, object>() });
+        var missing = await executor.ExecuteAsync(new RemoteToolExecutionRequest { Spec = spec with { Name = "missing" }, Parameters = new Dictionary<string, object>() });
         Assert.Equal((false, ToolErrorKind.NotFound), (missing.Success, missing.ErrorKind));
-        Assert.Equal(ToolErrorKind.NotFound, (await executor.ExecuteAsync(new RemoteToolExecutionRequest { Spec = ToolSpec.FromTool(tool, "other"), Parameters = new Dictionary<string, object>() })).ErrorKind);
+        Assert.Equal(ToolErrorKind.NotFound, (await executor.ExecuteAsync(new RemoteToolExecutionRequest { Spec = spec with { BindingId = "other" }, Parameters = new Dictionary<string, object>() })).ErrorKind);
     }
 
     [Fact]
