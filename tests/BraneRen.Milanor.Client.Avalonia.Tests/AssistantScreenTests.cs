@@ -1,4 +1,7 @@
+using Avalonia.Controls;
+using Avalonia.VisualTree;
 using BraneRen.Milanor.Client.Avalonia.ViewModels;
+using BraneRen.Milanor.Client.Avalonia.Views;
 using BraneRen.Milanor.Contracts;
 using Xunit;
 
@@ -63,6 +66,24 @@ public sealed class AssistantScreenTests(DesktopFixture desktop)
         }
         card.SubmitCommand.Execute(null);
         await DesktopFixture.WaitUntilAsync(() => assistant.HasSuggestion && assistant.CanChangeConversation, Said);
+
+        // The reward stage and tier editors show each row's own values, the choices by their labels.
+        var window = new MainWindow { DataContext = shell };
+        window.Show();
+        T Shown<T>(Func<T, bool> match) where T : Control
+        {
+            window.UpdateLayout();
+            return window.GetVisualDescendants().OfType<T>().Single(item => item.IsEffectivelyVisible && match(item));
+        }
+        assistant.RewardMode = "Staged";
+        assistant.AddRewardStageCommand.Execute(null);
+        Assert.Equal("交付验收", Shown<TextBox>(box => box.PlaceholderText == "阶段名称").Text);
+        Assert.NotNull(Shown<TextBlock>(block => block.Text == "交付验收后"));
+        assistant.RewardMode = "PerUnit";
+        assistant.AddRewardTierCommand.Execute(null);
+        Shown<TextBox>(box => box.PlaceholderText == "单价").Text = "2";
+        Assert.Equal("2", assistant.RewardTiers.Single().UnitAmount);
+        window.Close();
 
         using var api = await desktop.SignInAsync(actor);
         await api.TopUpAsync(new TopUpRequest(100m, "Demo 充值"), Guid.NewGuid().ToString("N"), CancellationToken.None);

@@ -35,7 +35,7 @@ public partial class AssistantView : UserControl
         // These resources must be added before BuildTaskSidebar runs, because that method reads
         // SidebarTaskTemplate through FindStaticResource. Adding it any later would leave both
         // sidebar lists with a null ItemTemplate.
-        Resources.Add("PolicyLabel", CreatePolicyLabel());
+        Resources.Add("PolicyLabel", CreatePolicyLabelConverter());
         Resources.Add("SidebarTaskTemplate", CreateSidebarTaskTemplate());
 
         // FindStaticResource is evaluated here, so each setter holds the brush found at
@@ -277,7 +277,7 @@ public partial class AssistantView : UserControl
 
         form.Children.Add(new TextBlock { Classes = { "label" }, Text = "接取方式与名额" });
         var acceptRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,100"), ColumnSpacing = 8 };
-        var acceptMode = new ComboBox { ItemTemplate = new FuncDataTemplate<object>((_, _) => CreatePolicyItem()) };
+        var acceptMode = new ComboBox { ItemTemplate = CreatePolicyItemTemplate() };
         Bound(acceptMode, ItemsControl.ItemsSourceProperty, "ClaimModes");
         Bound(acceptMode, SelectingItemsControl.SelectedItemProperty, "ClaimMode");
         acceptRow.Children.Add(acceptMode);
@@ -328,7 +328,7 @@ public partial class AssistantView : UserControl
         form.Children.Add(timeoutRow);
 
         form.Children.Add(new TextBlock { Classes = { "label" }, Text = "奖励方式" });
-        var rewardMode = new ComboBox { ItemTemplate = new FuncDataTemplate<object>((_, _) => CreatePolicyItem()) };
+        var rewardMode = new ComboBox { ItemTemplate = CreatePolicyItemTemplate() };
         Bound(rewardMode, ItemsControl.ItemsSourceProperty, "RewardModes");
         Bound(rewardMode, SelectingItemsControl.SelectedItemProperty, "RewardMode");
         form.Children.Add(rewardMode);
@@ -344,7 +344,7 @@ public partial class AssistantView : UserControl
             "AddRewardStageCommand"));
         var stageList = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<RewardStageEditorViewModel>((_, _) => CreateRewardStageItem()),
+            ItemTemplate = CreatePaymentStageTemplate(),
         };
         Bound(stageList, ItemsControl.ItemsSourceProperty, "RewardStages");
         stages.Children.Add(stageList);
@@ -357,7 +357,7 @@ public partial class AssistantView : UserControl
             "AddRewardTierCommand"));
         var tierList = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<RewardTierEditorViewModel>((_, _) => CreateRewardTierItem()),
+            ItemTemplate = new FuncDataTemplate<RewardTierEditorViewModel>((_, _) => (Control)XamlClosure_3.Build_18(null!)),
         };
         Bound(tierList, ItemsControl.ItemsSourceProperty, "RewardTiers");
         tiers.Children.Add(tierList);

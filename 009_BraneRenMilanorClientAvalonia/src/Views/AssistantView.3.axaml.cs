@@ -13,7 +13,7 @@ namespace BraneRen.Milanor.Client.Avalonia.Views;
 
 public partial class AssistantView : UserControl
 {
-    private static IValueConverter CreatePolicyLabel() => new PolicyLabelConverter();
+    private static IValueConverter CreatePolicyLabelConverter() => new PolicyLabelConverter();
 
     /// <summary>
     /// The data and scope arguments are ignored; every card binds to its DataContext through string
@@ -128,89 +128,4 @@ public partial class AssistantView : UserControl
     private static Control CreateTaskPickerItem() => new AssistantTaskPickerView();
 
     private static Control CreateTaskActionItem() => new AssistantTaskActionCardView();
-
-    /// <summary>
-    /// One policy choice: the item itself, shown through the PolicyLabel converter.
-    /// </summary>
-    private static Control CreatePolicyItem()
-    {
-        var label = new TextBlock();
-        label.Bind(TextBlock.TextProperty, new Binding { Converter = new PolicyLabelConverter() });
-        return label;
-    }
-
-    /// <summary>
-    /// One reward stage card: name and amount, the trigger, amount type and release choices, the
-    /// delivery item it waits for, and its remove button.
-    /// </summary>
-    private static Control CreateRewardStageItem()
-    {
-        var card = CreateEditorCard(out var panel);
-
-        var headerRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,100"), ColumnSpacing = 6 };
-        var name = new TextBox { PlaceholderText = "阶段名称" };
-        name.Bind(TextBox.TextProperty, new Binding("Name"));
-        headerRow.Children.Add(name);
-        var amount = new TextBox { PlaceholderText = "金额或比例" };
-        Grid.SetColumn(amount, 1);
-        amount.Bind(TextBox.TextProperty, new Binding("Amount"));
-        headerRow.Children.Add(amount);
-        panel.Children.Add(headerRow);
-
-        panel.Children.Add(CreatePolicyBox("Triggers", "Trigger"));
-        panel.Children.Add(CreatePolicyBox("AmountTypes", "AmountType"));
-        panel.Children.Add(CreatePolicyBox("ReleaseModes", "ReleaseMode"));
-
-        var artifact = new TextBox { PlaceholderText = "需完成的交付项名称，可留空" };
-        artifact.Bind(TextBox.TextProperty, new Binding("RequiredArtifactKey"));
-        panel.Children.Add(artifact);
-
-        var remove = new Button { Content = "移除此阶段" };
-        remove.Bind(Button.CommandProperty, new Binding("RemoveCommand"));
-        panel.Children.Add(remove);
-        return card;
-    }
-
-    private static Border CreateEditorCard(out StackPanel panel)
-    {
-        var card = new Border { Padding = new Thickness(10), Margin = new Thickness(0, 0, 0, 8), Child = panel = new StackPanel { Spacing = 6 } };
-        card.Classes.Add("card");
-        return card;
-    }
-
-    private static ComboBox CreatePolicyBox(string itemsPath, string selectedPath)
-    {
-        var box = new ComboBox { ItemTemplate = new FuncDataTemplate<object>((_, _) => CreatePolicyItem()) };
-        box.Bind(ItemsControl.ItemsSourceProperty, new Binding(itemsPath));
-        box.Bind(ComboBox.SelectedItemProperty, new Binding(selectedPath));
-        return box;
-    }
-
-    /// <summary>
-    /// One per-unit price tier: start quantity, open-ended end quantity and unit price.
-    /// </summary>
-    private static Control CreateRewardTierItem()
-    {
-        var card = CreateEditorCard(out var panel);
-        panel.Children.Add(new TextBlock { Text = "起始数量 / 截止数量（空为不限） / 单价", TextWrapping = TextWrapping.Wrap });
-
-        var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*,*"), ColumnSpacing = 6 };
-        var from = new NumericUpDown { Minimum = 1 };
-        from.Bind(NumericUpDown.ValueProperty, new Binding("From"));
-        row.Children.Add(from);
-        var to = new TextBox { PlaceholderText = "截止数量" };
-        Grid.SetColumn(to, 1);
-        to.Bind(TextBox.TextProperty, new Binding("To"));
-        row.Children.Add(to);
-        var price = new TextBox { PlaceholderText = "单价" };
-        Grid.SetColumn(price, 2);
-        price.Bind(TextBox.TextProperty, new Binding("UnitAmount"));
-        row.Children.Add(price);
-        panel.Children.Add(row);
-
-        var remove = new Button { Content = "移除此区间" };
-        remove.Bind(Button.CommandProperty, new Binding("RemoveCommand"));
-        panel.Children.Add(remove);
-        return card;
-    }
 }

@@ -3,19 +3,11 @@ using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
-using Avalonia.Markup.Xaml;
 
 namespace BraneRen.Milanor.Client.Avalonia.Views
 {
     public partial class AssistantView : UserControl
     {
-        public AssistantView()
-        {
-            InitializeComponent();
-        }
-
-        private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
-
         /// <summary>
         /// Dropdown items and the selected value use separate template instances built the same
         /// way, so both show the same label.
@@ -74,12 +66,12 @@ namespace BraneRen.Milanor.Client.Avalonia.Views
 
                 panel.Children.Add(headerRow);
 
-                panel.Children.Add(CreateOptionBox("StageTypes", "StageType", CreateStageTypeItemTemplate()));
-                panel.Children.Add(CreateOptionBox("TriggerTypes", "TriggerType", CreateTriggerTypeItemTemplate()));
-                panel.Children.Add(CreateOptionBox("PaymentMethods", "PaymentMethod", CreatePaymentMethodItemTemplate()));
+                panel.Children.Add(CreateOptionBox("AmountTypes", "AmountType", CreatePolicyItemTemplate()));
+                panel.Children.Add(CreateOptionBox("Triggers", "Trigger", CreatePolicyItemTemplate()));
+                panel.Children.Add(CreateOptionBox("ReleaseModes", "ReleaseMode", CreatePolicyItemTemplate()));
 
                 var deliverableBox = new TextBox { PlaceholderText = "需完成的交付项名称，可留空" };
-                deliverableBox.Bind(TextBox.TextProperty, new ReflectionBinding { Path = "DeliverableName" });
+                deliverableBox.Bind(TextBox.TextProperty, new ReflectionBinding { Path = "RequiredArtifactKey" });
                 panel.Children.Add(deliverableBox);
 
                 var removeButton = new Button { Content = "移除此阶段" };

@@ -71,7 +71,7 @@ namespace BraneRen.Milanor.Client.Avalonia.Views{
 
                 var minimumQuantity = new NumericUpDown();
                 grid.Children.Add(minimumQuantity);
-                minimumQuantity.Bind(NumericUpDown.ValueProperty, new ReflectionBindingExtension("MinimumQuantity"));
+                minimumQuantity.Bind(NumericUpDown.ValueProperty, new ReflectionBindingExtension("From"));
                 // The start quantity can never be set below 1 through this control.
                 minimumQuantity.Minimum = 1m;
 
@@ -79,13 +79,13 @@ namespace BraneRen.Milanor.Client.Avalonia.Views{
                 grid.Children.Add(maximumQuantity);
                 Grid.SetColumn(maximumQuantity, 1);
                 // A text box rather than a number box, so the end can be left empty for no limit.
-                maximumQuantity.Bind(TextBox.TextProperty, new ReflectionBindingExtension("ExclusiveMaximumQuantity"));
+                maximumQuantity.Bind(TextBox.TextProperty, new ReflectionBindingExtension("To"));
                 maximumQuantity.PlaceholderText = "截止数量";
 
                 var price = new TextBox();
                 grid.Children.Add(price);
                 Grid.SetColumn(price, 2);
-                price.Bind(TextBox.TextProperty, new ReflectionBindingExtension("Price"));
+                price.Bind(TextBox.TextProperty, new ReflectionBindingExtension("UnitAmount"));
                 price.PlaceholderText = "单价";
 
                 var removeButton = new Button();
