@@ -91,6 +91,7 @@ public sealed class AssistantScreenTests(DesktopFixture desktop)
         assistant.PublishCommand.Execute(null);
         await DesktopFixture.WaitUntilAsync(() => assistant.HasPublicationPreview && assistant.CanChangeConversation, Said);
         Assert.Contains("托管 30 CNY", assistant.PublicationReview);
+        Assert.DoesNotContain("\\u", assistant.PublicationReview);
         assistant.PublishCommand.Execute(null);
         await DesktopFixture.WaitUntilAsync(() => assistant.CanChangeConversation, Said);
         Assert.True(assistant.StatusIsError, "publishing waits for the confirmation tick");

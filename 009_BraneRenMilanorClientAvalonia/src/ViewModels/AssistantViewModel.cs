@@ -84,7 +84,7 @@ public sealed partial class AssistantViewModel : ObservableObject, IDisposable
     /// Read-only review text for the checked draft. It shows what validation returned, not the
     /// editor fields, so it is empty until a preview exists.
     /// </summary>
-    public string PublicationReview => _publicationPreview is not { } preview ? "" : $"{preview.Draft.Title}\r\n{preview.Draft.Description}\r\n模板 {preview.Draft.TaskTypeKey} · {preview.Draft.TaskTemplateVersionId}\r\n奖励 {preview.Draft.RewardAmount ?? 0} {preview.Draft.RewardCurrency} · 托管 {preview.EscrowAmount} {preview.Draft.RewardCurrency}\r\n{(preview.RequiresHumanReview ? "发布后进入人工审核" : "发布后可接取")}\r\n需求字段 {preview.Draft.RequirementsJson}\r\n交付约定 {preview.Draft.DeliverySpecJson}\r\n接取策略 {JsonSerializer.Serialize(preview.Draft.ClaimPolicy)}\r\n奖励策略 {JsonSerializer.Serialize(preview.Draft.RewardPolicy)}";
+    public string PublicationReview => _publicationPreview is not { } preview ? "" : $"{preview.Draft.Title}\r\n{preview.Draft.Description}\r\n模板 {preview.Draft.TaskTypeKey} · {preview.Draft.TaskTemplateVersionId}\r\n奖励 {preview.Draft.RewardAmount ?? 0} {preview.Draft.RewardCurrency} · 托管 {preview.EscrowAmount} {preview.Draft.RewardCurrency}\r\n{(preview.RequiresHumanReview ? "发布后进入人工审核" : "发布后可接取")}\r\n需求字段 {Display.Json(preview.Draft.RequirementsJson)}\r\n交付约定 {Display.Json(preview.Draft.DeliverySpecJson)}\r\n接取策略 {JsonSerializer.Serialize(preview.Draft.ClaimPolicy, OperationsViewModel.JsonOptions)}\r\n奖励策略 {JsonSerializer.Serialize(preview.Draft.RewardPolicy, OperationsViewModel.JsonOptions)}";
 
     private void InitializeConversationActions()
     {

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.Json;
 using BraneRen.Milanor.Client.Avalonia.Services;
 
 namespace BraneRen.Milanor.Client.Avalonia.ViewModels;
@@ -124,6 +125,13 @@ public static class Display
         // CNY", and a null amount gives an empty string.
         return amount is null ? string.Empty : amount.Value.ToString("0.00", CultureInfo.InvariantCulture) + " " + (currency ?? "CNY");
     }
+
+    /// <summary>
+    /// Stored JSON shown as the operations editors show JSON: indented, with its characters
+    /// themselves rather than \u escapes. For display only; the stored string stays the one that is
+    /// compared and sent.
+    /// </summary>
+    public static string Json(string? json) => string.IsNullOrWhiteSpace(json) ? string.Empty : JsonSerializer.Serialize(JsonSerializer.Deserialize<JsonElement>(json), OperationsViewModel.JsonOptions);
 
     /// <summary>
     /// Only exact codes get a class. Any other status gets an empty class.

@@ -1252,7 +1252,7 @@ public sealed class OperationsViewModel : BusinessPageViewModel
     /// Web defaults give camelCase names and case-insensitive reading. Indenting, and leaving
     /// Chinese text unescaped, keeps schema and prompt JSON readable in the editors.
     /// </summary>
-    private static JsonSerializerOptions JsonOptions { get; } = new(JsonSerializerDefaults.Web) { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+    internal static JsonSerializerOptions JsonOptions { get; } = new(JsonSerializerDefaults.Web) { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
     public OperationsViewModel(MilanorApiClient client, IMilanorNavigator navigator) : base(client, navigator)
     {
         RefreshCommand = new AsyncRelayCommand(LoadAsync, () => !IsBusy);

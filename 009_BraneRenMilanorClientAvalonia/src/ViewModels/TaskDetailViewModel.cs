@@ -1633,7 +1633,7 @@ public sealed class TaskDetailViewModel : ObservableObject, IDisposable
         {
             var version = DelegationTaskVersion;
             return version is not { ModelRequirementsJson: not null } ? "无法读取接取版本的委托内容，请刷新任务并确认共工服务已更新。"
-                : $"接取版本 {version.Number} · {version.Title}\n{BuildRequirements(version)}";
+                : $"接取版本 {version.Number} · {version.Title}\n{BuildRequirements(version with { ModelRequirementsJson = Display.Json(version.ModelRequirementsJson), DeliverySpecJson = Display.Json(version.DeliverySpecJson) })}";
         }
     }
     /// <summary>
