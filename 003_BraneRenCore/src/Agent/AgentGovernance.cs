@@ -64,9 +64,8 @@ public sealed class CapabilityGrant
             string allowed = Path.GetFullPath(Path.IsPathRooted(granted)
                 ? granted
                 : Path.Combine(root, granted));
-            // Matches when the candidate lies under a granted path or is itself an ancestor of
-            // one.
-            return IsWithin(candidate, allowed) || IsWithin(allowed, candidate);
+            // Matches when the candidate is a granted path or lies under one.
+            return IsWithin(candidate, allowed);
         });
     }
 
