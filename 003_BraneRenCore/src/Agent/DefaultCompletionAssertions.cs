@@ -45,7 +45,7 @@ public static class DefaultCompletionAssertions
             "file_exists" => CheckFileExists(task, normalizedSubject),
             "file_contains" => CheckFileContains(task, normalizedSubject),
             "authorized_path" => task.Capabilities.AllowsWritePath(task.WorkingDirectory, normalizedSubject),
-            "command_success" => evidence is not null && evidence.Records.Any(r => r.Success && r.Kind == EvidenceKind.Check && (string.IsNullOrWhiteSpace(normalizedSubject) || string.Equals(r.Subject, normalizedSubject, StringComparison.OrdinalIgnoreCase))),
+            "command_success" => evidence is not null && evidence.Records.Any(r => r.Success && r.Kind == EvidenceKind.Check && !string.Equals(r.Source, "default-completion-assertion", StringComparison.Ordinal) && (string.IsNullOrWhiteSpace(normalizedSubject) || string.Equals(r.Subject, normalizedSubject, StringComparison.OrdinalIgnoreCase))),
             "child_receipt" => evidence is not null && evidence.Records.Any(r => r.Success && r.Kind == EvidenceKind.ChildReceipt && (string.IsNullOrWhiteSpace(normalizedSubject) || string.Equals(r.Subject, normalizedSubject, StringComparison.OrdinalIgnoreCase))),
             _ => false
         };
@@ -85,8 +85,8 @@ public static class DefaultCompletionAssertions
                 Success = check.Success
             };
             // Records go into the caller's bundle as each criterion is evaluated. A later
-            // command_success criterion therefore sees the Check records of earlier criteria, and
-            // reordering criteria can change the outcome.
+            // command_success criterion ignores these records because of their source, so
+            // reordering criteria does not change its outcome.
             evidence.Add(checkRecord);
             evidenceIds.Add(checkRecord.EvidenceId);
             // A failing optional criterion is listed neither as satisfied nor as unsatisfied.
