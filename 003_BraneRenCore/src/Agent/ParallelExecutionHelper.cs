@@ -99,12 +99,22 @@ public static class ParallelExecutionHelper
         }
 
         // 解析参数（using 确保释放）
-        using var doc = string.IsNullOrEmpty(toolCall.Function.Arguments)
-            ? JsonDocument.Parse("{}")
-            : JsonDocument.Parse(toolCall.Function.Arguments);
+        JsonDocument parsed;
+        try
+        {
+            parsed = string.IsNullOrEmpty(toolCall.Function.Arguments)
+                ? JsonDocument.Parse("{}")
+                : JsonDocument.Parse(toolCall.Function.Arguments);
+        }
+        catch (JsonException ex)
+        {
+            logger?.LogWarning(ex, "Invalid arguments for tool '{ToolName}'", toolCall.Function.Name);
+            return ToolOutcome.Error($"Invalid arguments for tool '{toolCall.Function.Name}': {ex.Message}");
+        }
+        using var doc = parsed;
 
-        // Parsing happens before the try below, so a JsonException from malformed arguments leaves
-        // this method instead of becoming an error result.
+        // Malformed arguments give an error result instead of an exception, so one bad call does
+        // not fail the whole batch.
         var argsElement = doc.RootElement;
 
         // 带重试执行
@@ -159,7 +169,8 @@ public static class ParallelExecutionHelper
         if (streamList.Count == 0)
             yield break;
 
-        var cancellationToken = ct;
+        using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        var cancellationToken = linkedCts.Token;
 
         // 单流转发 task：取消时静默结束；其它异常以该异常完成 channel。
         var tasks = streamList.Select(async stream =>
@@ -202,12 +213,20 @@ public static class ParallelExecutionHelper
 
         // 消费端：单线程 yield 所有事件。caller 取消时 ReadAllAsync 在 await 点被
         // 中断并抛 OperationCanceledException。
-        await foreach (var evt in channel.Reader.ReadAllAsync(cancellationToken))
+        try
         {
-            // Events from different streams interleave in arrival order, and each stream keeps its
-            // own order. After a stream error, buffered events are still yielded before the
-            // exception surfaces.
-            yield return evt;
+            await foreach (var evt in channel.Reader.ReadAllAsync(cancellationToken))
+            {
+                // Events from different streams interleave in arrival order, and each stream keeps its
+                // own order. After a stream error, buffered events are still yielded before the
+                // exception surfaces.
+                yield return evt;
+            }
+        }
+        finally
+        {
+            // 消费端提前结束时停止所有转发 task
+            linkedCts.Cancel();
         }
     }
 }
