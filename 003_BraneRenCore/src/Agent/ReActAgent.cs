@@ -218,8 +218,8 @@ public class ReActAgent : AIAgent
         while (!reportingVerifiedResult)
         {
             var toolRoundLimit = enforceToolRoundLimit ? GetBoundedApprovedToolRoundLimit() : 0;
-            // A limit of 0 ends the run before any model request. This happens when no limit
-            // provider is bound.
+            // A limit of 0 ends the run before any model request. This happens when the limit
+            // provider approves no rounds.
             if (enforceToolRoundLimit && toolRoundsThisRun >= toolRoundLimit)
             {
                 lastAssistantText = $"工具调用已达到本次批准的 {toolRoundLimit} 轮上限。请确认是否继续，或恢复后分批处理剩余操作。";
@@ -562,9 +562,9 @@ public class ReActAgent : AIAgent
     /// <summary>Returns the host rule limit for approved model-tool rounds.</summary>
     private int GetBoundedApprovedToolRoundLimit()
     {
-        // A missing provider or a negative answer counts as 0. A positive AbsoluteMaxIterations
-        // caps the result, so approved 50 with a cap of 30 gives 30.
-        var approvedLimit = Math.Max(0, GetApprovedToolRoundLimit?.Invoke() ?? 0);
+        // A missing provider falls back to the default limit, and a negative answer counts as 0.
+        // A positive AbsoluteMaxIterations caps the result, so approved 50 with a cap of 30 gives 30.
+        var approvedLimit = Math.Max(0, GetApprovedToolRoundLimit?.Invoke() ?? Math.Clamp(_options.MaxToolRoundsPerRun, 1, 200));
         return _options.AbsoluteMaxIterations > 0
             ? Math.Min(approvedLimit, _options.AbsoluteMaxIterations)
             : approvedLimit;
@@ -818,13 +818,13 @@ public class ReActAgent : AIAgent
     /// </summary>
     private bool ShouldOverrideFinish(ReActSession session, ChatResponseUpdate update, bool sawToolResult)
     {
+        if (_options.AbsoluteMaxIterations > 0 && session.AbsoluteIterationCount >= _options.AbsoluteMaxIterations)
+            return false;
+
         // After tool execution, silence means the loop must continue; it is not
         // proof that the user-visible task completed.
         if (sawToolResult && update.FinishReason == ChatFinishReason.Stop && string.IsNullOrWhiteSpace(update.Text))
             return true;
-
-        if (_options.AbsoluteMaxIterations > 0 && session.AbsoluteIterationCount >= _options.AbsoluteMaxIterations)
-            return false;
 
         // Token truncation and content filtering end the run.
         if (update.FinishReason == ChatFinishReason.Length ||
