@@ -69,7 +69,7 @@ public class ReActAgentOptions
     /// <summary>
     /// Tools the agent advertises to the model.
     /// </summary>
-    public List<AITool> Tools { get; set; }
+    public List<AITool> Tools { get; set; } = new();
 
     /// <summary>
     /// Custom stop tokens beyond the provider defaults.
