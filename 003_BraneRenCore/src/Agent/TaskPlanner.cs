@@ -238,6 +238,10 @@ public class TaskPlanner
                 OriginalUserMessage = userMessage,
                 CreatedAt = DateTime.UtcNow
             };
+            _completedStepIds.Clear();
+            _failedStepIds.Clear();
+            _completionEvidence.Clear();
+            _stalledSteps = 0;
             // Each new plan restarts numbering at 1, even if an earlier plan reached a higher
             // version.
             _planVersion = 1;
