@@ -201,14 +201,31 @@ public sealed class ToolParameterPolicy
                 existing = parent;
             }
 
-            FileSystemInfo info = File.Exists(existing)
-                ? new FileInfo(existing)
-                : new DirectoryInfo(existing);
-            var target = info.ResolveLinkTarget(returnFinalTarget: true);
+            // Check the existing entry and each of its ancestors, so a link anywhere on the path is found.
+            FileSystemInfo? target = null;
+            var linked = existing;
+            while (true)
+            {
+                FileSystemInfo info = File.Exists(linked)
+                    ? new FileInfo(linked)
+                    : new DirectoryInfo(linked);
+                target = info.ResolveLinkTarget(returnFinalTarget: true);
+                if (target is not null)
+                {
+                    break;
+                }
+                var up = Path.GetDirectoryName(linked);
+                if (string.IsNullOrWhiteSpace(up) || string.Equals(up, linked, StringComparison.Ordinal))
+                {
+                    break;
+                }
+                linked = up;
+            }
             if (target is null)
             {
                 return current; // No symlink, nothing to resolve.
             }
+            existing = linked;
 
             // Example: current "/w/a/new.txt", existing "/w/a", and "/w/a" links to "/d/a". The
             // tail is "new.txt", and the next hop checks "/d/a/new.txt".
