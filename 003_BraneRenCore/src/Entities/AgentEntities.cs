@@ -97,7 +97,7 @@ public class AgentContext
     [JsonIgnore]
     public Action<string, string, string>? Notify { get; set; }
     public string? WorkflowId { get; set; }
-    public OrchestrationMode OrchestrationMode { get; set; } = OrchestrationMode.Instant;
+    public OrchestrationMode OrchestrationMode { get; set; } = OrchestrationMode.Auto;
     public string? WorkingDirectory { get; set; }
     [JsonIgnore]
     public WorkspaceAssistantProfile? AssistantProfile { get; set; }

@@ -90,7 +90,7 @@ public enum ModelType
     TextToSpeech,
     SpeechToText,
 }
-public enum OrchestrationMode { Auto, Workflow, Dynamic, Instant }
+public enum OrchestrationMode { Auto, Workflow, Dynamic }
 public enum OrchestrationPlanType { Sequential, Parallel, Supervised }
 public enum StepStatus { Pending, Running, Completed, Failed, Skipped }
 public enum ToolCallStatus { Pending, Running, Success, Error }
