@@ -185,7 +185,7 @@ public sealed class BraneRenEpisode
             // recorded final state.
             FinalRuntimeState = finalState.Clone();
             FinalPhase = finalState.Phase;
-            FinalOutput = finalOutput!;
+            FinalOutput = finalOutput ?? string.Empty;
             FailureMessage = failureMessage;
             FinishedAt = DateTimeOffset.UtcNow;
         }
