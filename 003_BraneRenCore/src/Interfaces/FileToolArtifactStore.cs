@@ -62,6 +62,13 @@ public sealed class FileToolArtifactStore : IToolArtifactStore
             throw new UnauthorizedAccessException("Artifact tenant does not match the caller.");
         }
 
+        // An id already stored under another tenant cannot be replaced from a different context.
+        var existing = await ReadMetadataAsync(artifact.ArtifactId, cancellationToken).ConfigureAwait(false);
+        if (existing is not null && !TenantMatches(existing, artifact.TenantId ?? tenantId))
+        {
+            throw new UnauthorizedAccessException("Artifact tenant does not match the caller.");
+        }
+
         var safe = SafeId(artifact.ArtifactId);
         var dataPath = Path.Combine(_root, safe + ".bin");
         var metadataPath = Path.Combine(_root, safe + ".json");
