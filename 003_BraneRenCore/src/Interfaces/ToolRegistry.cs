@@ -34,8 +34,8 @@ public class ToolRegistry
 
     public IEnumerable<ITool> GetAllTools()
     {
-        // IsAvailable is evaluated when the result is enumerated, not when this method is called.
-        return _tools.Values.Where(t => t.IsAvailable());
+        // Returns every registered tool, whether or not it is currently available.
+        return _tools.Values;
     }
 
     public IEnumerable<ITool> GetAvailableTools()
