@@ -80,9 +80,9 @@ public static class HighAvailabilityCoordinator
         if (primary is not null && primary.State.ToString() == "Healthy") return new FailoverDecision(FailoverAction.KeepLeader, primary.NodeId, "ha_primary_healthy", "A healthy primary is serving", healthy.Length, primary.FencingToken);
         var standby = healthy.Where(node => string.Equals(node.Role, "standby", StringComparison.OrdinalIgnoreCase)).OrderByDescending(node => node.FencingToken).ThenBy(node => node.NodeId, StringComparer.Ordinal).FirstOrDefault();
         if (standby is null) return new FailoverDecision(FailoverAction.EnterReadOnly, null, "ha_no_standby", "No eligible standby is available for promotion", healthy.Length, 0);
-        // The token is bumped past the standby's own, e.g. 7 becomes 8, so the promoted node
-        // outranks its previous token.
-        return new FailoverDecision(FailoverAction.PromoteStandby, standby.NodeId, "ha_failover_required", "Standby promotion is required", healthy.Length, standby.FencingToken + 1);
+        // The token is bumped past the highest token of any known node, e.g. 7 becomes 8, so
+        // the promoted node outranks the old primary.
+        return new FailoverDecision(FailoverAction.PromoteStandby, standby.NodeId, "ha_failover_required", "Standby promotion is required", healthy.Length, nodes.Max(node => node.FencingToken) + 1);
     }
 
     /// <summary>
