@@ -388,7 +388,7 @@ namespace BraneRen.Core.Plugins
             // such as "node" is accepted as it stands, while "./bin/server" or "bin\server" must
             // stay inside the root.
             if (command.Contains('/') || command.Contains('\\') || command.StartsWith(".", StringComparison.Ordinal))
-                ValidateRelativePath(root, command, field, errors, allowGlob: false);
+                ValidateRelativePath(root, command.StartsWith("./", StringComparison.Ordinal) || command.StartsWith(".\\", StringComparison.Ordinal) ? command[2..] : command, field, errors, allowGlob: false);
         }
 
         private static void ValidateRelativePath(string root, string? path, string field, List<PluginManifestError> errors, bool allowGlob = false)
