@@ -50,8 +50,26 @@ public sealed class PluginMarketplaceIndex
     {
         return Entries.Where(entry => string.Equals(entry.Id, id, StringComparison.Ordinal))
             .Where(entry => version is null || string.Equals(entry.Version, version, StringComparison.Ordinal))
-            .OrderByDescending(entry => entry.Version, StringComparer.Ordinal)
+            .OrderByDescending(entry => entry.Version, Comparer<string>.Create(CompareVersions))
             .FirstOrDefault();
+    }
+
+    private static int CompareVersions(string left, string right)
+    {
+        var leftParts = left.Split('.');
+        var rightParts = right.Split('.');
+        for (var i = 0; i < Math.Min(leftParts.Length, rightParts.Length); i++)
+        {
+            var result = long.TryParse(leftParts[i], out var l) && long.TryParse(rightParts[i], out var r)
+                ? l.CompareTo(r)
+                : string.CompareOrdinal(leftParts[i], rightParts[i]);
+            if (result != 0)
+            {
+                return result;
+            }
+        }
+
+        return leftParts.Length.CompareTo(rightParts.Length);
     }
 }
 
