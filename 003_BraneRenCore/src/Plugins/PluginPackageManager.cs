@@ -132,7 +132,7 @@ public sealed class PluginPackageManager
                 // After a successful move stagingRoot no longer exists, so this only cleans up
                 // failed attempts.
                 TryDelete(stagingRoot);
-                TryDelete(backupRoot);
+                if (!Directory.Exists(Path.Combine(backupRoot, "previous"))) TryDelete(backupRoot);
             }
         }
     }
@@ -161,6 +161,9 @@ public sealed class PluginPackageManager
             // catches everything else.
             if (Path.IsPathRooted(relative) || relative.Split(Path.DirectorySeparatorChar).Any(p => p == ".."))
                 throw new InvalidDataException("Plugin package contains a path traversal entry");
+            // Folders named .rollback are left out of the directory digest, so packages may not contain them.
+            if (relative.Contains(Path.Combine(".rollback", ""), StringComparison.OrdinalIgnoreCase))
+                throw new InvalidDataException("Plugin package contains a reserved .rollback folder");
             // Checked arithmetic turns a sum overflow into an exception instead of a wrapped,
             // small total.
             expanded = checked(expanded + entry.Length);
