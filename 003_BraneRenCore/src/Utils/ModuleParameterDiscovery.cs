@@ -180,6 +180,24 @@ public static class ModuleParameterDiscovery
         }
     }
 
+    private static object? GetSchemaDefault(PropertyInfo prop)
+    {
+        try
+        {
+            var value = prop.GetValue(Activator.CreateInstance(prop.DeclaringType!));
+            return value switch
+            {
+                null => null,
+                bool or int or long or short or float or double or decimal or string => value,
+                _ => value.ToString()
+            };
+        }
+        catch
+        {
+            return null;
+        }
+    }
+
     /// <summary>
     /// 将 Options 类型生成 JSON Schema draft-07 格式字符串。
     /// </summary>
@@ -256,7 +274,7 @@ public static class ModuleParameterDiscovery
                 // Enum names are listed, not numeric values.
                 propSchema["enum"] = Enum.GetNames(propType);
             }
-            else if (propType.IsClass && propType != typeof(string))
+            else if (propType.IsClass && propType != typeof(string) && !IsStringList(propType))
             {
                 // Nested fields are flattened into the top-level properties under dotted keys, not
                 // emitted as a nested object schema.
@@ -293,7 +311,7 @@ public static class ModuleParameterDiscovery
                 propSchema["fieldType"] = paramAttr.FieldType;
 
             // DefaultValue
-            var defaultJson = GetDefaultValue(prop);
+            var defaultJson = GetSchemaDefault(prop);
             if (defaultJson != null)
                 propSchema["default"] = defaultJson;
 
