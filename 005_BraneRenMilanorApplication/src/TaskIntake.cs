@@ -88,7 +88,7 @@ public sealed class TaskIntakeService(
         string deliveryJson = NormalizeDeliverySpec(analysis.DeliverySpecJson, template.Schema.Delivery);
         string riskContext = string.Join(
             "\n",
-            request.Message, run.ValuesJson, deliveryJson, template.Key, template.Schema.Modality);
+            request.Message, JsonSerializer.Serialize(extracted, new JsonSerializerOptions(JsonOptions) { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }), deliveryJson, template.Key, template.Schema.Modality);
         bool requiresReview = BusinessAgentRiskPolicy.RequiresHumanReview(
             analysis,
             [riskContext]);
@@ -203,7 +203,7 @@ public sealed class TaskIntakeService(
                     throw new DomainValidationException("这次任务解析属于其他会话。");
                 }
 
-                if (request.TaskTypeKey is not null
+                if (!string.IsNullOrWhiteSpace(request.TaskTypeKey)
                     && existing.TaskTypeKey is not null
                     && !string.Equals(request.TaskTypeKey.Trim(), existing.TaskTypeKey, StringComparison.OrdinalIgnoreCase))
                 {
