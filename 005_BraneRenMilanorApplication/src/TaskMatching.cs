@@ -265,7 +265,7 @@ public static class TaskMatching
             return true;
         }
 
-        if (ContainsAny(value, "以下", "不超过", "最多", "以内", "不到", "<=", "≤"))
+        if (ContainsAny(value, "以下", "不超过", "至多", "最多", "以内", "不到", "<=", "≤"))
         {
             minimum = 0;
             maximum = numbers[0];
@@ -309,8 +309,13 @@ public static class TaskMatching
             var left = normalized[..index];
             var right = normalized[(index + separator.Length)..];
             if (TryParseMoment(left, out var leftMoment, out _, timeZoneId)
-                && TryParseMoment(right, out var rightMoment, out _, timeZoneId))
+                && TryParseMoment(right, out var rightMoment, out var rightDateOnly, timeZoneId))
             {
+                if (rightDateOnly)
+                {
+                    rightMoment = rightMoment.AddDays(1).AddTicks(-1);
+                }
+
                 start = leftMoment <= rightMoment ? leftMoment : rightMoment;
                 end = leftMoment <= rightMoment ? rightMoment : leftMoment;
                 return true;
