@@ -1237,7 +1237,7 @@ public sealed class DesktopLocalHost : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         if (_disposed) return;
-        await RevokeSessionAsync();
+        if (_initialized) await RevokeSessionAsync();
         await _gate.WaitAsync();
         Task[] tasks;
         try { tasks = _tasks.Values.ToArray(); }
