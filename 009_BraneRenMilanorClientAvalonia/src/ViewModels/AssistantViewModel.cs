@@ -685,13 +685,13 @@ public sealed partial class AssistantViewModel : ObservableObject, IDisposable
             SetStatus(response.Decision switch
             {
                 "claimed" => "任务已接取，可以从我的任务开始执行。",
-                "matches" => response.Matches.Count > 0 ? "已找到候选任务，请在对话卡片中查看详情。" : response.Reply ?? "本页没有符合条件的任务。",
+                "matches" => (response.Matches?.Count ?? 0) > 0 ? "已找到候选任务，请在对话卡片中查看详情。" : response.Reply ?? "本页没有符合条件的任务。",
                 "collecting" => "请继续补充接单条件。",
                 "awaiting_claim_confirmation" => "请查看任务详情并确认是否接取。",
                 _ => "接单任务已更新。"
             }, success: response.Decision == "claimed");
         }
-        catch (Exception error) when (error is MilanorApiException or HttpRequestException)
+        catch (Exception error) when (error is MilanorApiException or HttpRequestException or OperationCanceledException or System.Text.Json.JsonException)
         { if (!_disposed) SetStatus("暂时无法整理接单需求：" + error.Message, error: true); }
     }
 
