@@ -586,7 +586,7 @@ public sealed class OperationsViewModel : BusinessPageViewModel
     /// Changing task drops the loaded detail, assignments and open disputes. A dispute or
     /// assignment id from the previous task then cannot be sent together with the new task id.
     /// </summary>
-    public OperationsRow? SelectedTask { get => _selectedTask; set { Edit(ref _selectedTask, value); _taskDetail = null; TaskAssignments.Clear(); OpenDisputes.Clear(); SelectedDispute = null; OnPropertyChanged(nameof(TaskDetail)); } }
+    public OperationsRow? SelectedTask { get => _selectedTask; set { Edit(ref _selectedTask, value); _taskDetail = null; TaskAssignments.Clear(); OpenDisputes.Clear(); SelectedDispute = null; SelectedAssignment = null; OnPropertyChanged(nameof(TaskDetail)); } }
     public AssignmentResponse? SelectedAssignment { get => _selectedAssignment; set => Edit(ref _selectedAssignment, value); }
     public DisputeResponse? SelectedDispute { get => _selectedDispute; set => Edit(ref _selectedDispute, value); }
     public OperationsRow? SelectedHuman { get => _selectedHuman; set { Edit(ref _selectedHuman, value); OnPropertyChanged(nameof(HumanPayload)); } }
