@@ -1079,7 +1079,7 @@ public sealed class TaskDetailViewModel : ObservableObject, IDisposable
     public string SupplierText => _task is null
         ? "待接取"
         : _task.Assignments
-            .Where(assignment => assignment.Status is "Claimed"
+            .Where(assignment => assignment.Status is "Claimed" or "EngagementConfirmed"
                 or "Submitted" or "PreChecked" or "Accepted")
             .Select(assignment => Display.Actor(assignment.SupplierId))
             .Distinct()
