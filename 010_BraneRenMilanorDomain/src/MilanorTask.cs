@@ -282,6 +282,8 @@ public sealed class MilanorTask
         EnsureText(title, nameof(title));
         EnsureText(description, nameof(description));
         EnsureStatus(nameof(ConfirmVersion), MilanorTaskStatus.Clarifying);
+        if ((claimRules?.Normalize() ?? ClaimRules).EffectiveSlotCapacity > 1 && (rewardRules?.Normalize() ?? RewardRules).Mode == RewardMode.Fixed)
+            throw new DomainValidationException("多人任务必须明确按人奖励或分阶段奖励，不能使用未区分范围的固定奖励。");
 
         // For the JSON fields, null keeps the current value while an empty string resets it to
         // "{}". A blank type key keeps the current key.
@@ -641,6 +643,8 @@ public sealed class MilanorTask
             if (assignment.Status is not (AssignmentStatus.Claimed or AssignmentStatus.EngagementConfirmed))
                 continue;
             var dueAt = GetAssignmentDueAt(assignment.Id);
+            if (dueAt.HasValue && assignment.RespondedAt >= dueAt)
+                dueAt = null;
             if (!dueAt.HasValue && ClaimRules.ClaimTimeoutMinutes <= 0)
                 continue;
 
@@ -977,6 +981,7 @@ public sealed class MilanorTask
         if (entries[entryIndex].Status != RewardEntryStatus.Pending)
             throw new DomainValidationException($"奖励阶段「{stageKey}」不是待发放状态。");
 
+        EnsureBudget([entries[entryIndex] with { Status = RewardEntryStatus.Earned }]);
         entries[entryIndex] = entries[entryIndex] with { Status = RewardEntryStatus.Earned };
         _assignments[index] = assignment with
         {
