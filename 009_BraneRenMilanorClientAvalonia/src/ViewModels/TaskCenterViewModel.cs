@@ -43,7 +43,7 @@ public sealed class TaskCardViewModel : ObservableObject
         // Only active assignment statuses count as assignees. Distinct lists a supplier with
         // several assignments once.
         var suppliers = task.Assignments
-            .Where(assignment => assignment.Status is "Claimed" or "Submitted" or "PreChecked" or "Accepted")
+            .Where(assignment => assignment.Status is "Claimed" or "EngagementConfirmed" or "Submitted" or "PreChecked" or "Accepted")
             .Select(assignment => assignment.SupplierId)
             .Distinct(StringComparer.Ordinal)
             .ToArray();
