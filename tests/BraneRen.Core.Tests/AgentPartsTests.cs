@@ -134,6 +134,9 @@ public class AgentPartsTests
         };
         Assert.Throws<InvalidOperationException>(() => new TaskSpec { TaskId = "t", SessionId = "s", Objective = "o", WorkingDirectory = dir,
             Capabilities = new() { WritePaths = ["../outside"] } }.Validate());
+        var grant = new CapabilityGrant { WritePaths = ["reports/2026"] };
+        Assert.True(grant.AllowsWritePath(dir, "reports/2026/a.txt"));
+        Assert.False(grant.AllowsWritePath(dir, "reports"));
 
         var bundle = new EvidenceBundle { TaskId = "t1", TaskSpecDigest = spec.Digest };
         var blocked = DefaultCompletionAssertions.CreateReceipt(spec, "a1", true, "", [], bundle);

@@ -97,6 +97,16 @@ public class AgentRunTests
         agent = new ReActAgent(limited, new ReActAgentOptions()) { ToolRoundApprovalGate = (_, _) => Task.FromResult(true), GetApprovedToolRoundLimit = () => 1 };
         Assert.Contains("1 轮上限", (await agent.RunAsync("go")).Text);
         Assert.Single(limited.Requests);
+
+        // Without a limit provider the configured rounds per run apply.
+        var unbound = ToolRounds(2);
+        agent = new ReActAgent(unbound, new ReActAgentOptions()) { ToolRoundApprovalGate = (_, _) => Task.FromResult(true) };
+        Assert.Equal("done", (await agent.RunAsync("go")).Text);
+
+        // The absolute cap ends a run whose model keeps returning tool results without text.
+        var endless = ToolRounds(10);
+        await new ReActAgent(endless, new ReActAgentOptions { AbsoluteMaxIterations = 3 }).RunAsync("go");
+        Assert.Equal(3, endless.Requests.Count);
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using BraneRen.Milanor.Agent;
+using BraneRen.Milanor.Client.Core;
 using DocumentFormat.OpenXml.Packaging;
 using Xunit;
 
@@ -116,6 +117,13 @@ public class DesktopLocalHostTests(ClientFixture fixture) : IClassFixture<Client
         var interrupted = await restarted.GetRunAsync(second.Id);
         Assert.Equal(("Interrupted", "host_restarted"), (interrupted.Status, interrupted.ErrorCode));
         Assert.Empty(await restarted.ListPendingOperationsAsync());
+
+        // A host disposed before it started, as when the start is cancelled, leaves the saved state alone.
+        var workspace = Path.Combine(fixture.Root, folder, "workspace");
+        await new DesktopLocalHost(new LocalCapabilityGateway(new MilanorBusinessActions(api, workspace), workspace),
+            new MilanorInferenceGateway(api), Path.Combine(fixture.Root, folder, "runtime")).DisposeAsync();
+        await using var third = await fixture.HostAsync(api, folder);
+        Assert.Equal("Interrupted", (await third.GetRunAsync(second.Id)).Status);
     }
 
     [Fact]

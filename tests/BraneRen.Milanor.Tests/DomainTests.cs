@@ -72,6 +72,10 @@ public class DomainTests
         // A multi-slot task must say how the reward is split.
         Assert.Throws<DomainValidationException>(() => MilanorTask.Create(Guid.NewGuid(), "requester", "标题", "描述", Now, 10m,
             claimRules: new ClaimPolicy(Repeat: RepeatPolicy.PerPersonOnce, SlotCapacity: 3)));
+        var clarifying = MilanorTask.Create(Guid.NewGuid(), "requester", "标题", "描述", Now, 10m);
+        clarifying.StartClarification("requester", Now);
+        Assert.Throws<DomainValidationException>(() => clarifying.ConfirmVersion("requester", "标题", "描述", Now,
+            claimRules: new ClaimPolicy(Repeat: RepeatPolicy.PerPersonOnce, SlotCapacity: 3)));
 
         var confirmed = ConfirmedTask();
         Assert.Throws<DomainValidationException>(() => confirmed.RequestAssignment("requester", Now));
@@ -108,6 +112,28 @@ public class DomainTests
         var released = task.ReleaseRewardStage("requester", assignment.Id, "final", Now);
         Assert.Equal(200m, released.RewardAmount);
         Assert.Throws<DomainValidationException>(() => task.ReleaseRewardStage("requester", assignment.Id, "final", Now));
+
+        // A released stage counts against the budget cap like an accepted one.
+        var capped = ConfirmedTask(200m, rewards: staged with { BudgetCap = 100m });
+        var work = capped.RequestAssignment("supplier", Now);
+        capped.SubmitDelivery("supplier", work.Id, "完成", Now);
+        capped.Accept("requester", work.Id, Now);
+        Assert.Throws<DomainValidationException>(() => capped.ReleaseRewardStage("requester", work.Id, "final", Now));
+        Assert.Equal(60m, capped.Assignments.Single().RewardAmount);
+    }
+
+    [Fact]
+    public void Rework_due_time_no_longer_applies_once_a_dispute_returns_the_work()
+    {
+        var task = ConfirmedTask();
+        var assignment = task.RequestAssignment("supplier", Now);
+        task.SubmitDelivery("supplier", assignment.Id, "初稿", Now);
+        task.RequestRework("requester", assignment.Id, 1, "补充结论", Now, Now.AddHours(2));
+        task.SubmitDelivery("supplier", assignment.Id, "修改稿", Now.AddHours(1));
+        task.OpenDispute("supplier", assignment.Id, "已按要求修改", Now.AddHours(1));
+        task.ResolveDispute("operator", "需要再次修改", acceptDelivery: false, Now.AddHours(3));
+        Assert.Empty(task.ExpireStaleAssignments(Now.AddHours(3)));
+        Assert.Equal(AssignmentStatus.Claimed, task.Assignments.Single().Status);
     }
 
     [Fact]
