@@ -17,8 +17,8 @@ public static class ScheduledTimeCalculator
         // Only exact 24-hour "HH:mm" is accepted, so "9:30", "24:00" and "12:60" are rejected.
         if (string.IsNullOrWhiteSpace(raw) || raw.Length != 5 || raw[2] != ':') return false;
         if (!char.IsAsciiDigit(raw[0]) || !char.IsAsciiDigit(raw[1]) || !char.IsAsciiDigit(raw[3]) || !char.IsAsciiDigit(raw[4])) return false;
-        var hour = ((int)raw[0] - '0') * 10 + ((int)raw[1] - '0');
-        var minute = ((int)raw[3] - '0') * 10 + ((int)raw[4] - '0');
+        var hour = (raw[0] - '0') * 10 + (raw[1] - '0');
+        var minute = (raw[3] - '0') * 10 + (raw[4] - '0');
         if (hour > 23 || minute > 59) return false;
         timeOfDay = new TimeSpan(hour, minute, 0);
         return true;
