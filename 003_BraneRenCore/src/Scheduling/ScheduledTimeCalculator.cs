@@ -125,10 +125,10 @@ public static class ScheduledTimeCalculator
                     case ScheduledTaskRepeat.Weekly:
                         // Converts .NET's Sunday=0 numbering to Monday=1..Sunday=7, e.g. Sunday 0
                         // becomes 7 and Monday 1 stays 1.
-                        var today1 = ((int)now.DayOfWeek + 6) % 7 + 1;
+                        var todayMondayBased = ((int)now.DayOfWeek + 6) % 7 + 1;
                         // Days until the target weekday, e.g. today Friday (5), target Monday (1):
                         // (1 - 5 + 7) % 7 = 3.
-                        var distance = (task.DayOfWeek!.Value - today1 + 7) % 7;
+                        var distance = (task.DayOfWeek!.Value - todayMondayBased + 7) % 7;
                         candidate = now.Date.AddDays(distance) + timeOfDay;
                         // Same weekday with the time already passed means next week.
                         if (candidate <= now) candidate = candidate.AddDays(7);
