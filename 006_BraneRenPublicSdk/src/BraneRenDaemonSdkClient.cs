@@ -36,7 +36,7 @@ public sealed class BraneRenDaemonSdkClient : IDisposable
         return new RemoteWorkspaceClient(httpClient, endpoint, "sdk");
     }
     public void Dispose() => _channel.Dispose();
-    private Grpc.Core.Metadata Headers() { var m = new Grpc.Core.Metadata { { "authorization", "Bearer " + _options.AccessToken }, { "x-braneren-tenant-id", _options.TenantId }, { "x-braneren-protocol-version", _options.ProtocolVersion } }; return m; }
+    private Grpc.Core.Metadata Headers() { return new Grpc.Core.Metadata { { "authorization", "Bearer " + _options.AccessToken }, { "x-braneren-tenant-id", _options.TenantId }, { "x-braneren-protocol-version", _options.ProtocolVersion } }; }
     /// <summary>
     /// A fresh UTC deadline is computed for each call, since gRPC requires UTC deadlines. A null
     /// Timeout sends no deadline.

@@ -134,16 +134,14 @@ public static class ScheduledTimeCalculator
                         if (candidate <= now) candidate = candidate.AddDays(7);
                         break;
                     case ScheduledTaskRepeat.Monthly:
-                        var monthly = BuildMonthlyCandidate(now.Year, now.Month, task.DayOfMonth!.Value, timeOfDay) ?? throw new InvalidOperationException("DayOfMonth 1..28 always exists.");
-                        candidate = monthly;
+                        candidate = BuildMonthlyCandidate(now.Year, now.Month, task.DayOfMonth!.Value, timeOfDay) ?? throw new InvalidOperationException("DayOfMonth 1..28 always exists.");
                         if (candidate <= now)
                         {
                             // Advance by a whole calendar month, not 30 days, so short months cannot skip an occurrence.
                             var nextMonth = now.Date.AddMonths(1);
                             // Only the year and month of nextMonth are used, so clamping on the
                             // 29th to 31st does not matter.
-                            monthly = BuildMonthlyCandidate(nextMonth.Year, nextMonth.Month, task.DayOfMonth.Value, timeOfDay) ?? throw new InvalidOperationException("DayOfMonth 1..28 always exists.");
-                            candidate = monthly;
+                            candidate = BuildMonthlyCandidate(nextMonth.Year, nextMonth.Month, task.DayOfMonth.Value, timeOfDay) ?? throw new InvalidOperationException("DayOfMonth 1..28 always exists.");
                         }
                         break;
                     default:
