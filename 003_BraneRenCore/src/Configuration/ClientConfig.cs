@@ -505,12 +505,12 @@ public class ClientConfig
     public bool VikingMemoryEnabled { get; set; } = true;
 
     /// <summary>
-    /// Enable self-improving loop (decision/mistake/feedback index, Phase10).
+    /// Enable self-improving loop (decision/mistake/feedback index).
     /// </summary>
     public bool VikingMemoryEvolution { get; set; } = true;
 
     /// <summary>
-    /// Enable nudge to indexer after complex tasks (Phase12).
+    /// Enable nudge to indexer after complex tasks.
     /// </summary>
     public bool VikingMemoryNudge { get; set; } = true;
 
