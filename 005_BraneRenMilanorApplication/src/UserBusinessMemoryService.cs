@@ -33,10 +33,10 @@ public sealed class UserBusinessMemoryService(
         }
         // A null list is rejected rather than treated as empty, so clearing all notes needs an
         // explicit empty list.
-        if (request.Items is null || request.Items.Count > 32)
+        if (request.Items is null || request.Items.Count > UserBusinessMemoryPolicy.MaximumItems)
         {
             throw new BusinessMemoryValidationException(
-                $"业务记忆最多保存 {32} 条。");
+                $"业务记忆最多保存 {UserBusinessMemoryPolicy.MaximumItems} 条。");
         }
 
         var now = timeProvider.GetUtcNow();
@@ -117,10 +117,10 @@ public sealed class UserBusinessMemoryService(
 
         var items = current.Items.ToList();
         var now = timeProvider.GetUtcNow();
-        foreach (var candidate in candidates.Take(32))
+        foreach (var candidate in candidates.Take(UserBusinessMemoryPolicy.MaximumItems))
         {
             // Stops at 32 stored items, the same cap UpdateAsync enforces.
-            if (items.Count >= 32)
+            if (items.Count >= UserBusinessMemoryPolicy.MaximumItems)
             {
                 break;
             }

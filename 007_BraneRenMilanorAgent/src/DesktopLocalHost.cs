@@ -694,7 +694,7 @@ public sealed class DesktopLocalHost : IAsyncDisposable
         ValidateOperationId(request.OperationId);
         if (string.IsNullOrWhiteSpace(request.Prompt) || request.Prompt.Length > 16000)
             throw new ArgumentException("运行目标须为 1 到 16000 个字符。");
-        if (request.MaxRounds is < 1 or > 12 || request.TokenBudget is < 1000 or > 32768)
+        if (request.MaxRounds is < 1 or > 12 || request.TokenBudget is < 1000 or > DesktopInferenceLimits.MaximumRunTokens)
             throw new ArgumentException("运行预算或模型轮数超出允许范围。");
         await _gate.WaitAsync(ct);
         LocalRunSnapshot run;
