@@ -944,7 +944,7 @@ public sealed class DesktopLocalHost : IAsyncDisposable
                     return result;
                 }
             };
-            var kernel = new ReActAgent(client, new ReActAgentOptions
+            var agent = new ReActAgent(client, new ReActAgentOptions
             {
                 AgentName = "milanor-desktop", SystemPrompt = SystemPrompt, EnablePlanning = false,
                 MaxIterations = run.MaxRounds, AbsoluteMaxIterations = run.MaxRounds,
@@ -963,7 +963,7 @@ public sealed class DesktopLocalHost : IAsyncDisposable
                 }
             };
             var history = await BuildHistoryAsync(run, ct);
-            var response = await kernel.RunAsync(history, session, cancellationToken: ct);
+            var response = await agent.RunAsync(history, session, cancellationToken: ct);
             // A final authority check, so a run revoked during its last model round is not marked
             // Completed.
             await CheckRunAuthorityAsync(run, token, ct);
@@ -971,7 +971,7 @@ public sealed class DesktopLocalHost : IAsyncDisposable
             {
                 item.Output = response.Text;
                 item.Status = "Completed";
-                var machine = new AgentRunStateMachine(kernel.LastRuntimeState.Clone());
+                var machine = new AgentRunStateMachine(agent.LastRuntimeState.Clone());
                 machine.TryTransition(AgentRunAction.Finish, "bounded_local_run_finished");
                 item.RuntimeStateJson = machine.State.Serialize();
             }, ct);

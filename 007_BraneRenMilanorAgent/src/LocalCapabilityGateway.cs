@@ -181,21 +181,21 @@ public sealed class LocalCapabilityGateway : IBusinessToolGateway
         if(!Uri.TryCreate(Required(args,"url"),UriKind.Absolute,out var uri)||uri.Scheme is not ("http" or "https")||!string.IsNullOrEmpty(uri.UserInfo))
             throw new ArgumentException("浏览器只接受没有内嵌账号密码的 HTTP 或 HTTPS 网址。");
         var path=OutputPath(Required(args,"path"),".png");
-        var browser=FindBrowserExecutable()
+        var browserPath=FindBrowserExecutable()
             ?? throw new LocalAccessException("browser_unavailable","当前设备未找到受支持的 Edge/Chrome/Chromium；此步骤需要安装浏览器或改由人工处理。");
         var temporary=TemporaryPath(path);
         using var playwright=await Playwright.CreateAsync();
         ct.ThrowIfCancellationRequested();
-        await using var executable=await playwright.Chromium.LaunchAsync(new BrowserTypeLaunchOptions
+        await using var browser=await playwright.Chromium.LaunchAsync(new BrowserTypeLaunchOptions
         {
-            ExecutablePath=browser,
+            ExecutablePath=browserPath,
             Headless=true,
             Args=new[]{"--disable-background-networking","--disable-sync","--no-first-run"}
         });
         // On cancellation the browser is closed, which makes the pending Playwright call fail; the
         // catch below turns that failure into OperationCanceledException.
-        using var cancellation=ct.Register(()=>_=executable.CloseAsync());
-        await using var context=await executable.NewContextAsync(new BrowserNewContextOptions{AcceptDownloads=false,IgnoreHTTPSErrors=false,ViewportSize=new ViewportSize{Width=1280,Height=800}});
+        using var cancellation=ct.Register(()=>_=browser.CloseAsync());
+        await using var context=await browser.NewContextAsync(new BrowserNewContextOptions{AcceptDownloads=false,IgnoreHTTPSErrors=false,ViewportSize=new ViewportSize{Width=1280,Height=800}});
         try
         {
             var page=await context.NewPageAsync();
