@@ -663,8 +663,7 @@ public sealed class DesktopLocalHost : IAsyncDisposable
         var identity = operation.AuthoritativeIdentity;
         if (identity is null) return null;
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct, sessionToken);
-        DesktopOperationReceiptResponse? receipt;
-        receipt = await _gateway.ReadReceiptAsync(identity, operation.Id, linked.Token);
+        var receipt = await _gateway.ReadReceiptAsync(identity, operation.Id, linked.Token);
         // The session may have changed during the read, so the binding is compared again before
         // anything is written.
         await _gate.WaitAsync(linked.Token);
