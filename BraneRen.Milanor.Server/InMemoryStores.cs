@@ -506,8 +506,8 @@ public sealed class InMemoryAgentRunStore(TimeProvider clock) : IAgentRunStore
                 Sum(rows.Select(row => row.Usage.InputTokens)),
                 Sum(rows.Select(row => row.Usage.OutputTokens)),
                 Average(rows.Select(row => row.Usage.LatencyMs)),
-                rows.GroupBy(row => (row.Run?.AgentType ?? "", row.Usage.Provider, row.Usage.Model)).Select(group => new AgentUsageBucketRecord(
-                    group.Key.Item1, group.Key.Provider, group.Key.Model, group.Count(), Sum(group.Select(row => row.Usage.InputTokens)),
+                rows.GroupBy(row => (AgentType: row.Run?.AgentType ?? "", row.Usage.Provider, row.Usage.Model)).Select(group => new AgentUsageBucketRecord(
+                    group.Key.AgentType, group.Key.Provider, group.Key.Model, group.Count(), Sum(group.Select(row => row.Usage.InputTokens)),
                     Sum(group.Select(row => row.Usage.OutputTokens)), Average(group.Select(row => row.Usage.LatencyMs)),
                     group.Max(row => row.Usage.OccurredAt))).ToArray(),
                 rows.GroupBy(row => row.Usage.OccurredAt.UtcDateTime.Date).Select(group => new AgentUsageDailyRecord(
