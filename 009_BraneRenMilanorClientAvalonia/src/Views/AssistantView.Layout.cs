@@ -357,7 +357,7 @@ public partial class AssistantView : UserControl
             "AddRewardTierCommand"));
         var tierList = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<RewardTierEditorViewModel>((_, _) => (Control)XamlClosure_3.Build_18(null!)),
+            ItemTemplate = new FuncDataTemplate<RewardTierEditorViewModel>((_, _) => (Control)TemplateBuilders.BuildRewardTierCard(null!)),
         };
         Bound(tierList, ItemsControl.ItemsSourceProperty, "RewardTiers");
         tiers.Children.Add(tierList);

@@ -8,25 +8,25 @@ using global::Avalonia.Markup.Xaml.MarkupExtensions;
 namespace BraneRen.Milanor.Client.Avalonia.Views{
     public partial class AssistantView : global::Avalonia.Controls.UserControl
     {
-        private partial class XamlClosure_3
+        private partial class TemplateBuilders
         {
             /// <summary>
             /// Build_15, Build_16 and Build_17 each produce an identical policy label through one
             /// shared helper.
             /// </summary>
-            public static object Build_15(IServiceProvider param)
+            public static object Build_15(IServiceProvider serviceProvider)
             {
-                return BuildPolicyLabel(param);
+                return BuildPolicyLabel(serviceProvider);
             }
-            public static object Build_16(IServiceProvider param)
+            public static object Build_16(IServiceProvider serviceProvider)
             {
-                return BuildPolicyLabel(param);
+                return BuildPolicyLabel(serviceProvider);
             }
-            public static object Build_17(IServiceProvider param)
+            public static object Build_17(IServiceProvider serviceProvider)
             {
-                return BuildPolicyLabel(param);
+                return BuildPolicyLabel(serviceProvider);
             }
-            private static TextBlock BuildPolicyLabel(IServiceProvider param)
+            private static TextBlock BuildPolicyLabel(IServiceProvider serviceProvider)
             {
                 // Binds Text to the whole data context with no path, formatted by the PolicyLabel
                 // converter; that resource must resolve and be an IValueConverter or the cast
@@ -36,11 +36,11 @@ namespace BraneRen.Milanor.Client.Avalonia.Views{
                     TextBlock.TextProperty,
                     new ReflectionBindingExtension
                     {
-                        Converter = (IValueConverter)new StaticResourceExtension("PolicyLabel").ProvideValue(param)
+                        Converter = (IValueConverter)new StaticResourceExtension("PolicyLabel").ProvideValue(serviceProvider)
                     });
                 return textBlock;
             }
-            public static object Build_18(IServiceProvider param)
+            public static object BuildRewardTierCard(IServiceProvider serviceProvider)
             {
                 // One card per price tier: a header line, the three tier inputs, then its remove
                 // button.
@@ -96,7 +96,7 @@ namespace BraneRen.Milanor.Client.Avalonia.Views{
 
                 return border;
             }
-            public static object Build_19(IServiceProvider param)
+            public static object BuildCompactItemsPanel(IServiceProvider serviceProvider)
             {
                 var stackPanel = new StackPanel();
                 // Template priority lets a local value set on the panel still override this
@@ -104,7 +104,7 @@ namespace BraneRen.Milanor.Client.Avalonia.Views{
                 stackPanel.SetValue(StackPanel.SpacingProperty, 6d, BindingPriority.Template);
                 return stackPanel;
             }
-            public static object Build_20(IServiceProvider param)
+            public static object BuildSpaciousItemsPanel(IServiceProvider serviceProvider)
             {
                 var stackPanel = new StackPanel();
                 stackPanel.SetValue(StackPanel.SpacingProperty, 10d, BindingPriority.Template);

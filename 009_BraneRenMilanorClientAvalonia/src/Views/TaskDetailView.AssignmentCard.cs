@@ -19,14 +19,14 @@ namespace BraneRen.Milanor.Client.Avalonia.Views;
 
 public partial class TaskDetailView : UserControl
 {
-    private partial class XamlClosure_17
+    private partial class TemplateBuilders
     {
         /// <summary>
         /// Builds one task card: a header row, a reward list and an action row. Every text, badge,
         /// list and button visibility comes from a compiled binding, so the card reflects the view
         /// model through property-change notifications rather than values read once.
         /// </summary>
-        public static unsafe object Build_10(IServiceProvider serviceProvider)
+        public static unsafe object BuildAssignmentCard(IServiceProvider serviceProvider)
         {
             XamlIlContext.Context<TaskDetailView> context = CreateContext(serviceProvider);
 
@@ -85,11 +85,11 @@ public partial class TaskDetailView : UserControl
             rewardEntries.Bind(ItemsControl.ItemsSourceProperty, CreateBinding(context, ItemsControl.ItemsSourceProperty, XamlIlHelpers.gfa()));
             rewardEntries.Bind(Visual.IsVisibleProperty, CreateBinding(context, Visual.IsVisibleProperty, XamlIlHelpers.gfc()));
             // This template only applies to items of type RewardEntryRowViewModel. Its row content
-            // is built later by Build_11, once per item, not here.
+            // is built later by BuildRewardEntryRow, once per item, not here.
             rewardEntries.ItemTemplate = new DataTemplate
             {
                 DataType = typeof(RewardEntryRowViewModel),
-                Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<Control>((nint)(delegate*<IServiceProvider, object>)&Build_11, context)
+                Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<Control>((nint)(delegate*<IServiceProvider, object>)&BuildRewardEntryRow, context)
             };
             body.Children.Add(rewardEntries);
 

@@ -56,9 +56,9 @@ public partial class TaskDetailView : UserControl
         }, DispatcherPriority.Background);
     }
 
-    private partial class XamlClosure_17
+    private partial class TemplateBuilders
     {
-        public static object Build_11(IServiceProvider e)
+        public static object BuildRewardEntryRow(IServiceProvider serviceProvider)
         {
             // Fixed widths for code and status keep the columns aligned across rows; the button
             // column sizes to its content.
@@ -105,7 +105,7 @@ public partial class TaskDetailView : UserControl
             return grid;
         }
 
-        public static object Build_12(IServiceProvider e)
+        public static object BuildTimelineItem(IServiceProvider serviceProvider)
         {
             var grid = new Grid
             {
@@ -166,7 +166,7 @@ public partial class TaskDetailView : UserControl
             return grid;
         }
 
-        public static object Build_13(IServiceProvider e)
+        public static object BuildCompactItemsPanel(IServiceProvider serviceProvider)
         {
             return new StackPanel
             {
@@ -174,7 +174,7 @@ public partial class TaskDetailView : UserControl
             };
         }
 
-        public static object Build_14(IServiceProvider e)
+        public static object BuildSoftTextCard(IServiceProvider serviceProvider)
         {
             return new Border
             {
