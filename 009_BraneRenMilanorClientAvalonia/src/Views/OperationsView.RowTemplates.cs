@@ -59,7 +59,7 @@ public partial class OperationsView : UserControl
         timeRun.Bind(Run.TextProperty, new Binding("Time"));
 
         // The separators are fixed runs, so an empty field still shows both dots.
-        var summary = new TextBlock
+        return new TextBlock
         {
             Inlines = new InlineCollection
             {
@@ -70,8 +70,6 @@ public partial class OperationsView : UserControl
                 timeRun
             }
         };
-
-        return summary;
     }
 
     internal static Control BuildOperationMessage()
