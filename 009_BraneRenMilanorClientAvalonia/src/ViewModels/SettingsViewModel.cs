@@ -70,7 +70,7 @@ public sealed class SettingsViewModel : ObservableObject, IDisposable
             SavePreferencesAsync,
             () => CanEditPreferences);
         TestConnectionCommand = new AsyncRelayCommand(TestConnectionAsync);
-        ResetAddressCommand = new RelayCommand(() => ApiBaseUrl = "https://work.example");
+        ResetAddressCommand = new RelayCommand(() => ApiBaseUrl = DesktopSessionStore.DefaultApiBaseUrl);
         ShowAccountSectionCommand = new RelayCommand(() => SelectSection(0));
         ShowMemorySectionCommand = new RelayCommand(() => SelectSection(1));
         ShowMcpSectionCommand = new RelayCommand(() => SelectSection(2), () => HasMcpSettings);

@@ -39,7 +39,7 @@ public sealed class ShellViewModel : ObservableObject, IMilanorNavigator, IDispo
     private bool _isAuthenticated;
     private bool _canOperate;
     private bool _operationsAccessFailed;
-    private string _apiBaseUrl = "https://work.example";
+    private string _apiBaseUrl = DesktopSessionStore.DefaultApiBaseUrl;
     private string _actorLabel = string.Empty;
     private string _localRuntimeWarning = string.Empty;
     private bool _disposed;
