@@ -40,10 +40,10 @@ public partial class LocalRuntimeView : UserControl
                 {
                     continue;
                 }
-                var limits = new FileInfo(source);
+                var sourceInfo = new FileInfo(source);
                 // Over 20 MB (20,971,520 bytes) ends the whole import: later files are skipped,
                 // files already copied stay, and the status shows only the error.
-                if (limits.Length > 20L * 1024L * 1024L)
+                if (sourceInfo.Length > 20L * 1024L * 1024L)
                 {
                     throw new IOException("单个资料文件不能超过 20 MB。");
                 }
