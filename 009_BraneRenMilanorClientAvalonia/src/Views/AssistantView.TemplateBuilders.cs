@@ -31,84 +31,84 @@ namespace BraneRen.Milanor.Client.Avalonia.Views{
                 // Binds Text to the whole data context with no path, formatted by the PolicyLabel
                 // converter; that resource must resolve and be an IValueConverter or the cast
                 // throws.
-                var textBlock = new TextBlock();
-                textBlock.Bind(
+                var label = new TextBlock();
+                label.Bind(
                     TextBlock.TextProperty,
                     new ReflectionBindingExtension
                     {
                         Converter = (IValueConverter)new StaticResourceExtension("PolicyLabel").ProvideValue(serviceProvider)
                     });
-                return textBlock;
+                return label;
             }
             public static object BuildRewardTierCard(IServiceProvider serviceProvider)
             {
                 // One card per price tier: a header line, the three tier inputs, then its remove
                 // button.
-                var border = new Border
+                var card = new Border
                 {
                     Padding = new Thickness(10d, 10d, 10d, 10d),
                     Margin = new Thickness(0d, 0d, 0d, 8d)
                 };
-                border.Classes.Add("card");
+                card.Classes.Add("card");
 
-                var stackPanel = new StackPanel { Spacing = 6d };
-                border.Child = stackPanel;
+                var panel = new StackPanel { Spacing = 6d };
+                card.Child = panel;
 
-                stackPanel.Children.Add(new TextBlock
+                panel.Children.Add(new TextBlock
                 {
                     Text = "起始数量 / 截止数量（空为不限） / 单价",
                     TextWrapping = TextWrapping.Wrap
                 });
 
-                var grid = new Grid();
-                stackPanel.Children.Add(grid);
-                grid.ColumnDefinitions = new ColumnDefinitions {
+                var inputRow = new Grid();
+                panel.Children.Add(inputRow);
+                inputRow.ColumnDefinitions = new ColumnDefinitions {
                     new ColumnDefinition(new GridLength(1d, GridUnitType.Star)),
                     new ColumnDefinition(new GridLength(1d, GridUnitType.Star)),
                     new ColumnDefinition(new GridLength(1d, GridUnitType.Star))
                 };
-                grid.ColumnSpacing = 6d;
+                inputRow.ColumnSpacing = 6d;
 
                 var minimumQuantity = new NumericUpDown();
-                grid.Children.Add(minimumQuantity);
+                inputRow.Children.Add(minimumQuantity);
                 minimumQuantity.Bind(NumericUpDown.ValueProperty, new ReflectionBindingExtension("From"));
                 // The start quantity can never be set below 1 through this control.
                 minimumQuantity.Minimum = 1m;
 
                 var maximumQuantity = new TextBox();
-                grid.Children.Add(maximumQuantity);
+                inputRow.Children.Add(maximumQuantity);
                 Grid.SetColumn(maximumQuantity, 1);
                 // A text box rather than a number box, so the end can be left empty for no limit.
                 maximumQuantity.Bind(TextBox.TextProperty, new ReflectionBindingExtension("To"));
                 maximumQuantity.PlaceholderText = "截止数量";
 
                 var price = new TextBox();
-                grid.Children.Add(price);
+                inputRow.Children.Add(price);
                 Grid.SetColumn(price, 2);
                 price.Bind(TextBox.TextProperty, new ReflectionBindingExtension("UnitAmount"));
                 price.PlaceholderText = "单价";
 
                 var removeButton = new Button();
-                stackPanel.Children.Add(removeButton);
+                panel.Children.Add(removeButton);
                 removeButton.Content = "移除此区间";
                 // The command is looked up on each tier item, so every card binds its own.
                 removeButton.Bind(Button.CommandProperty, new ReflectionBindingExtension("RemoveCommand"));
 
-                return border;
+                return card;
             }
             public static object BuildCompactItemsPanel(IServiceProvider serviceProvider)
             {
-                var stackPanel = new StackPanel();
+                var panel = new StackPanel();
                 // Template priority lets a local value set on the panel still override this
                 // spacing.
-                stackPanel.SetValue(StackPanel.SpacingProperty, 6d, BindingPriority.Template);
-                return stackPanel;
+                panel.SetValue(StackPanel.SpacingProperty, 6d, BindingPriority.Template);
+                return panel;
             }
             public static object BuildSpaciousItemsPanel(IServiceProvider serviceProvider)
             {
-                var stackPanel = new StackPanel();
-                stackPanel.SetValue(StackPanel.SpacingProperty, 10d, BindingPriority.Template);
-                return stackPanel;
+                var panel = new StackPanel();
+                panel.SetValue(StackPanel.SpacingProperty, 10d, BindingPriority.Template);
+                return panel;
             }
         }
     }
