@@ -21,6 +21,9 @@ public sealed class TaskIntakeService(
 {
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
 
+    // The risk check reads Chinese keywords, so its copy of the values keeps Chinese unescaped.
+    private static readonly JsonSerializerOptions RiskContextJsonOptions = new(JsonOptions) { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+
     private ITaskTemplateService _templateService = templateService;
 
     private ITaskIntakeRunStore _runStore = runStore;
@@ -88,7 +91,7 @@ public sealed class TaskIntakeService(
         string deliveryJson = NormalizeDeliverySpec(analysis.DeliverySpecJson, template.Schema.Delivery);
         string riskContext = string.Join(
             "\n",
-            request.Message, JsonSerializer.Serialize(extracted, new JsonSerializerOptions(JsonOptions) { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }), deliveryJson, template.Key, template.Schema.Modality);
+            request.Message, JsonSerializer.Serialize(extracted, RiskContextJsonOptions), deliveryJson, template.Key, template.Schema.Modality);
         bool requiresReview = BusinessAgentRiskPolicy.RequiresHumanReview(
             analysis,
             [riskContext]);
