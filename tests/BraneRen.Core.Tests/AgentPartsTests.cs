@@ -163,6 +163,10 @@ public class AgentPartsTests
         Assert.Equal(ToolPolicyDecision.Allow, policy.Evaluate("write", new Dictionary<string, object?> { ["path"] = Path.Combine(dir, "a.txt") }).Decision);
         Assert.Equal(ToolPolicyDecision.Allow, policy.Evaluate("fetch", new Dictionary<string, object?> { ["url"] = "https://api.example.com/x" }).Decision);
         Assert.Equal(ToolPolicyDecision.Ask, policy.Evaluate("shell", new Dictionary<string, object?>()).Decision);
+        policy.SetDefault("mcp_*", ToolPolicyDecision.Deny);
+        policy.AddRule(new() { ToolName = "mcp_*", ParameterName = "path", MatchKind = ToolParameterMatchKind.PathWithin, Pattern = dir, Decision = ToolPolicyDecision.Allow });
+        Assert.Equal(ToolPolicyDecision.Deny, policy.Evaluate("mcp_read", new Dictionary<string, object?>()).Decision);
+        Assert.Equal(ToolPolicyDecision.Allow, policy.Evaluate("MCP_read", new Dictionary<string, object?> { ["path"] = Path.Combine(dir, "a.txt") }).Decision);
         Assert.Throws<ArgumentException>(() => policy.AddRule(new() { ToolName = "x", ParameterName = "p", MatchKind = ToolParameterMatchKind.Regex }));
     }
 

@@ -117,7 +117,7 @@ public sealed class AccountScreensTests(DesktopFixture desktop)
     });
 
     [Fact]
-    public Task The_wallet_tops_up_withdraws_resends_a_refused_request_after_sign_in_and_filters_and_pages_transactions() => desktop.RunAsync(async () =>
+    public Task The_wallet_tops_up_withdraws_drops_a_refused_request_resends_a_cut_off_one_after_sign_in_and_filters_and_pages_transactions() => desktop.RunAsync(async () =>
     {
         var actor = DesktopFixture.NewActor("wal");
         using var shell = desktop.NewShell(out _);
@@ -141,20 +141,28 @@ public sealed class AccountScreensTests(DesktopFixture desktop)
         Assert.Equal("提现申请已提交给负责人处理。", wallet.StatusText);
         Assert.Equal("70.00 CNY", wallet.BalanceText);
 
-        // The refused request stays saved with its policy revision and is read back after signing in again.
+        // A request the server refuses is dropped, so the form can be edited again.
         wallet.Amount = "80";
         wallet.Confirmed = true;
         await RunAsync(wallet.WithdrawCommand);
         Assert.Equal("可提现余额不足。", wallet.StatusText);
-        shell.LogoutCommand.Execute(null);
-        await DesktopFixture.WaitUntilAsync(() => shell.Login.SubmitCommand.CanExecute(null));
+        Assert.False(wallet.IsWithdrawalRetryPending);
+        Assert.True(wallet.CanEditWithdrawal);
+
+        // A request cut off by an ended session stays saved and is read back after signing in again.
+        using (var api = await desktop.SignInAsync(actor))
+            for (var i = 0; i < 20; i++) await api.TopUpAsync(new TopUpRequest(1), Guid.NewGuid().ToString("N"), CancellationToken.None);
+        using var operations = await desktop.SignInAsync("ops-admin", "ops-admin-pass");
+        await operations.UpdateActorAsync(actor, new UpdateActorRequest(IsActive: false), Guid.NewGuid().ToString("N"), CancellationToken.None);
+        wallet.Confirmed = true;
+        wallet.WithdrawCommand.Execute(null);
+        await DesktopFixture.WaitUntilAsync(() => !shell.IsAuthenticated);
+        await operations.UpdateActorAsync(actor, new UpdateActorRequest(IsActive: true), Guid.NewGuid().ToString("N"), CancellationToken.None);
         await DesktopFixture.SignInAsync(shell, actor);
         shell.ShowWalletCommand.Execute(null);
         wallet = Assert.IsType<WalletViewModel>(shell.CurrentPage);
         await DesktopFixture.WaitUntilAsync(() => !wallet.IsBusy && wallet.HasWithdrawals);
         Assert.True(wallet.IsWithdrawalRetryPending, wallet.StatusText);
-        using (var api = await desktop.SignInAsync(actor))
-            for (var i = 0; i < 20; i++) await api.TopUpAsync(new TopUpRequest(1), Guid.NewGuid().ToString("N"), CancellationToken.None);
         await RunAsync(wallet.WithdrawCommand);
         Assert.False(wallet.IsWithdrawalRetryPending, wallet.StatusText);
         Assert.Equal("10.00 CNY", wallet.BalanceText);

@@ -61,13 +61,14 @@ public sealed class ToolParameterPolicy
         List<ToolParameterPolicyRule> toolRules;
         lock (_gate)
         {
-            // With no default set for the tool, the fallback is Allow. The lookup is an exact name
-            // match that ignores case.
-            defaultDecision = _defaults.TryGetValue(toolName, out var configured) ? configured : ToolPolicyDecision.Allow;
+            // With no default set for the tool, the fallback is Allow. An exact name (ignoring case)
+            // wins over a wildcard name; among wildcards the longest prefix wins.
+            defaultDecision = _defaults.TryGetValue(toolName, out var configured) ? configured
+                : _defaults.Where(d => NameMatches(d.Key, toolName)).OrderByDescending(d => d.Key.Length)
+                    .Select(d => (ToolPolicyDecision?)d.Value).FirstOrDefault() ?? ToolPolicyDecision.Allow;
             // Copy the matching rules while holding the lock, so that regex and filesystem
             // matching run outside it. Rules added later do not affect this evaluation.
-            toolRules = _rules.Where(r => string.Equals(r.ToolName, toolName, StringComparison.OrdinalIgnoreCase))
-                .ToList();
+            toolRules = _rules.Where(r => NameMatches(r.ToolName, toolName)).ToList();
         }
 
         var matchedRules = toolRules
@@ -237,6 +238,11 @@ public sealed class ToolParameterPolicy
 
         return current;
     }
+
+    /// <summary>A name ending in <c>*</c> matches every tool name that starts with the rest.</summary>
+    private static bool NameMatches(string configuredName, string toolName) => configuredName.EndsWith('*')
+        ? toolName.StartsWith(configuredName[..^1], StringComparison.OrdinalIgnoreCase)
+        : string.Equals(configuredName, toolName, StringComparison.OrdinalIgnoreCase);
 
     private static void ValidateToolName(string toolName)
     {

@@ -233,14 +233,25 @@ public sealed class WalletViewModel : BusinessPageViewModel
                 return;
             }
             var request = new WithdrawalRequest(parsed, AccountNote.Trim(), _withdrawalRules?.SettingsRevision);
-            // The attempt is saved before it is sent, so a failed or interrupted call leaves the
-            // same request and operation id for a retry.
+            // The attempt is saved before it is sent, so an interrupted call or a server failure
+            // leaves the same request and operation id for a retry.
             attempt = new(request, NewOperation("withdrawal"));
             if (_pendingStore is not null)
                 _pendingStore.Save(attempt);
             SetWithdrawalAttempt(attempt);
         }
-        var receipt = await Client.RequestWithdrawalAsync(attempt.Request, attempt.Key, Token);
+        WithdrawalResponse receipt;
+        try
+        {
+            receipt = await Client.RequestWithdrawalAsync(attempt.Request, attempt.Key, Token);
+        }
+        catch (MilanorApiException error) when (error.StatusCode is >= 400 and < 500 && !error.IsUnauthorized)
+        {
+            // The server answered and refused the request, so nothing was applied; the attempt is
+            // dropped and the inputs can be edited for a new request.
+            ClearWithdrawalAttempt();
+            throw;
+        }
         if (IsDisposed) return;
         // If the saved attempt cannot be cleared, the inputs and confirmation stay as they are and
         // the attempt stays pending, so the next submit resends the same operation.
